@@ -58,7 +58,7 @@ namespace Valrerex
         public int LastClaim { get; private set; } = -1;
         public int MastermindTile { get; private set; } = -1;
         private readonly MatchTotals[] totals = { new(), new() };
-        private readonly Dictionary<(int side, int tile), Standout> stars = new();
+        private readonly Dictionary<(int side, int id), Standout> stars = new();
 
         internal int StrategyLevel = -1;
         private readonly Dictionary<string, int>[] composition = { new(), new() };
@@ -432,6 +432,20 @@ namespace Valrerex
                 // shape. Each move is logged as a Push and runs CrossTile.
                 case "Phase Shift": if (u.WallPartner != null) { var partner = u.WallPartner; int old = partner.Tile; partner.Tile += destination - tile; CrossTile(partner); Events.Add(new(ActionKind.Push, partner, old, partner.Tile)); } u.Tile = destination; CrossTile(u); Events.Add(new(ActionKind.Push, u, tile, destination)); Impact(caster, destination, u); break;
                 default: throw new InvalidOperationException("Unknown spell " + c.name);
+            }
+
+            // Stats raises the target's attack and HP for good. Heal restores the target; a
+            // warding heal may take it past MaxHP.
+            void Stats(int attack, int hp)
+            {
+                u.AttackModifier += attack; u.PermanentHP += hp; u.HP += hp;
+                Events.Add(new(ActionKind.Stats, u, tile, tile, u, u.HP));
+            }
+            void Heal(int amount, bool ward)
+            {
+                if (!ward) { Restore(caster, u, amount); return; }
+                int before = u.HP; u.HP += amount * HealingPercent(side) / 100;
+                Impact(caster, tile, u, healthChange: u.HP - before); Restored(caster, u.HP - before); Healed(u, before);
             }
         }
 
