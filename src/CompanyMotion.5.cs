@@ -53,7 +53,7 @@ public sealed partial class CompanyMotion:MonoBehaviour {
   /// <summary>
   /// Captures bone 0 before any pose writes to it.
   /// </summary>
-  void Awake(){pelvis=bones[0].localPosition;
+  void Awake(){pelvis=bones[0].localPosition;body=Frame.Try(transform,role)??body;
    // If several grips sit on the same bone, the last one wins.
    if(grips!=null)foreach(var g in grips){if(g.transform==bones[5])leftGrip=g;if(g.transform==bones[11])rightGrip=g;}
    // A carried staff takes precedence. Otherwise unitName selects a named child of bone 11, and

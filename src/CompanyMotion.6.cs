@@ -102,6 +102,11 @@ namespace Valrerex
 				hand.rotation = Quaternion.Slerp(hand.rotation, target, amount);
 			}
 
+			/// <summary>
+			/// A frame with no skin: the figure stays on its original rig.
+			/// </summary>
+			internal Frame() { }
+
 			internal static Frame Try(Transform at, Craft kind, bool basic = false)
 			{
 				// Returning null on any mismatch leaves the figure on its original rig.

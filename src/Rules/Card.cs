@@ -19,6 +19,8 @@ namespace Valrerex
         /// </summary>
         public bool TraitTagged(string tag) => tags != null && Array.IndexOf(tags, tag) >= 0;
 
+        public bool HasTrait(string t) => trait == t || TraitTagged(t);
+
         public Card Copy() => (Card)MemberwiseClone();
     }
 }

@@ -49,6 +49,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.owner = g;
             g.components.Add(c);
+            c.OnAttach();
             if (c is MonoBehaviour b)
             {
                 live.Add(b);

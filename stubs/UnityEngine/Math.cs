@@ -276,6 +276,9 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
         public static Color clear => new Color(0, 0, 0, 0);
+        static float Linear(float c) => c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
+        // The sRGB colour in linear space; alpha is unchanged.
+        public Color linear => new Color(Linear(r), Linear(g), Linear(b), a);
         public static Color Lerp(Color x, Color y, float t)
         {
             t = Mathf.Clamp01(t);

@@ -129,11 +129,11 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
-        Transform up;
+        Transform above;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => up; set => SetParent(value, true); }
+        public Transform parent { get => above; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public void SetParent(Transform p) => SetParent(p, true);
@@ -141,9 +141,9 @@ namespace UnityEngine
         {
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
-            up?.children.Remove(this);
+            above?.children.Remove(this);
             bool was = gameObject.activeInHierarchy;
-            up = p;
+            above = p;
             p?.children.Add(this);
             if (worldPositionStays)
             {
@@ -166,30 +166,31 @@ namespace UnityEngine
         }
         Vector3 Local(Vector3 p) => localRotation * Vector3.Scale(localScale, p);
         Vector3 Unlocal(Vector3 p) { Vector3 q = Quaternion.Inverse(localRotation) * p; return new Vector3(q.x / localScale.x, q.y / localScale.y, q.z / localScale.z); }
-        public Vector3 TransformPoint(Vector3 p) { p = Local(p) + localPosition; return up is null ? p : up.TransformPoint(p); }
-        public Vector3 InverseTransformPoint(Vector3 p) => Unlocal((up is null ? p : up.InverseTransformPoint(p)) - localPosition);
-        public Vector3 TransformVector(Vector3 v) { v = Local(v); return up is null ? v : up.TransformVector(v); }
-        public Vector3 InverseTransformVector(Vector3 v) => Unlocal(up is null ? v : up.InverseTransformVector(v));
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 TransformPoint(Vector3 p) { p = Local(p) + localPosition; return above is null ? p : above.TransformPoint(p); }
+        public Vector3 InverseTransformPoint(Vector3 p) => Unlocal((above is null ? p : above.InverseTransformPoint(p)) - localPosition);
+        public Vector3 TransformVector(Vector3 v) { v = Local(v); return above is null ? v : above.TransformVector(v); }
+        public Vector3 InverseTransformVector(Vector3 v) => Unlocal(above is null ? v : above.InverseTransformVector(v));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 position
         {
-            get => up is null ? localPosition : up.TransformPoint(localPosition);
-            set => localPosition = up is null ? value : up.InverseTransformPoint(value);
+            get => above is null ? localPosition : above.TransformPoint(localPosition);
+            set => localPosition = above is null ? value : above.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
-            get => up is null ? localRotation : up.rotation * localRotation;
-            set => localRotation = up is null ? value : Quaternion.Inverse(up.rotation) * value;
+            get => above is null ? localRotation : above.rotation * localRotation;
+            set => localRotation = above is null ? value : Quaternion.Inverse(above.rotation) * value;
         }
-        public Vector3 lossyScale => up is null ? localScale : Vector3.Scale(up.lossyScale, localScale);
+        public Vector3 lossyScale => above is null ? localScale : Vector3.Scale(above.lossyScale, localScale);
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up_ => rotation * Vector3.up;
+        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
         public Matrix4x4 localToWorldMatrix
         {
-            get { var m = Matrix4x4.TRS(localPosition, localRotation, localScale); return up is null ? m : up.localToWorldMatrix * m; }
+            get { var m = Matrix4x4.TRS(localPosition, localRotation, localScale); return above is null ? m : above.localToWorldMatrix * m; }
         }
         public Matrix4x4 worldToLocalMatrix
         {
@@ -197,7 +198,7 @@ namespace UnityEngine
             {
                 Vector3 s = localScale;
                 var m = Matrix4x4.Scale(new Vector3(1 / s.x, 1 / s.y, 1 / s.z)) * Matrix4x4.Rotate(Quaternion.Inverse(localRotation)) * Matrix4x4.Translate(-localPosition);
-                return up is null ? m : m * up.worldToLocalMatrix;
+                return above is null ? m : m * above.worldToLocalMatrix;
             }
         }
     }
