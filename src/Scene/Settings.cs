@@ -13,11 +13,11 @@ namespace Valrerex
     }
 
     /// <summary>
-    /// The board layouts: a string of one letter per column band, C for the court.
+    /// The board's layout: one letter per side, the side at negative x first; C is the court.
     /// </summary>
     public static class Battlefields
     {
-        public static string Current = "C";
+        public static string Current = "CC";
         public static string Layout() => Current;
     }
 
