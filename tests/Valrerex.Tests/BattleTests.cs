@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using Valrerex;
 using Xunit;
@@ -7,6 +9,8 @@ namespace Valrerex.Tests
     public class BattleTests
     {
         static readonly Card[] Cards = CardCatalog.Load();
+        static Card C(string name) => Cards.Single(c => c.name == name);
+        static int T(int column, int row) => row * Battle.Width + column;
 
         [Fact]
         public void PracticeOpensAndDeploysAUnit()
@@ -24,6 +28,65 @@ namespace Valrerex.Tests
             Assert.Equal("Recruit", battle.At(tile).Card.name);
             Assert.Equal(4, battle.Mana[0]);
             Assert.Equal(4, battle.Hands[0].Count);
+        }
+
+        [Fact]
+        public void RangedPracticeOpensAtTurnThreeWithFourUnits()
+        {
+            var battle = Battle.RangedPractice(Cards, 3);
+            Assert.Equal(3, battle.Turn);
+            Assert.Equal(0, battle.Side);
+            Assert.Equal("Bounty Hunter", battle.At(T(5, 3)).Card.name);
+            Assert.Equal(0, battle.At(T(6, 3)).Side);
+            Assert.Equal("Tidal Ray", battle.At(T(7, 3)).Card.name);
+            Assert.Equal(1, battle.At(T(6, 4)).Side);
+            Assert.Equal(1, battle.Owner[T(6, 4)]);
+            Assert.Equal(48, battle.BlueTiles);
+            Assert.Equal("Bounty Hunter", battle.Hands[0][0].name);
+            Assert.Equal(5, battle.Hands[1].Count);
+            Assert.Equal(35, battle.DeckCount(0));
+        }
+
+        [Fact]
+        public void GuidedMatchDealsTheScriptedHands()
+        {
+            var battle = Battle.Guided(Cards);
+            Assert.Equal(new[] { "Recruit", "Soldier", "Healer", "Archer", "Expanding Dominion" }, battle.Hands[0].Select(c => c.name));
+            Assert.Equal(new[] { "Recruit", "Soldier", "Street Fighter", "Archer", "Expanding Dominion" }, battle.Hands[1].Select(c => c.name));
+            Assert.Equal(10, battle.ScoreTurn);
+            Assert.Equal(35, battle.DeckCount(1));
+            Assert.Empty(battle.Units);
+            // Side 0 ends turn 1 and side 1 draws the sixth scripted card.
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal("Potion of Life", battle.TurnDraw.name);
+        }
+
+        [Fact]
+        public void ConquestMatchStartsTheSecondSideWithoutMana()
+        {
+            var battle = new Battle(Cards, 5, conquest: true);
+            Assert.Equal(new[] { 5, 0 }, battle.Mana);
+            Assert.All(battle.Hands, h => Assert.Equal(5, h.Count));
+            Assert.Equal(49, battle.BlueTiles);
+            Assert.Equal(35, battle.DeckCount(0));
+        }
+
+        [Theory]
+        [InlineData(PracticeDifficulty.Easy)]
+        [InlineData(PracticeDifficulty.Hard)]
+        public void PracticeAtOtherDifficultiesDealsTheEngineDeck(PracticeDifficulty difficulty)
+        {
+            var battle = new Battle(Cards, 11, difficulty: difficulty);
+            var picks = Tactician.PracticeCards(Cards, difficulty);
+            Assert.Equal(40, picks.Length);
+            Assert.Equal(10, picks.Distinct().Count());
+            Assert.Equal(difficulty == PracticeDifficulty.Easy,
+                picks.Any(c => c.name == "Arcane Overload"));
+            Assert.Equal(difficulty == PracticeDifficulty.Hard, picks.Any(c => c.name == "Bastion"));
+            Assert.All(battle.Hands[1], c => Assert.Contains(c, picks));
+            Assert.Equal(5, battle.Hands[1].Count);
+            Assert.Equal(35, battle.DeckCount(1));
+            Assert.Equal(difficulty, battle.Difficulty);
         }
     }
 }
