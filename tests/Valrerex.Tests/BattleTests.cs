@@ -88,5 +88,36 @@ namespace Valrerex.Tests
             Assert.Equal(35, battle.DeckCount(1));
             Assert.Equal(difficulty, battle.Difficulty);
         }
+
+        [Fact]
+        public void GuardianDeploysWithAChosenOrDefaultWard()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            var soldier = battle.At(T(5, 2));
+            var pit = battle.At(T(5, 4));
+            battle.Hands[0].Add(C("Guardsman"));
+            battle.Hands[0].Add(C("Guardsman"));
+            battle.Mana[0] = 8;
+            // A ward on an enemy, or a ward for a card without Guardian, is refused untouched.
+            Assert.False(battle.Play(5, T(2, 3), battle.At(T(8, 2))));
+            Assert.False(battle.Play(0, T(2, 3), soldier));
+            Assert.Equal(7, battle.Hands[0].Count);
+            Assert.Equal(8, battle.Mana[0]);
+
+            Assert.True(battle.Play(6, T(2, 3), soldier));
+            var first = battle.At(T(2, 3));
+            Assert.Same(soldier, first.Ward);
+            Assert.Equal(5, battle.Mana[0]);
+            var bond = battle.Events.Last(e => e.Kind == ActionKind.Bond);
+            Assert.Equal(soldier.Id, bond.Target);
+            Assert.Equal(T(5, 2), bond.To);
+
+            // Without a ward the highest-cost ally is taken, the lower HP breaking the tie: the
+            // Pit Fighter (70) before the first Guardsman (80 plus 10% Vanguard).
+            Assert.True(battle.Play(5, T(2, 4)));
+            Assert.Same(pit, battle.At(T(2, 4)).Ward);
+            Assert.Equal(88, first.HP);
+            Assert.Equal(2, battle.Mana[0]);
+        }
     }
 }
