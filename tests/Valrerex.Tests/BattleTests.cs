@@ -119,5 +119,29 @@ namespace Valrerex.Tests
             Assert.Equal(88, first.HP);
             Assert.Equal(2, battle.Mana[0]);
         }
+
+        [Fact]
+        public void CastMovesToADestinationAndPaysDiscards()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            var soldier = battle.At(T(5, 2));
+            var foe = battle.At(T(8, 2));
+            battle.Hands[0].Add(C("Phase Shift"));
+            battle.Hands[0].Add(C("Desperate Measures"));
+
+            Assert.True(battle.Cast(5, T(5, 2), T(9, 0)));
+            Assert.Equal(T(9, 0), soldier.Tile);
+            Assert.Null(battle.At(T(5, 2)));
+            Assert.Equal(1, battle.Owner[T(9, 0)]);
+            Assert.Equal(3, battle.Mana[0]);
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Push && e.Id == soldier.Id && e.From == T(5, 2) && e.To == T(9, 0));
+
+            // Desperate Measures costs 2 and one discard: the Recruit at index 0 pays.
+            Assert.True(battle.Cast(5, T(8, 2), -1, 0));
+            Assert.Equal(30, foe.HP);
+            Assert.Equal(1, battle.Mana[0]);
+            Assert.Equal(new[] { "Street Fighter", "Soldier", "Pit Fighter", "Recruit" }, battle.Hands[0].Select(c => c.name));
+            Assert.Equal(2, battle.Events.Count(e => e.Kind == ActionKind.SpellCast));
+        }
     }
 }
