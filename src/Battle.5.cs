@@ -59,7 +59,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
       }
   }
   var movements = new List<(Fighter piece, Fighter from, Fighter onto)>();
-  var victims = Units.Where(fighter => fighter.Side != Side).ToArray();
+  var victims = Units.Where(fighter => fighter.Side == Side).ToArray();
   // Radial and reloading units are left out of the plan but still walk the loop below.
   var plan = forced == null ? PlanAttacks(victims
     .Where(victim => victim.Card.ability != "RadialBarrage" && !victim.Reloading), mageCount, cannonHits) : null;

@@ -143,5 +143,40 @@ namespace Valrerex.Tests
             Assert.Equal(new[] { "Street Fighter", "Soldier", "Pit Fighter", "Recruit" }, battle.Hands[0].Select(c => c.name));
             Assert.Equal(2, battle.Events.Count(e => e.Kind == ActionKind.SpellCast));
         }
+
+        [Fact]
+        public void EndTurnMovesAttacksKillsClaimsAndPaysIncome()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            var (soldier, pit, foeSoldier, foePit) = (battle.At(T(5, 2)), battle.At(T(5, 4)), battle.At(T(8, 2)), battle.At(T(8, 4)));
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal((2, 1, 6, 1), (battle.Turn, battle.Side, battle.Mana[1], battle.ManaGained));
+            Assert.Equal(6, battle.Hands[1].Count);
+
+            // Side 1 steps one tile towards the enemy, staying on its own half.
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal((T(7, 2), T(7, 4)), (foeSoldier.Tile, foePit.Tile));
+            Assert.Equal(49, battle.BlueTiles);
+            Assert.Equal(7, battle.Mana[0]);
+
+            // Side 0 closes in and strikes at once: 20 and 30.
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal((T(6, 2), T(6, 4)), (soldier.Tile, pit.Tile));
+            Assert.Equal((40, 40, 60, 70), (foeSoldier.HP, foePit.HP, soldier.HP, pit.HP));
+            var attack = battle.Events.Last(e => e.Kind == ActionKind.Attack);
+            Assert.Equal((pit.Id, foePit.Id, 40), (attack.Id, attack.Target, attack.Value));
+
+            for (int i = 0; i < 4; i++) Assert.True(battle.EndTurn(new int[0]));
+            // Turn 7: both enemies fall, their tiles are claimed and the winners step in.
+            Assert.Equal(8, battle.Turn);
+            Assert.DoesNotContain(foeSoldier, battle.Units);
+            Assert.DoesNotContain(foePit, battle.Units);
+            Assert.Equal(2, battle.Events.Count(e => e.Kind == ActionKind.Destroy));
+            Assert.Equal((T(7, 2), T(7, 4)), (soldier.Tile, pit.Tile));
+            Assert.Equal((20, 10), (soldier.HP, pit.HP));
+            Assert.Equal(51, battle.BlueTiles);
+            Assert.Equal(new[] { 10, 10 }, battle.Mana);
+            Assert.Equal(-1, battle.Winner);
+        }
     }
 }
