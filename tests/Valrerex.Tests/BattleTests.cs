@@ -178,5 +178,117 @@ namespace Valrerex.Tests
             Assert.Equal(new[] { 10, 10 }, battle.Mana);
             Assert.Equal(-1, battle.Winner);
         }
+
+        [Fact]
+        public void OverflowDiscardsTheLowestKeepScore()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            foreach (var name in new[] { "Bastion", "Valen the Bezerker", "Kaelen the Conqueror", "Primal Warrior" }) battle.Hands[0].Add(C(name));
+            Assert.Equal(1, battle.RequiredDiscards());
+            // By attack the first Recruit goes; by Keep the unaffordable Valen (230) goes.
+            Assert.Equal(new[] { 0 }, battle.Overflow());
+            battle.StrategyLevel = 0;
+            Assert.Equal(new[] { 6 }, battle.Overflow());
+            Assert.False(battle.EndTurn(new int[0]));
+            Assert.False(battle.EndTurn(new[] { 6, 6 }));
+            Assert.False(battle.EndTurn(new[] { 9 }));
+            Assert.True(battle.EndTurn(battle.Overflow()));
+            Assert.Equal(8, battle.Hands[0].Count);
+            Assert.DoesNotContain(battle.Hands[0], c => c.name == "Valen the Bezerker");
+        }
+
+        [Fact]
+        public void FourQuantumUnitsShiftOncePerTurn()
+        {
+            var battle = new Battle(Cards, 2);
+            battle.Mana[0] = 20;
+            foreach (var name in new[] { "Rift Marauder", "Phase Stalker", "Entangled Warden", "Void Skipper" }) battle.Hands[0].Add(C(name));
+            // Quantum units may land on enemy tiles, which they claim.
+            for (int i = 0; i < 4; i++) Assert.True(battle.Play(5, T(10, i)));
+            Assert.Equal(53, battle.BlueTiles);
+            Assert.True(battle.CanShift);
+            var stalker = battle.At(T(10, 1));
+            Assert.False(battle.Shift(stalker, T(10, 0)));
+            Assert.False(battle.Shift(battle.At(T(10, 0)), -1));
+            Assert.True(battle.Shift(stalker, T(13, 6)));
+            Assert.Equal(T(13, 6), stalker.Tile);
+            Assert.Equal(0, battle.Owner[T(13, 6)]);
+            Assert.Equal(54, battle.BlueTiles);
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Push && e.Cue == "Quantum" && e.From == T(10, 1));
+            Assert.False(battle.CanShift);
+            Assert.False(battle.Shift(stalker, T(12, 6)));
+        }
+
+        [Fact]
+        public void ResultsRankStandoutsAndConcedeKeepsTheResult()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Play(0, T(2, 3));
+            for (int i = 0; i < 7; i++) battle.EndTurn(new int[0]);
+            var results = battle.Results();
+            Assert.Equal((1, 130, 2), (results[0].deployed, results[0].damage, results[0].defeated));
+            Assert.Equal((0, 100, 0), (results[1].deployed, results[1].damage, results[1].defeated));
+            // Pit Fighter: 70 damage, one defeat and one capture score 130.
+            Assert.Equal(("Pit Fighter", 70, 1, 1, 130), (results[0].best.name, results[0].best.damage, results[0].best.defeated, results[0].best.captures, results[0].best.Score));
+            Assert.Equal(("Pit Fighter", 60), (results[1].best.name, results[1].best.Score));
+
+            battle.Concede();
+            Assert.Equal(1, battle.Winner);
+            Assert.False(battle.EndTurn(new int[0]));
+            Assert.False(battle.CanPlay(0, T(1, 1)));
+        }
+
+        [Fact]
+        public void ScoringAtTheGuidedScoreTurnGivesTheMajorityTheWin()
+        {
+            var battle = Battle.Guided(Cards);
+            Assert.True(battle.Cast(4, T(9, 3), -1));
+            Assert.Equal(57, battle.BlueTiles);
+            for (int i = 0; i < 20 && battle.Winner < 0; i++) Assert.True(battle.EndTurn(battle.Overflow()));
+            Assert.Equal((0, 10), (battle.Winner, battle.Turn));
+        }
+
+        [Fact]
+        public void ForecastCountsIncomeAndWaterUnits()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Mana[0] = 10;
+            battle.Hands[0].Add(C("Mana Generator"));
+            battle.Hands[0].Add(C("Water Elemental"));
+            Assert.True(battle.Play(5, T(0, 0)));
+            Assert.True(battle.Play(5, T(0, 6)));
+            Assert.Equal((1, 1, 0), battle.ForecastBonuses(0));
+            Assert.Equal((0, 0, 0), battle.ForecastBonuses(1));
+        }
+
+        [Fact]
+        public void RankedRoomIsReadFromTheSeatAndMastermindFound()
+        {
+            var battle = new Battle(Cards, 1);
+            var room = new RankedRoom
+            {
+                seat = 1, turn = 5, winner = 0, canShift = false,
+                hand = new[] { new RankedHandCard { name = "Soldier", cost = 1, variantId = "v" } },
+                mana = new[] { 3, 7 }, deckCounts = new[] { 20, 30 }, spellCounts = new[] { 1, 2 },
+                tiles = Enumerable.Range(0, Battle.Area).Select(i => i == 0 ? 1 : 0).ToArray(),
+                terrain = Enumerable.Range(0, Battle.Area).Select(i => i == 0 ? "Electric" : "").ToArray(),
+            };
+            battle.ReadRankedBoard(room, CardCatalog.ByName(Cards));
+            Assert.Equal((5, 0, 1), (battle.Turn, battle.Side, battle.Winner));
+            Assert.Equal(new[] { 7, 3 }, battle.Mana);
+            Assert.Equal((30, 20), (battle.DeckCount(0), battle.DeckCount(1)));
+            Assert.Equal(1, battle.BlueTiles);
+            Assert.Equal(0, battle.Owner[13]);
+            Assert.True(battle.MarkedBy(1, 13, "Electric"));
+            Assert.Equal(("Soldier", 1, "v"), (battle.Hands[0].Single().name, battle.Hands[0][0].cost, battle.Hands[0][0].variantId));
+            Assert.Empty(battle.Hands[1]);
+            Assert.Equal((2, 1), (battle.SpellCount(0), battle.SpellCount(1)));
+
+            battle.SetRankedMastermind();
+            Assert.Equal(-1, battle.MastermindTile);
+            battle.Units.Add(new Fighter(C("Kaelen the Conqueror"), 1, 20, 9));
+            battle.SetRankedMastermind();
+            Assert.Equal(20, battle.MastermindTile);
+        }
     }
 }
