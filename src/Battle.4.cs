@@ -206,7 +206,7 @@ namespace Valrerex
             // Victims already at zero, from queued shots or earlier commits, get no attackers.
             if (rc <= 0) continue;
             var attackers = options.Keys
-                .Where(a => options[a].Any(t => t == victim))
+                .Where(a => !plan.ContainsKey(a) && options[a].Any(t => t == victim))
                 .OrderBy(a => a.Id)
                 .ToArray();
             // state maps damage dealt, capped at rc, to the cheapest attacker set reaching it.

@@ -290,5 +290,73 @@ namespace Valrerex.Tests
             battle.SetRankedMastermind();
             Assert.Equal(20, battle.MastermindTile);
         }
+
+        [Fact]
+        public void DecksOfOtherThanFortyCardsThrow()
+        {
+            var short39 = Enumerable.Repeat(C("Recruit"), 39).ToArray();
+            Assert.Throws<ArgumentException>(() => new Battle(Cards, 1, playerDeck: short39));
+            Assert.Throws<ArgumentException>(() => new Battle(Cards, 1, opponentDeck: short39));
+            var deck = new Battle(Cards, 1, playerDeck: Enumerable.Repeat(C("Soldier"), 40).ToArray());
+            Assert.All(deck.Hands[0], c => Assert.Equal("Soldier", c.name));
+        }
+
+        [Fact]
+        public void UnaffordableUniqueOrMisplacedPlaysAreRefused()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Hands[0].Add(C("Valen the Bezerker"));
+            Assert.False(battle.CanPlay(5, T(1, 1)));
+            Assert.False(battle.Play(5, T(1, 1)));
+            Assert.False(battle.Play(0, T(9, 3)));
+            Assert.False(battle.Play(0, T(5, 2)));
+            Assert.False(battle.Play(0, -1));
+            Assert.False(battle.Play(9, T(1, 1)));
+            battle.Mana[0] = 20;
+            Assert.True(battle.Play(5, T(1, 1)));
+            battle.Hands[0].Add(C("Valen the Bezerker"));
+            Assert.False(battle.CanPlay(5, T(1, 2)));
+            Assert.Equal("Unique", battle.HandRequirement(5));
+            Assert.Equal(14, battle.Mana[0]);
+            Assert.Equal(6, battle.Hands[0].Count);
+        }
+
+        [Fact]
+        public void SpellsWithoutALegalTargetOrPaymentAreRefused()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Hands[0].Clear();
+            battle.Hands[0].Add(C("Desperate Measures"));
+            Assert.False(battle.CanPlay(0, T(8, 2)));
+            Assert.Equal("Need 1 more card", battle.HandRequirement(0));
+            battle.Hands[0].Add(C("Recruit"));
+            battle.Hands[0].Add(C("Phase Shift"));
+            Assert.False(battle.Cast(0, T(5, 2), -1, 1));
+            Assert.False(battle.Cast(0, T(1, 1), -1, 1));
+            Assert.False(battle.Cast(0, T(8, 2), -1));
+            Assert.False(battle.Cast(0, T(8, 2), -1, 0));
+            Assert.False(battle.Cast(0, T(8, 2), -1, 1, 1));
+            Assert.False(battle.Cast(2, T(5, 2), T(8, 2)));
+            Assert.False(battle.Cast(1, T(5, 2), -1));
+            Assert.Equal(5, battle.Mana[0]);
+            Assert.Equal(3, battle.Hands[0].Count);
+            Assert.Equal(60, battle.At(T(8, 2)).HP);
+        }
+
+        [Fact]
+        public void ThreeMagesStrikeAgainInAnEchoVolley()
+        {
+            var battle = Battle.RangedPractice(Cards, 3);
+            battle.Mana[0] = 20;
+            battle.Hands[0].Clear();
+            foreach (var name in new[] { "Pyromancer", "Frostweaver", "Mage Blessing" }) battle.Hands[0].Add(C(name));
+            Assert.True(battle.Play(0, T(6, 2)));
+            Assert.True(battle.Play(0, T(5, 4)));
+            // The blessed Soldier is the third Mage.
+            Assert.True(battle.Cast(0, T(6, 3), -1));
+            Assert.Equal(3, battle.TraitCount(0, "Mage"));
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Attack && e.Trigger == "Echo" && e.Unit.Card.trait == "Mage");
+        }
     }
 }
