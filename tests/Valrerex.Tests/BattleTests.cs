@@ -358,5 +358,44 @@ namespace Valrerex.Tests
             Assert.True(battle.EndTurn(new int[0]));
             Assert.Contains(battle.Events, e => e.Kind == ActionKind.Attack && e.Trigger == "Echo" && e.Unit.Card.trait == "Mage");
         }
+
+        [Fact]
+        public void ClaimingTheLastTileWinsTheMatch()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Hands[0].Add(C("Expanding Dominion"));
+            for (int t = 0; t < Battle.Area; t++) battle.Owner[t] = t == T(13, 6) ? 1 : 0;
+            Assert.True(battle.Cast(5, T(12, 5), -1));
+            Assert.Equal((0, T(13, 6)), (battle.Winner, battle.LastClaim));
+            Assert.False(battle.EndTurn(new int[0]));
+        }
+
+        [Fact]
+        public void MastermindWithFiveTraitsWinsByDominion()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Mana[0] = 60;
+            battle.Hands[0].Clear();
+            foreach (var name in new[] { "Healer", "Villager", "Battering Ram", "Battering Ram", "Archer", "Musketeer", "Kaelen the Conqueror" }) battle.Hands[0].Add(C(name));
+            // Vanguard (Soldier, Recruit) is still missing, so four traits do not win yet.
+            for (int i = 0; i < 6; i++) Assert.True(battle.Play(0, T(i, 0)));
+            Assert.True(battle.Play(0, T(0, 6)));
+            Assert.Equal(-1, battle.Winner);
+            battle.Hands[0].Add(C("Recruit"));
+            Assert.True(battle.Play(0, T(1, 6)));
+            Assert.Equal((0, T(0, 6), Battle.Area), (battle.Winner, battle.MastermindTile, battle.BlueTiles));
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Dominion);
+        }
+
+        [Fact]
+        public void DrawingFromAnEmptyDeckLosesTheMatch()
+        {
+            var deck = Enumerable.Repeat(C("Recruit"), 40).ToArray();
+            var battle = new Battle(Cards, 4, playerDeck: deck, opponentDeck: deck);
+            for (int i = 0; i < 200 && battle.Winner < 0; i++) Assert.True(battle.EndTurn(battle.Overflow()));
+            // Turn 40 scores nothing on an even split; side 1 draws its 36th card on turn 72.
+            Assert.Equal((0, 72, true), (battle.Winner, battle.Turn, battle.DeckExhausted));
+            Assert.Equal(0, battle.DeckCount(1));
+        }
     }
 }
