@@ -397,5 +397,60 @@ namespace Valrerex.Tests
             Assert.Equal((0, 72, true), (battle.Winner, battle.Turn, battle.DeckExhausted));
             Assert.Equal(0, battle.DeckCount(1));
         }
+
+        [Fact]
+        public void InterceptorSharesAndArmourBlocksSpellDamage()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Mana[0] = 10;
+            battle.Hands[0].Add(C("Bastion"));
+            battle.Hands[0].Add(C("Shieldbearer"));
+            Assert.True(battle.Play(5, T(4, 2)));
+            Assert.True(battle.Play(5, T(1, 5)));
+            var (soldier, bastion, shield) = (battle.At(T(5, 2)), battle.At(T(4, 2)), battle.At(T(1, 5)));
+            // Three Vanguard names give 25% more HP.
+            Assert.Equal((75, 175, 112), (soldier.HP, bastion.HP, shield.HP));
+            Assert.True(battle.EndTurn(new int[0]));
+            battle.Hands[1].Add(C("Desperate Measures"));
+            battle.Hands[1].Add(C("Desperate Measures"));
+            Assert.True(battle.Cast(6, T(5, 2), -1, 0));
+            Assert.Equal((60, 160), (soldier.HP, bastion.HP));
+            Assert.True(battle.Cast(5, T(1, 5), -1, 0));
+            Assert.Equal(92, shield.HP);
+            Assert.Equal(2, battle.Mana[1]);
+        }
+
+        [Fact]
+        public void SpellReflectionTurnsTheNextEnemySpellBack()
+        {
+            var battle = new Battle(Cards, 7);
+            battle.Hands[0].Add(C("Soldier"));
+            battle.Hands[0].Add(C("Spell Reflection"));
+            Assert.True(battle.Play(5, T(5, 2)));
+            Assert.True(battle.Cast(5, T(0, 0), -1));
+            Assert.True(battle.EndTurn(new int[0]));
+            battle.Hands[1].Add(C("Soldier"));
+            battle.Hands[1].Add(C("Desperate Measures"));
+            Assert.True(battle.Play(6, T(8, 2)));
+            Assert.True(battle.Cast(6, T(5, 2), -1, 0));
+            // The spell never resolves; the mirror hits the caster's only unit for 20.
+            Assert.Equal((60, 40), (battle.At(T(5, 2)).HP, battle.At(T(8, 2)).HP));
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.SpellCast && e.HealthChange == 1 && e.Unit.Side == 0);
+            Assert.Equal(2, battle.Mana[1]);
+        }
+
+        [Fact]
+        public void MindControlLastsUntilTheTurnEnds()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Mana[0] = 10;
+            var foe = battle.At(T(8, 2));
+            battle.Hands[0].Add(C("Mind Control"));
+            Assert.True(battle.Cast(5, T(8, 2), -1, 0, 1));
+            Assert.Equal((0, 1, 2), (foe.Side, foe.HomeSide, battle.Mana[0]));
+            Assert.Equal(1, battle.TraitCount(0, "Vanguard"));
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal(1, foe.Side);
+        }
     }
 }
