@@ -452,5 +452,20 @@ namespace Valrerex.Tests
             Assert.True(battle.EndTurn(new int[0]));
             Assert.Equal(1, foe.Side);
         }
+
+        [Fact]
+        public void HealerTendsBrawlersAfterTheVolley()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Hands[0].Add(C("Healer"));
+            Assert.True(battle.Play(5, T(0, 0)));
+            var (soldier, pit) = (battle.At(T(5, 2)), battle.At(T(5, 4)));
+            for (int i = 0; i < 5; i++) Assert.True(battle.EndTurn(new int[0]));
+            // Turn 4 left both at 40; on turn 5 only the Brawler is healed, by 10.
+            Assert.Equal((40, 50), (soldier.HP, pit.HP));
+            var heal = battle.Events.Last(e => e.Kind == ActionKind.Heal);
+            Assert.Equal(("Healer", pit.Id, 50), (heal.Unit.Card.name, heal.Target, heal.Value));
+            Assert.Equal(10, battle.Results()[0].healing);
+        }
     }
 }
