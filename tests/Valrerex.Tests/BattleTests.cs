@@ -467,5 +467,23 @@ namespace Valrerex.Tests
             Assert.Equal(("Healer", pit.Id, 50), (heal.Unit.Card.name, heal.Target, heal.Value));
             Assert.Equal(10, battle.Results()[0].healing);
         }
+
+        [Fact]
+        public void LinkedWallDeploysAPairThatFallsTogether()
+        {
+            var battle = new Battle(Cards, 7);
+            battle.Hands[0].Add(C("Stone Wall"));
+            Assert.True(battle.Play(5, T(3, 3)));
+            // The extension prefers the same column, then the lower index: the tile above.
+            var wall = battle.At(T(3, 3));
+            Assert.Same(battle.At(T(3, 2)), wall.WallPartner);
+            Assert.Same(wall, wall.WallPartner.WallPartner);
+            Assert.True(battle.EndTurn(new int[0]));
+            battle.Hands[1].Add(C("Death Sentence"));
+            Assert.True(battle.Cast(6, T(3, 2), -1, 0));
+            Assert.Empty(battle.Units);
+            Assert.Equal(2, battle.Events.Count(e => e.Kind == ActionKind.Destroy));
+            Assert.Equal(0, battle.Mana[1]);
+        }
     }
 }
