@@ -485,5 +485,19 @@ namespace Valrerex.Tests
             Assert.Equal(2, battle.Events.Count(e => e.Kind == ActionKind.Destroy));
             Assert.Equal(0, battle.Mana[1]);
         }
+
+        [Fact]
+        public void SecondSideCanOpenTheMatch()
+        {
+            var battle = new Battle(Cards, 3, firstSide: 1);
+            Assert.Equal(1, battle.Side);
+            battle.Hands[1].Add(C("Recruit"));
+            Assert.False(battle.CanPlay(5, T(1, 1)));
+            Assert.True(battle.Play(5, T(12, 1)));
+            Assert.Equal((4, 1), (battle.Mana[1], battle.At(T(12, 1)).Side));
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal((2, 0, 6), (battle.Turn, battle.Side, battle.Mana[0]));
+            Assert.Equal("Recruit", battle.At(T(12, 1)).Card.name);
+        }
     }
 }
