@@ -39,6 +39,8 @@ namespace Valrerex
                 "ranked" => new Battle(cards, Seed),
                 _ => throw new System.ArgumentException("unknown mode " + Mode)
             };
+            // A unit's tile element taking effect gives that element's cue on the tile.
+            Match.VisualTile = (element, unit, amount) => Cue(element, unit.Tile, unit.Tile, amount > 0);
             if (Mode == "ranked") room = new RankedServer.RoomServer(RoomFile);
             Arena = new GameObject("Arena").AddComponent<Arena>();
             Arena.transform.SetParent(transform, false);
