@@ -80,7 +80,7 @@ namespace Valrerex {
         /// The four element keys. They pick which tile changes get a cue, and let the card tested
         /// in Member count as a member of any element.
         /// </summary>
-        private static readonly string[] elements = { "Earth", "Water", "Electric", "Fire" };
+        internal static readonly string[] elements = { "Earth", "Water", "Electric", "Fire" };
         private static readonly Vector3 up = Vector3.up;
         private static readonly int[] signs = { -1, 1 };
         /// <summary>

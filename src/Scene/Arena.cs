@@ -9,7 +9,6 @@ namespace Valrerex
     /// </summary>
     public sealed class Arena : MonoBehaviour
     {
-        static readonly string[] Elements = { "Earth", "Water", "Electric", "Fire" };
         internal Battle Match;
         public Camera View;
         /// <summary>
@@ -34,24 +33,23 @@ namespace Valrerex
         }
 
         /// <summary>
-        /// Reads each tile's element, the owner's mark before the other side's, and returns the
-        /// tiles whose element changed.
+        /// Reads each tile's element, the owner's mark before the other side's, and bumps
+        /// SurfaceRevision when any changed.
         /// </summary>
-        internal System.Collections.Generic.List<int> Refresh()
+        internal void Refresh()
         {
-            var changed = new System.Collections.Generic.List<int>();
+            bool changed = false;
             for (int tile = 0; tile < Battle.Area; tile++)
             {
                 string now = null;
                 foreach (int side in new[] { Match.Owner[tile], 1 - Match.Owner[tile] })
-                    foreach (var e in Elements)
+                    foreach (var e in TraitStage.elements)
                         if (now == null && Match.MarkedBy(side, tile, e)) now = e;
                 if (now == shown[tile]) continue;
                 shown[tile] = now;
-                changed.Add(tile);
+                changed = true;
             }
-            if (changed.Count > 0) SurfaceRevision++;
-            return changed;
+            if (changed) SurfaceRevision++;
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Valrerex
         internal BattleEffects Effects;
         internal readonly Dictionary<int, Miniature> Pieces = new Dictionary<int, Miniature>();
         internal Dictionary<string, Card> Catalog;
-        readonly Dictionary<int, CourtInlay> stamps = new Dictionary<int, CourtInlay>();
+        readonly Dictionary<Vector3, CourtInlay> stamps = new Dictionary<Vector3, CourtInlay>();
         RankedServer.RoomServer room;
         int played;
 
@@ -213,11 +213,10 @@ namespace Valrerex
         /// </summary>
         internal void TraitStamp(string element, Vector3 point)
         {
-            int tile = Mathf.RoundToInt(point.z + (Battle.Height - 1) / 2f) * Battle.Width + Mathf.RoundToInt(point.x + (Battle.Width - 1) / 2f);
-            if (stamps.TryGetValue(tile, out var old) && old) Destroy(old.gameObject);
+            if (stamps.TryGetValue(point, out var old) && old) Destroy(old.gameObject);
             var inlay = CourtInlay.Enchant(Arena.transform, point);
             inlay.SetElement(element);
-            stamps[tile] = inlay;
+            stamps[point] = inlay;
         }
     }
 }

@@ -103,8 +103,7 @@ namespace Valrerex
             }
             Vector3 ground = walk >= 0f ? Vector3.Lerp(walkFrom, home, Mathf.SmoothStep(0f, 1f, walk)) : home;
             transform.position = ground + AttackOffset + RecoilOffset;
-            if (Performer && Performer.bones != null && Performer.bones.Length > 16)
-                Performer.Sample(Time.time, step, Swing, Recoil, Arrival, fall);
+            if (Performer) Performer.Sample(Time.time, step, Swing, Recoil, Arrival, fall);
             if (Dying && Fade <= 0f) Destroy(gameObject);
         }
     }

@@ -55,13 +55,9 @@ namespace UnityEngine
         public void RecalculateBounds()
         {
             if (positions.Length == 0) { bounds = default; return; }
-            Vector3 lo = positions[0], hi = positions[0];
-            foreach (var p in positions)
-            {
-                lo = new Vector3(Math.Min(lo.x, p.x), Math.Min(lo.y, p.y), Math.Min(lo.z, p.z));
-                hi = new Vector3(Math.Max(hi.x, p.x), Math.Max(hi.y, p.y), Math.Max(hi.z, p.z));
-            }
-            var b = new Bounds(); b.SetMinMax(lo, hi); bounds = b;
+            var b = new Bounds(positions[0], Vector3.zero);
+            foreach (var p in positions) b.Encapsulate(p);
+            bounds = b;
         }
         // Area-weighted face normals summed at each corner.
         public void RecalculateNormals()
@@ -184,15 +180,10 @@ namespace UnityEngine
             get
             {
                 Bounds local = LocalBounds();
-                Vector3 lo = Vector3.one * float.MaxValue, hi = Vector3.one * float.MinValue;
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 c = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    Vector3 w = transform.TransformPoint(c);
-                    lo = new Vector3(Math.Min(lo.x, w.x), Math.Min(lo.y, w.y), Math.Min(lo.z, w.z));
-                    hi = new Vector3(Math.Max(hi.x, w.x), Math.Max(hi.y, w.y), Math.Max(hi.z, w.z));
-                }
-                var b = new Bounds(); b.SetMinMax(lo, hi); return b;
+                Vector3 Corner(int i) => transform.TransformPoint(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+                var b = new Bounds(Corner(0), Vector3.zero);
+                for (int i = 1; i < 8; i++) b.Encapsulate(Corner(i));
+                return b;
             }
         }
     }

@@ -12,6 +12,16 @@ namespace Valrerex.Tests
         static Card C(string name) => Cards.Single(c => c.name == name);
         static int T(int column, int row) => row * Battle.Width + column;
 
+        // A practice match where side 0, with 10 mana, has deployed the given units.
+        static Battle PracticeWith(params (string name, int tile)[] units)
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Mana[0] = 10;
+            foreach (var (name, _) in units) battle.Hands[0].Add(C(name));
+            foreach (var (_, tile) in units) Assert.True(battle.Play(5, tile));
+            return battle;
+        }
+
         [Fact]
         public void PracticeOpensAndDeploysAUnit()
         {
@@ -251,12 +261,7 @@ namespace Valrerex.Tests
         [Fact]
         public void ForecastCountsIncomeAndWaterUnits()
         {
-            var battle = Battle.Practice(Cards, 7);
-            battle.Mana[0] = 10;
-            battle.Hands[0].Add(C("Mana Generator"));
-            battle.Hands[0].Add(C("Water Elemental"));
-            Assert.True(battle.Play(5, T(0, 0)));
-            Assert.True(battle.Play(5, T(0, 6)));
+            var battle = PracticeWith(("Mana Generator", T(0, 0)), ("Water Elemental", T(0, 6)));
             Assert.Equal((1, 1, 0), battle.ForecastBonuses(0));
             Assert.Equal((0, 0, 0), battle.ForecastBonuses(1));
         }
@@ -401,12 +406,7 @@ namespace Valrerex.Tests
         [Fact]
         public void InterceptorSharesAndArmourBlocksSpellDamage()
         {
-            var battle = Battle.Practice(Cards, 7);
-            battle.Mana[0] = 10;
-            battle.Hands[0].Add(C("Bastion"));
-            battle.Hands[0].Add(C("Shieldbearer"));
-            Assert.True(battle.Play(5, T(4, 2)));
-            Assert.True(battle.Play(5, T(1, 5)));
+            var battle = PracticeWith(("Bastion", T(4, 2)), ("Shieldbearer", T(1, 5)));
             var (soldier, bastion, shield) = (battle.At(T(5, 2)), battle.At(T(4, 2)), battle.At(T(1, 5)));
             // Three Vanguard names give 25% more HP.
             Assert.Equal((75, 175, 112), (soldier.HP, bastion.HP, shield.HP));
