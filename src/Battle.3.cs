@@ -425,8 +425,9 @@ namespace Valrerex
             // Legacy income is min(3, Turn - 1), e.g. 1 on turn 2 and 3 from turn 4.
             int income = LegacyIncome ? Math.Min(3, Turn - 1) : BaseIncome(Turn);
             Mana[Side] = Math.Min(cap, Mana[Side] + income);
-            // Each non-immune Earth unit adds 1 mana, uncapped, and logs an Income event.
-            foreach (var u in Units.Where(u => u.HasTrait("Earth") && !u.Immune))
+            // Each non-immune Earth unit and each mana generator of the side adds 1 mana, uncapped,
+            // and logs an Income event.
+            foreach (var u in Units.Where(u => u.Side == Side && (u.HasTrait("Earth") && !u.Immune || GeneratesMana(u))))
             {
                 ++Mana[Side];
                 Events.Add(new BattleAction(ActionKind.Income, u, u.Tile, u.Tile));

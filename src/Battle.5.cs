@@ -63,8 +63,9 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
   // Radial and reloading units are left out of the plan but still walk the loop below.
   var plan = forced == null ? PlanAttacks(victims
     .Where(victim => victim.Card.ability != "RadialBarrage" && !victim.Reloading), mageCount, cannonHits) : null;
-  foreach (var fighter in victims)
+  foreach (var fighter in forced != null && opposing != null ? new[] { forced, opposing } : victims)
   {
+    if (second && !again.Contains(fighter)) continue;
     // A unit whose SkipTurn equals Turn spends the turn reloading and clears the flag that FarShot
     // set two turns earlier.
     if (forced == null && fighter.SkipTurn == Turn)
@@ -111,6 +112,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
       if (fighter.HasTrait("StormFork"))
       {
         var others = Units.Where(unit => unit.Side != fighter.Side && unit != victim).ToArray();
+        if (others.Length == 0) continue;
         var secondary = others[random.Next(others.Length)];
         var screen = Interceptor(secondary);
         // The fork hit on a random other enemy uses power 5, with half of it spilled to that

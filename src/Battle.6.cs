@@ -116,8 +116,7 @@ public sealed partial class Battle {
         for (int step = 0; step < 2; step++) {
             int next = Step(rider.Tile, direction);
             if (next < 0 || (cosmicMatch && earthLock[next] && Owner[next] != rider.Side)) break;
-            Credit(At(next));
-            if (At(next) != null) break;
+            if (At(next) != null) { Credit(At(next)); break; }
             foreach (var flank in flanks) Credit(flank);
             Events.Add(new BattleAction(ActionKind.Move, rider, rider.Tile, next, null, 0, step, null, true));
             rider.Tile = next;

@@ -261,9 +261,16 @@ namespace Valrerex.Tests
         [Fact]
         public void ForecastCountsIncomeAndWaterUnits()
         {
-            var battle = PracticeWith(("Mana Generator", T(0, 0)), ("Water Elemental", T(0, 6)));
+            var battle = PracticeWith(("Mana Generator", T(0, 0)), ("Water Elemental", T(0, 6)), ("Magma Lizard", T(0, 3)));
             Assert.Equal((1, 1, 0), battle.ForecastBonuses(0));
             Assert.Equal((0, 0, 0), battle.ForecastBonuses(1));
+            // Side 0's Earth unit gives side 1 nothing; side 0 is paid for it and both generators.
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal(1, battle.ManaGained);
+            Assert.DoesNotContain(battle.Events, e => e.Kind == ActionKind.Income);
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Equal(2 + 3, battle.ManaGained);
+            Assert.Equal(3, battle.Events.Count(e => e.Kind == ActionKind.Income && e.Unit.Side == 0));
         }
 
         [Fact]
@@ -362,6 +369,52 @@ namespace Valrerex.Tests
             Assert.Equal(3, battle.TraitCount(0, "Mage"));
             Assert.True(battle.EndTurn(new int[0]));
             Assert.Contains(battle.Events, e => e.Kind == ActionKind.Attack && e.Trigger == "Echo" && e.Unit.Card.trait == "Mage");
+            // The Bounty Hunter strikes in the first volley only.
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Attack && e.Unit.Card.name == "Bounty Hunter");
+            Assert.DoesNotContain(battle.Events, e => e.Trigger == "Echo" && !e.Unit.HasTrait("Mage"));
+        }
+
+        // Turn 3 of a practice match, where side 0 has moved nothing yet, side 1 stands a tile
+        // closer and side 0 has deployed the given unit.
+        static Battle TurnThreeWith(string name, int tile)
+        {
+            var battle = Battle.Practice(Cards, 7);
+            Assert.True(battle.EndTurn(new int[0]) && battle.EndTurn(new int[0]));
+            battle.Hands[0].Add(C(name));
+            Assert.True(battle.Play(battle.Hands[0].Count - 1, tile));
+            return battle;
+        }
+
+        [Fact]
+        public void StormForkOnTheLastEnemyHasNoForkHit()
+        {
+            var battle = TurnThreeWith("Aldous the Archmage", T(6, 3));
+            battle.Units.Remove(battle.At(T(7, 4)));
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Attack && e.Unit.Card.name == "Aldous the Archmage");
+        }
+
+        [Fact]
+        public void ChargeRunsOnOntoAnEmptyTile()
+        {
+            var battle = TurnThreeWith("Battering Ram", T(6, 2));
+            var (ram, foe) = (battle.At(T(6, 2)), battle.At(T(7, 2)));
+            foe.HP = 10;
+            Assert.True(battle.EndTurn(new int[0]));
+            Assert.DoesNotContain(foe, battle.Units);
+            // The ram charges on over the emptied tile and one more.
+            Assert.Contains(battle.Events, e => e.Kind == ActionKind.Move && e.Unit == ram && (e.From, e.To) == (T(7, 2), T(8, 2)));
+        }
+
+        [Fact]
+        public void ForcedCollisionPitsOnlyTheTwoUnits()
+        {
+            var battle = Battle.Practice(Cards, 7);
+            battle.Hands[0].Add(C("Forced Collision"));
+            var (soldier, foe) = (battle.At(T(5, 2)), battle.At(T(8, 2)));
+            Assert.True(battle.Cast(5, foe.Tile, soldier.Tile));
+            var strikers = battle.Events.Where(e => e.Kind == ActionKind.Attack).Select(e => (e.Unit, e.Target)).ToArray();
+            Assert.Equal(new[] { (foe, soldier.Id), (soldier, foe.Id) }, strikers);
         }
 
         [Fact]
