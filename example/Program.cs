@@ -23,7 +23,11 @@ void Report()
 {
     foreach (var e in match.Events.Skip(seen)) Console.WriteLine($"    event {e.Kind} {e.Unit?.Card.name} {e.From}->{e.To}" + (e.Target >= 0 ? $" target #{e.Target} hp {e.Value}" : ""));
     seen = match.Events.Count;
-    Frames(40);
+    Frames(4);
+    Console.WriteLine($"    radiance alive: {string.Join(", ", SpellRadiance.For(root).Alive.GroupBy(k => k).Select(g => $"{g.Key} x{g.Count()}"))}");
+    var echoes = root.GetComponentsInChildren<MeshRenderer>().Where(r => r.name == "Trait afterimage").ToList();
+    if (echoes.Count > 0) Console.WriteLine($"    echoes: {echoes.Count} made, {echoes.Count(r => r.enabled)} alive");
+    Frames(36);
     var radiance = root.GetComponent<SpellRadiance>();
     Console.WriteLine($"    visuals: {director.Pieces.Count} pieces, {director.Stage.Active} cues, {root.GetComponentsInChildren<Renderer>().Length} renderers, trait sounds {director.Effects.Played.Count}");
     foreach (var p in director.Pieces.Values.Where(p => p).Take(4))
@@ -66,6 +70,13 @@ for (int turn = 0; turn < 8 && match.Winner < 0 && mode != "ranked"; turn++)
     Console.WriteLine($"  end turn, discarding {discard.Length}: {(match.EndTurn(discard) ? "ended" : "refused")}");
     Report();
 }
+// Hovers the trait of side 0's first unit for a frame, as a pointer over its banner would.
+string hovered = match.Units.FirstOrDefault(u => u.Side == 0)?.Card.trait ?? "Vanguard";
+Frames(1);
+int plain = director.Stage.Vertices;
+director.Stage.Hover(hovered, 0);
+Frames(1);
+Console.WriteLine($"hover {hovered} of side 0: the stage drew {director.Stage.Vertices} vertices, {plain} without the hover");
 if (match.Winner < 0) { Console.WriteLine("side 0 concedes"); match.Concede(); }
 Console.WriteLine($"winner: side {match.Winner}");
 var results = match.Results();

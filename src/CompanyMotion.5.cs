@@ -51,9 +51,11 @@ public sealed partial class CompanyMotion:MonoBehaviour {
  public Transform GuardSocket{get{return guard?guard:shield;}}
  public Transform BladeSocket{get{return sword;}}
   /// <summary>
-  /// Captures bone 0 before any pose writes to it.
+  /// Captures bone 0 before any pose writes to it, and takes the role of the unit's craft.
   /// </summary>
-  void Awake(){pelvis=bones[0].localPosition;body=Frame.Try(transform,role)??body;
+  void Awake(){pelvis=bones[0].localPosition;
+   role=unitName=="Pyromancer"?Craft.Ember:unitName=="Frostweaver"?Craft.Frost:unitName=="Aldous the Archmage"?Craft.Sage:unitName=="Kaelen the Conqueror"?Craft.King:unitName=="Aurelius the Warden"?Craft.Warden:Craft.Plain;
+   body=Frame.Try(transform,role)??body;
    // If several grips sit on the same bone, the last one wins.
    if(grips!=null)foreach(var g in grips){if(g.transform==bones[5])leftGrip=g;if(g.transform==bones[11])rightGrip=g;}
    // A carried staff takes precedence. Otherwise unitName selects a named child of bone 11, and

@@ -40,6 +40,10 @@ namespace Valrerex
         /// inactive, and list order decides which free cast Begin picks.
         /// </summary>
         private readonly List<Cast> pool = new List<Cast>();
+        /// <summary>
+        /// The kinds of the casts now active, in pool order.
+        /// </summary>
+        internal IEnumerable<string> Alive => pool.Where(c => c.Active).Select(c => c.Kind);
 
         /// <summary>
         /// Material of the struck card. Clash uses it to pick the impact ink, and Rebound uses it
@@ -482,6 +486,7 @@ namespace Valrerex
             }
 
             internal bool Active => node.activeSelf;
+            internal string Kind => kind;
 
             /// <summary>
             /// Clearing ownerBlade makes Trace and DropEdge refuse this cast until the next Wake.

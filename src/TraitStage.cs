@@ -91,6 +91,7 @@ namespace Valrerex {
         internal string inspect;
         internal int side;
         internal int hoverFrame;
+        internal void Hover(string trait, int team) { inspect = trait; side = team; hoverFrame = Time.frameCount; }
         /// <summary>
         /// Camera right, up and forward, copied at the start of each LateUpdate. Every billboard,
         /// line width and ribbon normal is built from these, so drawing helpers only work after

@@ -21,6 +21,8 @@ namespace Valrerex
         internal readonly Dictionary<int, Miniature> Pieces = new Dictionary<int, Miniature>();
         internal Dictionary<string, Card> Catalog;
         readonly Dictionary<Vector3, CourtInlay> stamps = new Dictionary<Vector3, CourtInlay>();
+        // Cannon victims, hit once the Siege cue fired at them has landed.
+        readonly List<(Miniature victim, Vector3 direction, float fired)> shells = new List<(Miniature, Vector3, float)>();
         RankedServer.RoomServer room;
         int played;
 
@@ -69,6 +71,11 @@ namespace Valrerex
                 Sync();
             }
             while (played < Match.Events.Count) Play(Match.Events[played++]);
+            foreach (var shell in shells.Where(s => TraitStage.SiegeLanded(Time.time - s.fired)).ToList())
+            {
+                shells.Remove(shell);
+                if (shell.victim) { shell.victim.Hit(shell.direction); shell.victim.DisplayHP = shell.victim.Unit.HP; }
+            }
             // A tile's new element bumps SurfaceRevision, and TraitStage then cues it and calls TraitStamp.
             Arena.Refresh();
         }
@@ -93,6 +100,8 @@ namespace Valrerex
         {
             Pieces.TryGetValue(a.Id, out var actor);
             Pieces.TryGetValue(a.Target, out var victim);
+            // Events named as a kind that a cast's impact draws get that accent.
+            if (a.Kind is ActionKind.Burn or ActionKind.Freeze or ActionKind.RuneHeal) SpellRadiance.For(gameObject).Accent(a.Kind.ToString(), Lifted(a.To), null, a.Unit.Card.name);
             switch (a.Kind)
             {
                 case ActionKind.Deploy:
@@ -101,12 +110,16 @@ namespace Valrerex
                     break;
                 case ActionKind.Withdraw: Remove(a.Id); break;
                 case ActionKind.Move: case ActionKind.Push: case ActionKind.Fork:
+                    // A move with a cue (a Quantum shift, an Event Horizon swap) leaves afterimages.
+                    if (a.Cue != null) Stage.Echo(actor, a.Cue, Arena.Point(a.To) - Arena.Point(a.From), .74f);
                     if (actor) actor.Walk(Arena.Point(a.To));
                     break;
                 case ActionKind.Attack: case ActionKind.Retaliation:
                     if (actor && victim)
                     {
-                        actor.Strike(victim);
+                        // Ranged and elemental attacks deliver a cast of the attacker's tag or trait.
+                        var card = a.Unit.Card;
+                        actor.Strike(victim, a.Unit.Range > 1 || card.elemental ? card.tags?.FirstOrDefault() ?? (card.trait == "Electric" ? "StormFork" : card.trait) : null);
                         Vector3 incoming = (victim.transform.position - actor.transform.position).normalized;
                         SpellRadiance.For(gameObject).Clash(a.Unit.Card, victim.Unit.Card, Lifted(a.To), incoming, false, a.Unit.Range > 1);
                     }
@@ -114,7 +127,7 @@ namespace Valrerex
                     break;
                 case ActionKind.CannonShot:
                     Cue("Siege", a.From, a.To, true);
-                    if (victim) { victim.Hit(Arena.Point(a.To) - Arena.Point(a.From)); victim.DisplayHP = victim.Unit.HP; }
+                    if (victim) shells.Add((victim, Arena.Point(a.To) - Arena.Point(a.From), Time.time));
                     break;
                 case ActionKind.SpellCast:
                     string spell = a.Unit.Card.name;
@@ -160,11 +173,12 @@ namespace Valrerex
             root.transform.SetParent(Arena.transform, false);
             var piece = root.AddComponent<Miniature>();
             piece.Place(u, Arena.Point(u.Tile));
+            piece.Radiance = SpellRadiance.For(gameObject);
             piece.UsesTimber = u.HasTrait("Siege");
-            if (card.name.EndsWith(" Elemental"))
+            if (card.name.EndsWith(" Elemental") || card.name == "Evolved Lizard")
             {
                 var rig = piece.Character = root.AddComponent<CosmicRig>();
-                rig.MovingCrest = true; rig.SpiritPhase = u.Id * .37f; rig.SpiritPower = 1f; rig.SkyEnergy = 1f;
+                rig.MovingCrest = !(rig.GrownReptile = card.name == "Evolved Lizard"); rig.SpiritPhase = u.Id * .37f; rig.SpiritPower = 1f; rig.SkyEnergy = 1f;
             }
             var figure = new GameObject("Figure");
             figure.transform.SetParent(root.transform, false);
@@ -185,6 +199,8 @@ namespace Valrerex
                 bones[i] = Forge.Node("Bone " + i, parents[i] < 0 ? figure.transform : bones[parents[i]]);
                 bones[i].localPosition = offsets[i];
             }
+            // A blank body stands in for the figure's missing art.
+            Forge.Part(bones[1], "Body", Forge.Gem, Vector3.zero, new Vector3(.14f, .22f, .1f), Forge.Metal("8C8C8C", 0f, .2f));
             var motion = figure.AddComponent<CompanyMotion>();
             motion.unitName = card.name;
             motion.bones = bones;
@@ -205,6 +221,7 @@ namespace Valrerex
             piece.Performer = motion;
             Pieces[u.Id] = piece;
             if (CourtInlay.Showcase(card)) CourtInlay.Ground(piece);
+            piece.Mark("Arrival", piece.transform.position, piece.transform.forward);
             return piece;
         }
 

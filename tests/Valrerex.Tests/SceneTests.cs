@@ -186,6 +186,29 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public void DirectorJoinsMarksEdgesCastsAndEchoes()
+        {
+            var d = Begin("practice");
+            var m = d.Match;
+            var radiance = SpellRadiance.For(d.gameObject);
+            var cards = CardCatalog.Load();
+            m.Mana[0] = 30;
+            foreach (var name in new[] { "Archer", "Rift Marauder", "Phase Stalker", "Entangled Warden", "Void Skipper" }) m.Hands[0].Add(cards.First(c => c.name == name));
+            Assert.True(m.Play(5, 3 * Battle.Width + 5));
+            Frames(1);
+            Assert.Contains("Arrival", radiance.Alive);
+            for (int i = 0; i < 4; i++) Assert.True(m.Play(5, i * Battle.Width + 10));
+            Assert.True(m.Shift(m.At(10), 6 * Battle.Width + 13));
+            Frames(1);
+            Assert.Contains(d.GetComponentsInChildren<MeshRenderer>(), r => r.name == "Trait afterimage" && r.enabled);
+            // On turn 3 the Soldier's sword strikes and the Archer shoots.
+            Assert.True(m.EndTurn(new int[0]) && m.EndTurn(new int[0]) && m.EndTurn(new int[0]));
+            Frames(3);
+            Assert.Contains("Edge", radiance.Alive);
+            Assert.Contains("Marksman", radiance.Alive);
+        }
+
+        [Fact]
         public void RankedRoomStatesUpdateTheBoard()
         {
             var d = Begin("ranked", room: "room.json");
