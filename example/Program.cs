@@ -24,11 +24,11 @@ void Report()
     foreach (var e in match.Events.Skip(seen)) Console.WriteLine($"    event {e.Kind} {e.Unit?.Card.name} {e.From}->{e.To}" + (e.Target >= 0 ? $" target #{e.Target} hp {e.Value}" : ""));
     seen = match.Events.Count;
     Frames(4);
-    Console.WriteLine($"    radiance alive: {string.Join(", ", SpellRadiance.For(root).Alive.GroupBy(k => k).Select(g => $"{g.Key} x{g.Count()}"))}");
+    var radiance = SpellRadiance.For(root);
+    Console.WriteLine($"    radiance alive: {string.Join(", ", radiance.Alive.GroupBy(k => k).Select(g => $"{g.Key} x{g.Count()}"))}");
     var echoes = root.GetComponentsInChildren<MeshRenderer>().Where(r => r.name == "Trait afterimage").ToList();
     if (echoes.Count > 0) Console.WriteLine($"    echoes: {echoes.Count} made, {echoes.Count(r => r.enabled)} alive");
     Frames(36);
-    var radiance = root.GetComponent<SpellRadiance>();
     Console.WriteLine($"    visuals: {director.Pieces.Count} pieces, {director.Stage.Active} cues, {root.GetComponentsInChildren<Renderer>().Length} renderers, trait sounds {director.Effects.Played.Count}");
     foreach (var p in director.Pieces.Values.Where(p => p).Take(4))
         Console.WriteLine($"      {p.name} at {p.transform.position} hp {p.DisplayHP}");

@@ -62,12 +62,13 @@ namespace Valrerex
             foe = target;
             strikeLine = target.home - home; strikeLine.y = 0; strikeLine = strikeLine.normalized;
             if (strikeLine.sqrMagnitude > 0) transform.rotation = Quaternion.LookRotation(strikeLine);
-            landAt = Performer ? Performer.PlanStrike(home, strikeLine, target.home + Vector3.up * .5f) : .31f;
+            Vector3 contact = target.home + Vector3.up * .5f;
+            landAt = Performer ? Performer.PlanStrike(home, strikeLine, contact) : .31f;
             if (Performer) { Performer.MeasureContact(Vector3.Distance(home, target.home), target); Performer.Signal(); }
             if (Performer && Radiance)
             {
                 edge = Radiance.Edge(Performer.BladeSocket, Unit.Card.name == "Valen the Bezerker");
-                cast = kind == null ? null : Radiance.Begin(kind, Performer.FocusPoint, target.home + Vector3.up * .5f, null, Unit.Card.name);
+                cast = kind == null ? null : Radiance.Begin(kind, Performer.FocusPoint, contact, null, Unit.Card.name);
             }
             strike = 0f;
         }
