@@ -252,7 +252,7 @@ namespace Valrerex
             void Commit(Fighter attacker, Fighter victim)
             {
                 plan.Add(attacker, victim);
-                if (remaining.ContainsKey(victim)) remaining[victim] = 0;
+                if (remaining.ContainsKey(Canonical(victim))) remaining[Canonical(victim)] = 0;
             }
         }
 

@@ -540,6 +540,32 @@ namespace Valrerex.Tests
         }
 
         [Fact]
+        public void AWallHalfMarkedForTheKillSparesItsPartner()
+        {
+            var battle = new Battle(Cards, 7);
+            battle.Mana[0] = 10;
+            battle.Hands[0].Add(C("Stone Wall"));
+            battle.Hands[0].Add(C("Stone Wall"));
+            Assert.True(battle.Play(5, T(3, 3)) && battle.Play(5, T(3, 5)));
+            var (wall, other) = (battle.At(T(3, 3)), battle.At(T(3, 5)));
+            battle.At(T(3, 2)).HP = 10;
+            Assert.True(battle.EndTurn(new int[0]));
+            battle.Mana[1] = 10;
+            battle.Hands[1].Add(C("Soldier"));
+            battle.Hands[1].Add(C("Archer"));
+            Assert.True(battle.Play(6, T(7, 1)) && battle.Play(6, T(7, 5)));
+            // The Soldier reaches only the weak half; the Archer reaches both walls' lower tiles.
+            battle.At(T(7, 1)).Tile = T(3, 1);
+            var archer = battle.At(T(7, 5));
+            archer.Tile = T(3, 6);
+            Assert.True(battle.EndTurn(new int[0]));
+            // The Soldier's kill takes the whole first wall, so the Archer shoots the other.
+            var shot = battle.Events.First(e => e.Kind == ActionKind.Attack && e.Unit == archer);
+            Assert.Equal(other.Id, shot.Target);
+            Assert.DoesNotContain(wall, battle.Units);
+        }
+
+        [Fact]
         public void SecondSideCanOpenTheMatch()
         {
             var battle = new Battle(Cards, 3, firstSide: 1);
