@@ -554,7 +554,8 @@ namespace Valrerex.Tests
             battle.Hands[1].Add(C("Soldier"));
             battle.Hands[1].Add(C("Archer"));
             Assert.True(battle.Play(6, T(7, 1)) && battle.Play(6, T(7, 5)));
-            // The Soldier reaches only the weak half; the Archer reaches both walls' lower tiles.
+            // The Soldier reaches only the weak half; the Archer reaches the first wall's other half and
+            // the second wall.
             battle.At(T(7, 1)).Tile = T(3, 1);
             var archer = battle.At(T(7, 5));
             archer.Tile = T(3, 6);
