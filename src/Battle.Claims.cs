@@ -7,7 +7,6 @@
  * Stat hooks feed per-side totals and per-unit Standout records, which Results ranks.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Valrerex {

@@ -10,13 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Runtime.Versioning;
-using Unity;
-using Unity.Jobs.LowLevel.Unsafe;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace Valrerex
 {

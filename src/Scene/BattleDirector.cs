@@ -105,7 +105,7 @@ namespace Valrerex
             switch (a.Kind)
             {
                 case ActionKind.Deploy:
-                    if (!actor) actor = Piece(a.Unit); else actor.Walk(Arena.Point(a.To));
+                    if (!actor) Piece(a.Unit); else actor.Walk(Arena.Point(a.To));
                     Cue(a.Unit.Card.trait, a.To, a.To, true);
                     break;
                 case ActionKind.Withdraw: Remove(a.Id); break;

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: vector, rotation, matrix, colour and curve arithmetic.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {

@@ -382,7 +382,3 @@ namespace UnityEngine.Rendering.Universal
 {
     public class UniversalRenderPipelineAsset : RenderPipelineAsset { public bool supportsCameraOpaqueTexture { get; set; } }
 }
-namespace Unity.Jobs.LowLevel.Unsafe
-{
-    public static class JobsUtility { }
-}
