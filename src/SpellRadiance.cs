@@ -152,8 +152,7 @@ namespace Valrerex
         {
             // Checks the setting before capacity, so zero detail never even scans the pool.
             if (CourtSettings.LeafRate <= 0f || AtCapacity()) return;
-            var cast = Begin(kind, point - direction, point, color, identity);
-            cast.Print();
+            Begin(kind, point - direction, point, color, identity).Print();
         }
 
         /// <summary>
@@ -725,16 +724,16 @@ namespace Valrerex
             /// lie along b - a, or when both are zero.
             /// </summary>
             private void Strip(Vector3 a, Vector3 b, Vector3 halfA, Vector3 halfB, Color color,
-                float start, float end, float alpha = 0.38f)
+                float start, float end, float opacity = 0.38f)
             {
                 Vector3 normal = Vector3.Cross(b - a, halfA + halfB);
                 if (normal.sqrMagnitude < 1e-14f) return;
                 normal.Normalize();
                 int first = vertices.Count;
-                Vertex(a - halfA, normal, color, start, 0f, alpha);
-                Vertex(b - halfB, normal, color, end, 0f, alpha);
-                Vertex(b + halfB, normal, color, end, 0f, alpha);
-                Vertex(a + halfA, normal, color, start, 0f, alpha);
+                Vertex(a - halfA, normal, color, start, 0f, opacity);
+                Vertex(b - halfB, normal, color, end, 0f, opacity);
+                Vertex(b + halfB, normal, color, end, 0f, opacity);
+                Vertex(a + halfA, normal, color, start, 0f, opacity);
                 Quad(first, first + 1, first + 2, first + 3);
                 Quad(first + 3, first + 2, first + 1, first);
             }
