@@ -356,7 +356,7 @@ namespace Valrerex
                 case "Banishment": case "Tactical Retreat": Withdraw(u); Hands[u.HomeSide].Add(Original(u.Card)); break;
                 case "Death Sentence": KillWithSpell(caster, u); break;
                 case "Blood Offering": KillWithSpell(caster, u); DrawExtra(2); break;
-                case "Inferno Strike": case "Easy Prey": SpellDamage(caster, u, Battle.DeckSize); break;
+                case "Inferno Strike": case "Easy Prey": SpellDamage(caster, u, 40); break;
                 case "Against All Odds": Stats(30, 30); break;
                 // Deals 10 damage per mana held and then empties the pool; 6 mana gives 60 damage.
                 case "Arcane Overload": int overload = Mana[side]; Mana[side] = 0; SpellDamage(caster, u, 10 * overload); break;
@@ -377,7 +377,7 @@ namespace Valrerex
                 case "Titan’s Blessing": u.TitanBlessed = true; Stats(80, 20); break;
                 // Restores full HP and credits the amount restored, then passes stats built from
                 // base values, permanent modifiers and growth kills: 10 attack and 20 HP per kill.
-                case "Ascension": int gained = u.HP; u.HP = u.MaxHP; Restored(caster, u.HP - gained); Healed(u, gained); Stats(Math.Max(0, u.Card.attack + u.AttackModifier + 10 * u.GrowthKills), u.Card.hp + u.PermanentHP + 20 * u.GrowthKills); break;
+                case "Ascension": int before = u.HP; u.HP = u.MaxHP; Restored(caster, u.HP - before); Healed(u, before); Stats(Math.Max(0, u.Card.attack + u.AttackModifier + 10 * u.GrowthKills), u.Card.hp + u.PermanentHP + 20 * u.GrowthKills); break;
                 case "Spell Reflection": reflections[side]++; break;
                 case "Resurrection": hand.AddRange(graveyard[side]); break;
                 case "Greed": DrawExtra(2); break;
@@ -386,7 +386,7 @@ namespace Valrerex
                 case "Recycling": Mana[side] = Math.Min(TraitCount(side, "Water") >= 3 ? int.MaxValue : 10, Mana[side] + 2); break;
                 // Each hand card is replaced by a copy whose cost is one lower, never below zero.
                 case "Mana Efficiency": for (int i = 0; i < hand.Count; i++) { var h = hand[i].Copy(); h.cost = Math.Max(0, h.cost - 1); hand[i] = h; } break;
-                case "Volcanic Evolution": var engine = pool.First(p => p.name == "Magma Lizard"); SpawnTimed(engine, tile, Turn + 4); SpawnTimed(engine, destination, Turn + 4); break;
+                case "Volcanic Evolution": var lizard = pool.First(p => p.name == "Magma Lizard"); SpawnTimed(lizard, tile, Turn + 4); SpawnTimed(lizard, destination, Turn + 4); break;
                 // Iterates a snapshot because each kill can remove units from the list.
                 case "Nuke": foreach (var v in Units.ToArray()) KillWithSpell(caster, v); break;
                 case "Rockets": foreach (var v in foeUnits) SpellDamage(caster, v, 20); break;
@@ -505,11 +505,11 @@ namespace Valrerex
                 battle.Hands[side].Clear(); battle.decks[side].Clear(); battle.remaining[side] = DeckSize;
                 for (int i = 0; i < DeckSize; i++)
                 {
-                    int board = i % names.Length;
+                    int slot = i % names.Length;
                     // Side 1 swaps entries 2 and 9, so its opening hand holds Street Fighter where
                     // side 0 holds Healer.
-                    if (side == 1) board = board == 9 ? 2 : board == 2 ? 9 : board;
-                    string name = names[board];
+                    if (side == 1) slot = slot == 9 ? 2 : slot == 2 ? 9 : slot;
+                    string name = names[slot];
                     // Single throws unless exactly one card in the pool has the name.
                     battle.decks[side].Enqueue(cards.Single(c => c.name == name));
                 }

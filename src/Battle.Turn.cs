@@ -32,16 +32,16 @@ namespace Valrerex
             }
             // A spell needs DiscardCost other cards besides itself, e.g. DiscardCost 2 with a hand
             // of 2 gives 2 + 1 - 2 = 1, so "Need 1 more card".
-            int discards = DiscardCost(card) + 1 - hand.Count;
-            if (discards > 0) return discards == 1 ? "Need 1 more card" : "Need 2 more cards";
+            int missing = DiscardCost(card) + 1 - hand.Count;
+            if (missing > 0) return missing == 1 ? "Need 1 more card" : "Need 2 more cards";
             switch (card.name)
             {
                 case "Awakening Protocol":
                     {
                         // With 12 named cards this reports "3 cards remaining"; once none remain
                         // the card is still blocked while a Hive Overmind is on the team.
-                        int eligible = 15 - NamedCardsFor(viewer);
-                        if (eligible > 0) return eligible + (eligible == 1 ? " card remaining" : " cards remaining");
+                        int needed = 15 - NamedCardsFor(viewer);
+                        if (needed > 0) return needed + (needed == 1 ? " card remaining" : " cards remaining");
                         if (Team(viewer).Any(u => u.Card.name == "Hive Overmind")) return "Overmind in play";
                     }
                     break;
@@ -157,8 +157,8 @@ namespace Valrerex
             if (u.Side != u.HomeSide) yield return "Temporarily controlled by the opposing team.";
             if (u.Ward != null && Units.Contains(u.Ward)) yield return "Protecting " + u.Ward.Card.name + ".";
             // Lists same-side units whose Ward is this unit.
-            foreach (var ward in Units.Where(g => g.Ward == u && g.Side == u.Side))
-                yield return "Protected by " + ward.Card.name + ".";
+            foreach (var guardian in Units.Where(g => g.Ward == u && g.Side == u.Side))
+                yield return "Protected by " + guardian.Card.name + ".";
             var interceptor = Interceptor(u);
             if (interceptor != null) yield return "Within interception range of " + interceptor.Card.name + ".";
             if (u.Blessings.Count > 0) yield return "Granted traits   " + string.Join(", ", u.Blessings.OrderBy(t => t));
@@ -213,7 +213,7 @@ namespace Valrerex
         /// </summary>
         private void RefreshTraits(int side)
         {
-            int revision = ++TraitRevision;
+            ++TraitRevision;
             var master = Units.Find(u => u.Side == side && u.Card.ability == "Mastermind" && u.HP > 0);
             // Dominion needs a living Mastermind, no winner yet, and at least 5 of these 11 traits
             // at threshold (3 for Mage, element traits and Swarm, 2 for the rest); it transfers
@@ -471,7 +471,7 @@ namespace Valrerex
         public static IEnumerable<int> AdjacentTiles(int tile)
         {
             int x = tile % Width, y = tile / Width;
-            for (int row = Math.Max(0, y - 1); row <= Math.Min(Area / Width - 1, y + 1); row++)
+            for (int row = Math.Max(0, y - 1); row <= Math.Min(Height - 1, y + 1); row++)
                 for (int column = Math.Max(0, x - 1); column <= Math.Min(Width - 1, x + 1); column++)
                     if (column != x || row != y) yield return row * Width + column;
         }

@@ -307,8 +307,8 @@ namespace Valrerex
         void Healed(Fighter u, int before)
         {
             if (!cosmicMatch || u.HP <= before) return;
-            foreach (var sup in Units.Where(x => x.Card.name == Solara && x.HP > 0))
-                TakeTiles(sup, 5);
+            foreach (var solara in Units.Where(x => x.Card.name == Solara && x.HP > 0))
+                TakeTiles(solara, 5);
         }
 
         /// <summary>
@@ -365,16 +365,16 @@ namespace Valrerex
             // Needs 4 Titanforge units, a living home-side Titan and every part alive on its home
             // side. The Titan then claims 10 tiles, and resolution stops if that decided the
             // match.
-            if (Winner < 0 && TraitCount(Side, "Titanforge") >= 4 && Team(Side).FirstOrDefault(x => x.Card.name == Titan && x.HomeSide == Side) is { } g
+            if (Winner < 0 && TraitCount(Side, "Titanforge") >= 4 && Team(Side).FirstOrDefault(x => x.Card.name == Titan && x.HomeSide == Side) is { } titan
                 && parts.All(name => Team(Side).Any(x => x.Card.name == name && x.HomeSide == Side)))
             {
-                TakeTiles(g, 10, "Titanforge");
+                TakeTiles(titan, 10, "Titanforge");
                 if (Winner >= 0) return;
             }
 
-            var stars = TraitCount(Side, "Celestial");
+            var celestials = TraitCount(Side, "Celestial");
             // At 3 or more Celestial units every unit heals itself 10, or 20 at 5 or more.
-            if (stars >= 3) foreach (var u in Team(Side)) Restore(u, u, stars >= 5 ? 20 : 10, "Celestial");
+            if (celestials >= 3) foreach (var u in Team(Side)) Restore(u, u, celestials >= 5 ? 20 : 10, "Celestial");
 
             var scale = HiveScale(Side);
             if (scale == 0) return;
@@ -551,7 +551,7 @@ namespace Valrerex
             // Iterates a snapshot because placed cards are removed from d.
             foreach (var c in d.ToArray())
                 if (c.IsSpell || c.name == Titan || UniqueInPlay(side, c)) continue;
-                else if (Enumerable.Range(0, Area).Where(t => Owner[t] == side && At(t) == null && (c.ability != "LinkedWall" || WallExtension(t) >= 0)).OrderBy(t => side == 0 ? t % Width : 13 - t % Width).ThenBy(t => Math.Abs(t / Width - 3)).DefaultIfEmpty(-1).First() is int tile && tile >= 0)
+                else if (Enumerable.Range(0, Area).Where(t => Owner[t] == side && At(t) == null && (c.ability != "LinkedWall" || WallExtension(t) >= 0)).OrderBy(t => side == 0 ? t % Width : Width - 1 - t % Width).ThenBy(t => Math.Abs(t / Width - 3)).DefaultIfEmpty(-1).First() is int tile && tile >= 0)
                 {
                     var u = Summon(c, side, tile);
                     if (c.ability == "LinkedWall")
@@ -574,22 +574,22 @@ namespace Valrerex
         /// </summary>
         void CopyUnit(Fighter u, int tile, bool temporary)
         {
-            var pair = Summon(u.Card, Side, tile);
-            pair.TitanBlessed = u.TitanBlessed; pair.Blessings.UnionWith(u.Blessings);
-            pair.PermanentHP = u.PermanentHP; pair.AttackModifier = u.AttackModifier;
-            pair.GrowthKills = u.GrowthKills; pair.FuryBonus = u.FuryBonus; pair.FuryUntil = u.FuryUntil; pair.CurseUntil = u.CurseUntil;
-            pair.deathmarks = u.deathmarks; pair.infusion = u.infusion; pair.echo = temporary || u.echo; pair.Kills = u.Kills;
-            pair.EarthGrowthTurn = u.EarthGrowthTurn; pair.OnElectric = u.OnElectric; pair.ElectricRoot = u.ElectricRoot; pair.WaterCrossed = u.WaterCrossed; pair.Ward = u.Ward; pair.Revived = u.Revived; pair.FrozenThrough = u.FrozenThrough; pair.BurnSource = u.BurnSource; pair.BurnDue = u.BurnDue;
-            pair.BurnDamage = u.BurnDamage;
-            pair.SkipTurn = u.SkipTurn; pair.Reloading = u.Reloading; pair.FirePercent = u.FirePercent; pair.FireThrough = u.FireThrough;
-            pair.EvolveAfter = u.EvolveAfter;
-            if (u.WallPartner != null && WallExtension(tile) is var extra && extra >= 0)
+            var copy = Summon(u.Card, Side, tile);
+            copy.TitanBlessed = u.TitanBlessed; copy.Blessings.UnionWith(u.Blessings);
+            copy.PermanentHP = u.PermanentHP; copy.AttackModifier = u.AttackModifier;
+            copy.GrowthKills = u.GrowthKills; copy.FuryBonus = u.FuryBonus; copy.FuryUntil = u.FuryUntil; copy.CurseUntil = u.CurseUntil;
+            copy.deathmarks = u.deathmarks; copy.infusion = u.infusion; copy.echo = temporary || u.echo; copy.Kills = u.Kills;
+            copy.EarthGrowthTurn = u.EarthGrowthTurn; copy.OnElectric = u.OnElectric; copy.ElectricRoot = u.ElectricRoot; copy.WaterCrossed = u.WaterCrossed; copy.Ward = u.Ward; copy.Revived = u.Revived; copy.FrozenThrough = u.FrozenThrough; copy.BurnSource = u.BurnSource; copy.BurnDue = u.BurnDue;
+            copy.BurnDamage = u.BurnDamage;
+            copy.SkipTurn = u.SkipTurn; copy.Reloading = u.Reloading; copy.FirePercent = u.FirePercent; copy.FireThrough = u.FireThrough;
+            copy.EvolveAfter = u.EvolveAfter;
+            if (u.WallPartner != null && WallExtension(tile) is var extensionTile && extensionTile >= 0)
             {
-                var extension = Summon(u.WallPartner.Card, Side, extra);
-                extension.PermanentHP = u.WallPartner.PermanentHP; extension.echo = pair.echo;
-                pair.WallPartner = extension; extension.WallPartner = pair;
+                var extension = Summon(u.WallPartner.Card, Side, extensionTile);
+                extension.PermanentHP = u.WallPartner.PermanentHP; extension.echo = copy.echo;
+                copy.WallPartner = extension; extension.WallPartner = copy;
             }
-            var hp = u.HP; RefreshTraits(Side); pair.HP = hp;
+            var hp = u.HP; RefreshTraits(Side); copy.HP = hp;
         }
         #endregion
 
