@@ -23,8 +23,8 @@ public sealed partial class Battle {
     /// gives 200.
     /// </summary>
     int HealingPercent(int side) {
-        int local = TraitCount(side, "Support");
-        return local >= 4 ? 200 : local >= 2 ? 150 : 100;
+        int supports = TraitCount(side, "Support");
+        return supports >= 4 ? 200 : supports >= 2 ? 150 : 100;
     }
 
     /// <summary>
@@ -152,11 +152,10 @@ public sealed partial class Battle {
     }
 
     void ApplyMovementEffect(Fighter u) {
-        int next = u.Tile;
         if (Winner >= 0 || u.Card.healOnMove <= 0) return;
         // The heal goes to the nearest other non-immune ally that is hurt or has HealPercent above
         // zero, with ties broken by lower Id.
-        var target = Units.Where(v => v != u && !v.Immune && v.Side == u.Side && (v.HP < v.MaxHP || v.HealPercent > 0)).OrderBy(v => Distance(v.Tile, next)).ThenBy(v => v.Id).FirstOrDefault();
+        var target = Units.Where(v => v != u && !v.Immune && v.Side == u.Side && (v.HP < v.MaxHP || v.HealPercent > 0)).OrderBy(v => Distance(v.Tile, u.Tile)).ThenBy(v => v.Id).FirstOrDefault();
         if (target == null) return;
         int amount = u.Card.healOnMove * HealingPercent(u.Side) / 100;
         int old = target.HP;
@@ -166,7 +165,7 @@ public sealed partial class Battle {
         Healed(target, old);
         // over marks a gain larger than the card's base heal, which happens when Support raises
         // the percent.
-        Events.Add(new BattleAction(ActionKind.Heal, u, next, target.Tile, target, target.HP, over: target.HP - old > u.Card.healOnMove));
+        Events.Add(new BattleAction(ActionKind.Heal, u, u.Tile, target.Tile, target, target.HP, over: target.HP - old > u.Card.healOnMove));
     }
 
     Standout Star(Fighter u) {

@@ -109,7 +109,7 @@ namespace Valrerex
         /// <summary>
         /// Unshielded targets are taken before those an interceptor covers.
         /// </summary>
-        int TargetSignalPool(Fighter t) => Interceptor(t) == null ? 0 : 1;
+        int CoverRank(Fighter t) => Interceptor(t) == null ? 0 : 1;
 
         /// <summary>
         /// Unmitigated damage outside a volley, such as a burn. The note is completed with the HP
@@ -179,7 +179,7 @@ namespace Valrerex
         /// 3 marks a tile that Side can gain, 2 one it owns, 1 one a living unit holds and 0 an
         /// earth-locked one.
         /// </summary>
-        int DirectWait(int tile) => earthLock[tile] ? 0 : Units.Exists(u => u.Tile == tile && u.HP > 0 && u.Side != Side) ? 1 : Owner[tile] == Side ? 2 : 3;
+        int TileState(int tile) => earthLock[tile] ? 0 : Units.Exists(u => u.Tile == tile && u.HP > 0 && u.Side != Side) ? 1 : Owner[tile] == Side ? 2 : 3;
 
         /// <summary>
         /// A shortest orthogonal route from one tile to another around earth-locked tiles, both

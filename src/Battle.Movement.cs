@@ -17,15 +17,15 @@ namespace Valrerex
     {
         (int First, int Cost) Route(Fighter u, HashSet<Fighter> movers, HashSet<int> denied)
         {
-            // Breadth-first search from u's tile, where parents holds the first step out of u.Tile
-            // on the way to each reached tile and cost holds the step count. The first dequeued
-            // tile with any enemy within u.Range ends the search, so First is the opening step of
-            // a shortest route into range.
+            // Breadth-first search from u's tile, where firstSteps holds the first step out of
+            // u.Tile on the way to each reached tile and cost holds the step count. The first
+            // dequeued tile with any enemy within u.Range ends the search, so First is the opening
+            // step of a shortest route into range.
             var enemies = Units.Where(e => e.Side != u.Side).ToArray();
-            var parents = Enumerable.Repeat(-1, Area).ToArray();
+            var firstSteps = Enumerable.Repeat(-1, Area).ToArray();
             var cost = new int[Area];
             var frontier = new Queue<int>();
-            parents[u.Tile] = u.Tile;
+            firstSteps[u.Tile] = u.Tile;
             frontier.Enqueue(u.Tile);
             // fallback is the first reached tile not owned by u's side; it is returned when no
             // tile in range is found, with Cost int.MaxValue so callers treat the route as out of
@@ -39,7 +39,7 @@ namespace Valrerex
                 {
                     if (fallback < 0 && Owner[here] != u.Side) fallback = here;
                     if (enemies.Any(e => Distance(here, e.Tile) <= u.Range))
-                        return (parents[here], cost[here]);
+                        return (firstSteps[here], cost[here]);
                     // With no enemies left, the search stops once an unowned tile is known.
                     if (enemies.Length == 0 && fallback >= 0) break;
                 }
@@ -50,7 +50,7 @@ namespace Valrerex
                 foreach (int next in adjacent)
                 {
                     if (cosmicMatch && earthLock[next] && Owner[next] != u.Side) continue;
-                    if (parents[next] >= 0) continue;
+                    if (firstSteps[next] >= 0) continue;
                     // Denied tiles, already planned by other units this wave, are barred only as
                     // the first step.
                     if (here == u.Tile && denied.Contains(next)) continue;
@@ -58,12 +58,12 @@ namespace Valrerex
                     // A unit in movers may step away this wave, so its tile counts as free; any
                     // other occupant blocks.
                     if (occupant != null && !movers.Contains(occupant)) continue;
-                    parents[next] = here == u.Tile ? next : parents[here];
+                    firstSteps[next] = here == u.Tile ? next : firstSteps[here];
                     cost[next] = cost[here] + 1;
                     frontier.Enqueue(next);
                 }
             }
-            return (fallback < 0 ? -1 : parents[fallback], int.MaxValue);
+            return (fallback < 0 ? -1 : firstSteps[fallback], int.MaxValue);
         }
 
         int NextStep(Fighter u, HashSet<Fighter> movers, HashSet<int> denied, List<Fighter> moved, int remaining)
@@ -93,13 +93,13 @@ namespace Valrerex
             // OrderBy on the healer flag puts non-healers before healers. If any unit finds no
             // step, it leaves unresolved and the round restarts from empty plans, so the others
             // replan without it.
-            var healersFirst = eligible.OrderBy(u => u.Card.healingInsteadOfAttack).ToArray();
+            var nonHealersFirst = eligible.OrderBy(u => u.Card.healingInsteadOfAttack).ToArray();
             while (unresolved.Count > 0)
             {
                 var plans = new Dictionary<Fighter, int>();
                 var owners = new Dictionary<int, Fighter>();
                 bool rejected = false;
-                foreach (var u in healersFirst)
+                foreach (var u in nonHealersFirst)
                 {
                     if (!unresolved.Contains(u)) continue;
                     var denied = new HashSet<int>(plans.Values);
@@ -109,12 +109,12 @@ namespace Valrerex
                     // remaining includes this wave's step: Movement 3 leaves 3 in wave 0 and 1 in
                     // wave 2.
                     int remaining = u.Movement - step;
-                    int step1 = u.Card.healingInsteadOfAttack
+                    int next = u.Card.healingInsteadOfAttack
                         ? HealingStep(u, unresolved, denied, plans, remaining, moved)
                         : NextStep(u, unresolved, denied, moved, remaining);
-                    if (step1 < 0) { unresolved.Remove(u); rejected = true; break; }
-                    plans.Add(u, step1);
-                    owners.Add(step1, u);
+                    if (next < 0) { unresolved.Remove(u); rejected = true; break; }
+                    plans.Add(u, next);
+                    owners.Add(next, u);
                 }
                 if (!rejected) return plans;
             }
@@ -165,13 +165,13 @@ namespace Valrerex
         }
 
         Dictionary<Fighter, Fighter> PlanAttacks(IEnumerable<Fighter> ready, int mageCount,
-            IEnumerable<(Fighter Attacker, Fighter Target, int Mitigated, bool Interceptable, Fighter Interceptor)> shots)
+            IEnumerable<(Fighter Attacker, Fighter Target, int Damage, bool Visible, Fighter Baseline)> shots)
         {
             var plan = new Dictionary<Fighter, Fighter>();
             var options = new Dictionary<Fighter, Fighter[]>();
             // remaining is each Canonical fighter's HP after the mitigated damage of queued shots.
             var remaining = Units.Select(Canonical).Distinct().ToDictionary(f => f, f => f.HP);
-            foreach (var shot in shots) remaining[Canonical(shot.Target)] -= Mitigate(shot.Target, shot.Mitigated);
+            foreach (var shot in shots) remaining[Canonical(shot.Target)] -= Mitigate(shot.Target, shot.Damage);
             foreach (var attacker in ready)
             {
                 // FarShot and Repair attackers skip the sharing and take whatever Target returns,
@@ -195,24 +195,24 @@ namespace Valrerex
             var candidates = options.Values.SelectMany(t => t)
                 .Distinct()
                 .OrderByDescending(t => t.MaxHP)
-                .ThenBy(TargetSignalPool)
+                .ThenBy(CoverRank)
                 .ThenBy(t => t.HP)
                 .ThenBy(t => t.Id)
                 .ToArray();
-            for (int signalPass = 0; signalPass < candidates.Length; signalPass++)
+            for (int index = 0; index < candidates.Length; index++)
             {
-            var victim = candidates[signalPass];
-            int rc = remaining[Canonical(victim)];
+            var victim = candidates[index];
+            int hpLeft = remaining[Canonical(victim)];
             // Victims already at zero, from queued shots or earlier commits, get no attackers.
-            if (rc <= 0) continue;
+            if (hpLeft <= 0) continue;
             var attackers = options.Keys
                 .Where(a => !plan.ContainsKey(a) && options[a].Any(t => t == victim))
                 .OrderBy(a => a.Id)
                 .ToArray();
-            // state maps damage dealt, capped at rc, to the cheapest attacker set reaching it.
+            // state maps damage dealt, capped at hpLeft, to the cheapest attacker set reaching it.
             // Each attacker costs 1 plus 99 per other target it could hit, so flexible attackers
             // are saved for other victims; equal cost keeps the set with less overkill.
-            var state = new Dictionary<int, (int Efficiency, int Dealt, List<Fighter> Who)>();
+            var state = new Dictionary<int, (int Cost, int Dealt, List<Fighter> Who)>();
             state[0] = (0, 0, new List<Fighter>());
             foreach (var attacker in attackers)
             {
@@ -222,20 +222,20 @@ namespace Valrerex
                 int alternatives = options[attacker].Count(t => t != victim);
                 foreach (var entry in state.ToArray())
                 {
-                    if (entry.Key == rc) continue;
+                    if (entry.Key == hpLeft) continue;
                     int dealt = entry.Value.Dealt + mitigated;
-                    int cap = Math.Min(rc, dealt);
-                    int efficiency = entry.Value.Efficiency + 1 + alternatives * 99;
+                    int cap = Math.Min(hpLeft, dealt);
+                    int cost = entry.Value.Cost + 1 + alternatives * 99;
                     if (state.TryGetValue(cap, out var old) &&
-                        (old.Efficiency < efficiency || (old.Efficiency == efficiency && old.Dealt <= dealt)))
+                        (old.Cost < cost || (old.Cost == cost && old.Dealt <= dealt)))
                         continue;
                     var who = new List<Fighter>(entry.Value.Who) { attacker };
-                    state[cap] = (efficiency, dealt, who);
+                    state[cap] = (cost, dealt, who);
                 }
             }
-            // The largest key is a kill when rc is reachable. Example: rc 30, A deals 20 with no
-            // other target, B deals 15 with one; after B, state[30] holds A and B at cost 101, so
-            // both commit.
+            // The largest key is a kill when hpLeft is reachable. Example: hpLeft 30, A deals 20
+            // with no other target, B deals 15 with one; after B, state[30] holds A and B at cost
+            // 101, so both commit.
             var killers = state[state.Keys.Max()].Who;
             foreach (var attacker in killers)
                 Commit(attacker, victim);
@@ -256,7 +256,7 @@ namespace Valrerex
             }
         }
 
-        (int Damage, Fighter Interceptor, int Mitigated) Strike(Fighter attacker, Fighter victim, int mageCount, bool emit)
+        (int Damage, Fighter Interceptor, int Intercepted) Strike(Fighter attacker, Fighter victim, int mageCount, bool emit)
         {
             var intercepting = Interceptor(victim);
             // Deadeye adds 10 per tile beyond the first; ArmourPierce adds a tenth of the victim's

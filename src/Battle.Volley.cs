@@ -1,11 +1,11 @@
 /*
- * Resolves one volley for the current side by gathering every cannon shot, close strike, critical
- * split and fork hit into one hit list, then settling that list in stages. Each hit is mitigated
- * on its own, hits are grouped by target so every victim loses HP once, and the damage and life
- * steal are split among the firers. Repairs and heals follow, then rescues, tile claims, defeats
- * with credit and kill rewards, and the on-hit effects. The order in which entries reach Events is
- * the order of the resolution, and the method returns as soon as Winner becomes non-negative.
- * Charges run last, along with the moves of the units that won each fight.
+ * Resolves one volley for the current side by gathering every cannon shot, close strike,
+ * intercepted share and fork hit into one hit list, then settling that list in stages. Each hit is
+ * mitigated on its own, hits are grouped by target so every victim loses HP once, and the damage
+ * and life steal are split among the firers. Repairs and heals follow, then rescues, tile claims,
+ * defeats with credit and kill rewards, and the on-hit effects. The order in which entries reach
+ * Events is the order of the resolution, and the method returns as soon as Winner becomes
+ * non-negative. Charges run last, along with the moves of the units that won each fight.
  */
 using System;
 using System.Collections.Generic;
@@ -22,26 +22,26 @@ public sealed partial class Battle
 private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, HashSet<string> sharedSpells, Fighter forced, Fighter opposing)
 {
   // visible marks the primary target of a strike, which becomes an Attack event. Other hits become
-  // Retaliation events. baseline holds the unit a spilled, critical or forked hit was taken from,
-  // and is null for direct hits.
+  // Retaliation events. baseline holds the unit a spilled, intercepted or forked hit was taken
+  // from, and is null for direct hits.
   var cannonHits = new List<(Fighter firer, Fighter target, int damage, bool visible, Fighter baseline)>();
   var charges = new List<(Fighter mover, int offset, Fighter[] trampled)>();
-  var captures = new List<(Fighter firer, int slot)>();
+  var captures = new List<(Fighter firer, int tile)>();
   foreach (var cannon in Units.Where(fighter => !fighter.Reloading))
   {
     bool radial = cannon.Card.ability == "RadialBarrage";
-    var direction = 0;
+    var shotIndex = 0;
     for (var column = -1; column <= 1; column++)
       for (var row = -1; row <= 1; row++)
       {
         // A radial cannon fires into each of its eight neighbours that stays in bounds. Otherwise
         // only the column equal to FacingX is used, so FacingX 1 fires at (1,-1), (1,0) and (1,1).
-        if (radial && (cannon.Tile%Width+column<0 || cannon.Tile%Width+column>=Width || cannon.Tile/Width+row<0 || cannon.Tile/Width+row>=7)) continue;
+        if (radial && (cannon.Tile%Width+column<0 || cannon.Tile%Width+column>=Width || cannon.Tile/Width+row<0 || cannon.Tile/Width+row>=Height)) continue;
         if (row == 0 && column == 0 || !radial && column != cannon.FacingX) continue;
         var shot = TraceCannon(cannon, column, row, radial ? 2 : 1);
-        // direction counts only the shots actually fired, so their indices stay consecutive after
+        // shotIndex counts only the shots actually fired, so their indices stay consecutive after
         // skipped neighbours.
-        Events.Add(new BattleAction(ActionKind.CannonShot, cannon, cannon.Tile, shot.EndTile, shot.Victim, direction++, 0, null, false, 0, shot));
+        Events.Add(new BattleAction(ActionKind.CannonShot, cannon, cannon.Tile, shot.EndTile, shot.Victim, shotIndex++, 0, null, false, 0, shot));
         foreach (var gate in shot.Gates) Events.Add(new BattleAction(ActionKind.Amplify, At(gate), gate, shot.EndTile, shot.Victim));
         if (shot.Victim != null)
         {
@@ -58,12 +58,12 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         else if (shot.Captures) captures.Add((cannon, shot.EndTile));
       }
   }
-  var movements = new List<(Fighter piece, Fighter from, Fighter onto)>();
-  var victims = Units.Where(fighter => fighter.Side == Side).ToArray();
+  var forks = new List<(Fighter piece, Fighter from, Fighter onto)>();
+  var attackers = Units.Where(fighter => fighter.Side == Side).ToArray();
   // Radial and reloading units are left out of the plan but still walk the loop below.
-  var plan = forced == null ? PlanAttacks(victims
-    .Where(victim => victim.Card.ability != "RadialBarrage" && !victim.Reloading), mageCount, cannonHits) : null;
-  foreach (var fighter in forced != null && opposing != null ? new[] { forced, opposing } : victims)
+  var plan = forced == null ? PlanAttacks(attackers
+    .Where(attacker => attacker.Card.ability != "RadialBarrage" && !attacker.Reloading), mageCount, cannonHits) : null;
+  foreach (var fighter in forced != null && opposing != null ? new[] { forced, opposing } : attackers)
   {
     if (second && !again.Contains(fighter)) continue;
     // A unit whose SkipTurn equals Turn spends the turn reloading and clears the flag that FarShot
@@ -104,11 +104,11 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
     if (!second && fighter.Side == Side && fighter.HasTrait("Mage") && mageCount >= 3) again.Add(fighter);
     foreach (var victim in targets)
     {
-      var (damage, criticalTarget, criticalDamage) = Strike(fighter, victim, mageCount, true);
+      var (damage, interceptor, intercepted) = Strike(fighter, victim, mageCount, true);
       cannonHits.Add((fighter, victim, damage, forced != null || victim == target, null));
-      // The critical part lands on criticalTarget, with the struck victim recorded as its
+      // The intercepted part lands on the interceptor, with the struck victim recorded as its
       // baseline.
-      if (criticalDamage > 0) cannonHits.Add((fighter, criticalTarget, criticalDamage, false, victim));
+      if (intercepted > 0) cannonHits.Add((fighter, interceptor, intercepted, false, victim));
       if (fighter.HasTrait("StormFork"))
       {
         var others = Units.Where(unit => unit.Side != fighter.Side && unit != victim).ToArray();
@@ -119,7 +119,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         // enemy's interceptor.
         cannonHits.Add((fighter, secondary, fighter.FireDamage(5)-(screen==null ? 0 : fighter.FireDamage(5)/2), false, null));
         if (screen != null) cannonHits.Add((fighter, screen, fighter.FireDamage(5)/2, false, secondary));
-        movements.Add((fighter, victim, secondary));
+        forks.Add((fighter, victim, secondary));
       }
     }
   }
@@ -135,9 +135,9 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
     if (raw > hit.damage) blocked.Add(Blocked(hit.target, raw - hit.damage));
   }
   var hits = cannonHits.GroupBy(h => h.target).ToArray();
-  var reflected = new List<BattleAction>();
+  var lifeSteals = new List<BattleAction>();
   var retaliations = new List<BattleAction>();
-  var healHits = new Dictionary<Fighter,int>();
+  var visibleHits = new Dictionary<Fighter,int>();
   foreach (var damaged in hits)
   {
     var victim = damaged.Key;
@@ -159,10 +159,10 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         drained += (long)dealt*strike.damage;
         Dealt(attacker, victim, (int)(drained/incoming-before/incoming));
       }
-      healHits.TryGetValue(attacker, out var hitsBefore);
+      visibleHits.TryGetValue(attacker, out var hitsBefore);
       // Only visible strikes advance an attacker's count, and the count before the increment
       // becomes the hit index.
-      if (strike.visible) healHits[attacker] = hitsBefore+1;
+      if (strike.visible) visibleHits[attacker] = hitsBefore+1;
       var common = new BattleAction(strike.visible ? ActionKind.Attack : ActionKind.Retaliation, attacker, attacker.Tile, victim.Tile, victim, victim.HP,
         strike.visible ? hitsBefore+(second ? 1 : 0) : 0, strike.baseline, false, strike.damage, trigger: second&&strike.visible ? "Echo" : null);
       // Retaliations are held back so they follow the Fork events.
@@ -178,20 +178,20 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         Healed(attacker, attacker.HP-restored);
         // scaled is true when the side's healing percent raised the amount above the unscaled
         // value.
-        reflected.Add(new BattleAction(ActionKind.Heal, attacker, attacker.Tile, attacker.Tile, attacker, attacker.HP, trigger:"Brawler", sourceX:victim.Tile, scaled:restored>(long)dealt*strike.damage*attacker.HealPercent/(Math.Max(1,incoming)*100L)));
+        lifeSteals.Add(new BattleAction(ActionKind.Heal, attacker, attacker.Tile, attacker.Tile, attacker, attacker.HP, trigger:"Brawler", sourceX:victim.Tile, scaled:restored>(long)dealt*strike.damage*attacker.HealPercent/(Math.Max(1,incoming)*100L)));
       }
     }
   }
-  foreach (var move in movements)
+  foreach (var move in forks)
   {
     Events.Add(new BattleAction(ActionKind.Fork, move.piece, move.from.Tile, move.onto.Tile, move.onto));
-    var forkCells = AdjacentTiles(move.onto.Tile).Where(c => DirectWait(c) == 3).ToArray();
+    var forkCells = AdjacentTiles(move.onto.Tile).Where(c => TileState(c) == 3).ToArray();
     // The forking unit claims one random qualifying tile next to the secondary target.
     if (forkCells.Length != 0) Claim(move.piece, forkCells[random.Next(forkCells.Length)], move.onto.Tile, 0);
   }
   Events.AddRange(retaliations);
   Events.AddRange(blocked);
-  Events.AddRange(reflected);
+  Events.AddRange(lifeSteals);
   foreach (var repairer in Units.Where(u => u.Side == Side)) RepairAllies(repairer);
   // Healer effects follow the turn's attack results.
   foreach (var healer in Units.Where(u => u.Side == Side && u.HasTrait("Healer")))
@@ -216,7 +216,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         // most HP.
         if (healer.Card.ability == "Triage") allies = allies.OrderByDescending(u => u.MaxHP-u.HP).ThenBy(u => u.Id).Take(1);
       }
-      var damagedFirst = true;
+      var firstAlly = true;
       foreach (var ally in allies.ToArray())
       {
         var amount = healer.Card.ability=="Mist" ? 5 : 10;
@@ -231,23 +231,23 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         {
           // The RuneHeal event goes right after the last Attack that left the healer at its
           // current HP. If there is none, FindLastIndex returns -1 and the event goes first.
-          var losses = Events.FindLastIndex(x => x.Kind==ActionKind.Attack&&x.Target==healer.Id&&x.Value==healer.HP);
-          Events.Insert(losses+1, new BattleAction(ActionKind.RuneHeal, healer, healer.Tile, ally.Tile, ally, ally.HP,
+          var lastAttack = Events.FindLastIndex(x => x.Kind==ActionKind.Attack&&x.Target==healer.Id&&x.Value==healer.HP);
+          Events.Insert(lastAttack+1, new BattleAction(ActionKind.RuneHeal, healer, healer.Tile, ally.Tile, ally, ally.HP,
             scaled:ally.HP-before > 10));
         }
         else
         {
-          Events.Add(new BattleAction(ActionKind.Heal, healer, healer.Tile, ally.Tile, ally, ally.HP, 0, null, damagedFirst,
+          Events.Add(new BattleAction(ActionKind.Heal, healer, healer.Tile, ally.Tile, ally, ally.HP, 0, null, firstAlly,
             scaled:HealingPercent(Side) > 100 && ally.HP-before > (healer.Card.ability == "Mist" ? 5 : 10)));
         }
-        // damagedFirst is true only for the first ally of each round.
-        damagedFirst = false;
+        // firstAlly is true only for the first ally of each round.
+        firstAlly = false;
       }
     }
   }
   // Rescue runs on every hit unit at exactly 0 HP before defeats are settled.
   foreach (var hit in hits.Select(g => g.Key).Where(u => u.HP == 0).ToArray()) Rescue(hit);
-  foreach (var cell in captures) Claim(cell.firer, cell.slot, -1);
+  foreach (var cell in captures) Claim(cell.firer, cell.tile, -1);
   // Visible hits from firers whose MarksmanPercent equals 150 claim every tile along the shot
   // path.
   foreach (var pierce in cannonHits.Where(h => h.visible&&h.firer.MarksmanPercent == 150))
@@ -260,33 +260,33 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
     Remove(victim, -1);
     // The defeat goes to the largest single strike, and on a tie to the first in the group.
     DefeatedBy(group.OrderByDescending(h => h.damage).First().firer, victim);
-    var conquerers = group.Select(h => h.firer).Distinct().ToArray();
-    foreach (var conquerer in conquerers)
+    var conquerors = group.Select(h => h.firer).Distinct().ToArray();
+    foreach (var conqueror in conquerors)
     {
-      Credit(conquerer);
-      if (conquerer.Card.ability == "KillGrowth")
+      Credit(conqueror);
+      if (conqueror.Card.ability == "KillGrowth")
       {
-        conquerer.GrowthKills++;
+        conqueror.GrowthKills++;
         // KillGrowth adds 20 HP per defeat, once for each distinct firer holding it.
-        conquerer.HP += 20;
-        Events.Add(new BattleAction(ActionKind.Growth, conquerer, victim.Tile, conquerer.Tile, null, conquerer.HP));
+        conqueror.HP += 20;
+        Events.Add(new BattleAction(ActionKind.Growth, conqueror, victim.Tile, conqueror.Tile, null, conqueror.HP));
       }
     }
     // The first firer in hit order claims the victim's tile.
-    Claim(conquerers[0], victim.Tile, -1);
-    var heir = Units.Find(u => u.Side == Side && u.HasTrait("Commander"));
-    if (heir != null)
-      foreach (var brawler in conquerers.Where(u => u.HasTrait("Brawler")))
+    Claim(conquerors[0], victim.Tile, -1);
+    var commander = Units.Find(u => u.Side == Side && u.HasTrait("Commander"));
+    if (commander != null)
+      foreach (var brawler in conquerors.Where(u => u.HasTrait("Brawler")))
       {
         // For each Brawler conqueror, the Commander claims up to seven qualifying tiles, nearest
         // first. A tile is moved back by 10000 if its route passes a living unit other than that
         // brawler.
-        var slots = Enumerable.Range(0, Area).Where(cell => DirectWait(cell) == 3)
-          .OrderBy(cell => DirectRoute(heir.Tile, cell) is {Count: >1} route
+        var slots = Enumerable.Range(0, Area).Where(cell => TileState(cell) == 3)
+          .OrderBy(cell => DirectRoute(commander.Tile, cell) is {Count: >1} route
             && route.Skip(1).Any(node => node != brawler.Tile && At(node) is {HP:>0})
-              ? 10_000+Distance(heir.Tile, cell) : Distance(heir.Tile, cell)).Take(7).ToArray();
+              ? 10_000+Distance(commander.Tile, cell) : Distance(commander.Tile, cell)).Take(7).ToArray();
         for (var index = 0; index < slots.Length; index++)
-          Claim(heir, slots[index], heir.Tile, index);
+          Claim(commander, slots[index], commander.Tile, index);
       }
     // Only adjacent firers may step in, ranked by their HP and then by total damage, with a random
     // pick among those tied on both.
@@ -311,7 +311,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
         var slot = 0;
         // An Astral firer claims up to five qualifying tiles, ordered by route length from the
         // victim, with unreachable tiles last.
-        foreach (var cell in Enumerable.Range(0, Area).Where(c => DirectWait(c)==3).OrderBy(c=>DirectRoute(victim.Tile, c)?.Count ?? int.MaxValue).Take(5).ToArray()) Claim(hit.firer, cell, victim.Tile, slot++);
+        foreach (var cell in Enumerable.Range(0, Area).Where(c => TileState(c)==3).OrderBy(c=>DirectRoute(victim.Tile, c)?.Count ?? int.MaxValue).Take(5).ToArray()) Claim(hit.firer, cell, victim.Tile, slot++);
       }
       if (!victim.Immune && victim.HP > 0 && hit.firer.HasTrait("Burn"))
       {
@@ -331,7 +331,7 @@ private void ResolveVolley(bool second, HashSet<Fighter> again, int mageCount, H
     // AdjacentConquest triggers on any damaging hit, hidden ones included.
     if (hit.damage > 0 && hit.firer.Card.ability == "AdjacentConquest")
     {
-      var adjacent = AdjacentTiles(hit.firer.Tile).Where(c => DirectWait(c) == 3).ToArray();
+      var adjacent = AdjacentTiles(hit.firer.Tile).Where(c => TileState(c) == 3).ToArray();
       if (adjacent.Length != 0) Claim(hit.firer, adjacent[random.Next(adjacent.Length)], hit.target.Tile, 0);
     }
     // Only direct hits, whose baseline is null, count toward SiegeCapture.
