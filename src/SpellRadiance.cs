@@ -2016,7 +2016,7 @@ namespace Valrerex
                 for (int segment = 1; segment <= 14; segment++)
                 {
                     float u = segment / 14f;
-                    Vector3 p = Vector3.Lerp(a, b, u) + Radial(Noise(seed + segment) * Mathf.PI * 2f) *
+                    Vector3 p = Vector3.Lerp(a, b, u) + Radial(Noise(seed + segment) * Tau) *
                         (0.13f * Mathf.Sin(Mathf.PI * u));
                     Stem(previous, p, width, width * 0.9f, hue, power * 0.52f, 0f);
                     Stem(previous, p, width * 0.32f, width * 0.3f, hot, power * 2f, 0f);
@@ -2090,7 +2090,7 @@ namespace Valrerex
                     Prism(p - axis * 0.38f, axis * 0.71f, 0.094f, Vector3.up, 1.38f);
                     for (int shard = 0; shard < 5; shard++)
                     {
-                        float azimuth = shard * Mathf.PI * 2f / 5f + 2.7f * t;
+                        float azimuth = shard * Tau / 5f + 2.7f * t;
                         Vector3 radial = Radial(azimuth);
                         // The guard prisms orbit closer and move forward as t grows, converging on
                         // the main prism.
@@ -2109,8 +2109,7 @@ namespace Valrerex
                 }
                 else
                 {
-                    Vector3 ramFront = right + axis * 0.62f;
-                    Vector3 sigilAxis = ramFront.normalized;
+                    Vector3 sigilAxis = (right + axis * 0.62f).normalized;
                     Sidereal(p, sigilAxis, top, 0.155f, -3.5f * t, 1.38f, false);
                     Crescent(p, axis, top, t * 5f, 5.2f, 0.19f, 0.01f, lapis, 1.65f);
                     Glow(p, 0.27f, lapis, 0.79f);
@@ -2850,15 +2849,15 @@ namespace Valrerex
             }
 
             /// <summary>
-            /// Curved leaf blade from root along axis, bowed by bend along its normal. Its left and
+            /// Curved leaf blade from root along span, bowed by bend along its normal. Its left and
             /// right sides are built separately, the right one 87% as wide, and each face is
             /// double-sided. It uses 5 steps above 0.4 detail and 3 otherwise, and skips near-zero
             /// strength or length.
             /// </summary>
-            private void Blade(Vector3 root, Vector3 axis, Vector3 wing, float bend, Color edge, Color vein, float strength)
+            private void Blade(Vector3 root, Vector3 span, Vector3 wing, float bend, Color edge, Color vein, float strength)
             {
-                if (strength < 0.004f || axis.sqrMagnitude < 3e-05f) return;
-                Vector3 normal = Vector3.Cross(axis, wing).normalized;
+                if (strength < 0.004f || span.sqrMagnitude < 3e-05f) return;
+                Vector3 normal = Vector3.Cross(span, wing).normalized;
                 Vector3 previousSpine = root;
                 Vector3 previousLeft = root;
                 Vector3 previousRight = root;
@@ -2867,8 +2866,8 @@ namespace Valrerex
                 {
                     float u = (float)i / steps;
                     float swell = Mathf.Sin(u * Mathf.PI);
-                    Vector3 spine = root + axis * u + normal * (swell * bend);
-                    Vector3 middle = spine - normal * (swell * bend * 0.63f) + axis * (0.071f * swell);
+                    Vector3 spine = root + span * u + normal * (swell * bend);
+                    Vector3 middle = spine - normal * (swell * bend * 0.63f) + span * (0.071f * swell);
                     Vector3 leftSide = middle - wing * swell;
                     Vector3 rightSide = middle + wing * (swell * 0.87f);
                     for (int face = 0; face < 2; face++)
@@ -3601,7 +3600,7 @@ namespace Valrerex
                 if (kind == "Guardian")
                     for (int i = 0, c = 4; i < c; i++)
                     {
-                        Vector3 rib = Radial(Mathf.PI * 2f * i / c + t * 4f);
+                        Vector3 rib = Radial(Tau * i / c + t * 4f);
                         Shard(p + rib * 0.135f, axis * 0.24f + rib * 0.18f, 0.023f, hue, 1.65f);
                     }
                 if (detail > 0f)
@@ -3616,13 +3615,13 @@ namespace Valrerex
                             0.013f * (1f - y), mote % 3 == 0 ? hot : hue, 1.7f);
                     }
                 }
-                // A healing glow fades in at the target while the cast travels.
+                // A healing glow at the target fades out as the cast travels.
                 if (healing) Glow(to + Vector3.up * 0.15f, 0.46f, hue, 0.4f * (1f - t));
                 if (kind == "Transfer")
                 {
                     for (int j = 0; j < 3; j++)
                     {
-                        Vector3 rib = Radial(j * Mathf.PI * 2f / 3f + t * 4f);
+                        Vector3 rib = Radial(j * Tau / 3f + t * 4f);
                         Plume(p - axis * 0.28f, p + rib * 0.11f, p + axis * 0.07f, 0.031f,
                             j == 0 ? hot : hue, 1f);
                     }
@@ -3720,7 +3719,7 @@ namespace Valrerex
                         }
                         // Water rises and falls back; other kinds keep climbing.
                         bool riseFall = kind == "Water";
-                        Vector3 prevWater = to;
+                        Vector3 previous = to;
                         for (int i = 1; i <= 12; i++)
                         {
                             float u = i / 12f;
@@ -3735,11 +3734,11 @@ namespace Valrerex
                                 Vector3.up * (lift + 0.22f * t) + axis * ((prong - 1) * 0.14f * distance +
                                     0.05f * Mathf.Sin(7f * distance + t * 6f));
                             float radius = (0.011f + 0.055f * Mathf.Sin(Mathf.PI * u)) * fade;
-                            Stem(prevWater, p, radius, radius * 0.75f, prong == 0 ? hot : hue,
+                            Stem(previous, p, radius, radius * 0.75f, prong == 0 ? hot : hue,
                                 1.7f * fade, 0.48f * fade);
-                            prevWater = p;
+                            previous = p;
                         }
-                        Glow(prevWater, 0.064f * fade, hot, 1.3f * fade);
+                        Glow(previous, 0.064f * fade, hot, 1.3f * fade);
                     }
                 }
             }
@@ -3811,7 +3810,7 @@ namespace Valrerex
                     for (int i = 0; i <= 24; i++)
                     {
                         float u = i / 24f;
-                        float turn = (arm + u * 0.94f) * Mathf.PI * 2f / 3f + t * 4f;
+                        float turn = (arm + u * 0.94f) * Tau / 3f + t * 4f;
                         Vector3 p = to + Vector3.right * (Mathf.Cos(turn) *
                             (0.16f + 0.052f * Mathf.Sin(turn * 5f + t * 6f)) * energy) +
                             Vector3.up * (Mathf.Sin(turn) * 0.69f + 0.18f) +
@@ -3861,7 +3860,7 @@ namespace Valrerex
                 float fill = drain ? 1f - t : t;
                 for (int strand = 0, count = detail <= 0f ? 3 : mend ? 4 : 6; strand < count; strand++)
                 {
-                    float angle = Mathf.PI * 2f * strand / count + fill * (surge ? 0.45f : 2.5f);
+                    float angle = Tau * strand / count + fill * (surge ? 0.45f : 2.5f);
                     Vector3 ring = Around(angle);
                     Vector3 low = to + ring * (drain ? 0.54f : 0.32f) + Vector3.up * -0.28f;
                     Vector3 high = to + Around(angle + 0.87f) * (surge ? 0.42f : 0.075f) +
@@ -3884,7 +3883,7 @@ namespace Valrerex
             private void Fracture(float t)
             {
                 float expand = 1f - Mathf.Pow(1f - t, 3f);
-                float a = 1f - t;
+                float fade = 1f - t;
                 for (int shard = 0; shard < (detail <= 0f ? 4 : 8); shard++)
                 {
                     Vector3 ring = Around(shard * 2.4f);
@@ -3892,10 +3891,10 @@ namespace Valrerex
                     Vector3 tip = root + ring * (0.19f * expand) +
                                   Around(shard * 2.4f + 1.57f) * 0.084f;
                     Vector3 high = root + ring * ((0.33f + 0.17f * Noise(shard)) * expand);
-                    Stem(root, tip, 0.036f * a, 0.024f * a, hue, 1.8f * a);
-                    Stem(tip, high, 0.024f * a, 0.002f, hot, 1.5f * a);
+                    Stem(root, tip, 0.036f * fade, 0.024f * fade, hue, 1.8f * fade);
+                    Stem(tip, high, 0.024f * fade, 0.002f, hot, 1.5f * fade);
                     Shard(high + Vector3.up * (Mathf.Sin(Mathf.PI * t) * (0.14f + 0.27f * Noise(shard + 2))),
-                        ring * 0.13f * a, 0.044f * a, hue, a);
+                        ring * 0.13f * fade, 0.044f * fade, hue, fade);
                 }
             }
 
@@ -3930,7 +3929,7 @@ namespace Valrerex
                         for (int i = 0; i <= 14; i++)
                         {
                             float u = i / 14f;
-                            float a = strand * Mathf.PI * 2f / 3f + t * 4f + u * 2.5f;
+                            float a = strand * Tau / 3f + t * 4f + u * 2.5f;
                             Vector3 p = to + Vector3.up * (-0.29f + 0.66f * t + 0.32f * u) +
                                 Around(a) * (0.19f + 0.09f * Mathf.Sin(Mathf.PI * u));
                             if (i > 0) Stem(prev, p, 0.018f * Mathf.Sin(Mathf.PI * u), 0.015f * Mathf.Sin(Mathf.PI * u),
@@ -3945,7 +3944,7 @@ namespace Valrerex
                 if (kind == "Shelter")
                     for (int i = 0, count = detail > 0f ? 8 : 4; i < count; i++)
                     {
-                        Vector3 radial = Around(i * Mathf.PI * 2f / count + 0.33f * t);
+                        Vector3 radial = Around(i * Tau / count + 0.33f * t);
                         Vector3 Rib(float s) => to + radial * (0.43f * Mathf.Cos(s * 1.46f)) +
                             Vector3.up * (0.78f * Mathf.Sin(s * 1.46f) - 0.31f);
                         Vector3 prev = Rib(0);
@@ -3962,14 +3961,14 @@ namespace Valrerex
                 if (!contact && kind == "Earth")
                     for (int shard = 0; shard < 5; shard++)
                     {
-                        Vector3 ring = Around(shard * Mathf.PI * 2f / 5f);
+                        Vector3 ring = Around(shard * Tau / 5f);
                         Shard(to + ring * 0.24f + Vector3.up * (0.09f * power),
                             (0.4f * Vector3.up + 0.14f * ring) * (1f - t), 0.065f * (1f - t), hue, 1.2f);
                     }
                 if (kind == "Freeze")
                     for (int shard = 0; shard < 6; shard++)
                     {
-                        Vector3 direction = (Around(shard * Mathf.PI * 2f / 6f) +
+                        Vector3 direction = (Around(shard * Tau / 6f) +
                             Vector3.up * (0.32f + Noise(shard))).normalized;
                         Shard(to + direction * (0.12f + power * 0.22f), direction * 0.31f * (1f - t),
                             0.043f * (1f - t), hue, 1.8f);
