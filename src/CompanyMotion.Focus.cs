@@ -23,7 +23,7 @@ namespace Valrerex
 			if (!lit) return;
 			// Clamping the scale to at least 0.001 keeps offsets scaled with the miniature and
 			// keeps a zero or mirrored scale from collapsing or flipping them.
-			float scene=Mathf.Max(0.001f,Mathf.Abs(transform.lossyScale.y)),active=energyState.x;
+			float scale=Mathf.Max(0.001f,Mathf.Abs(transform.lossyScale.y)),active=energyState.x;
 			// The effect fades out as StormFall goes from 0.05 to 0.68. For example, a StormFall
 			// of 0.365 gives 0.5 after InverseLerp and SmoothStep, so intro is 0.5.
 			float intro=1f-Mathf.SmoothStep(0f,1f,Mathf.InverseLerp(0.05f,0.68f,focusOwner.StormFall));
@@ -31,13 +31,13 @@ namespace Valrerex
 			// Hover shrinks as energy builds: with active at 0 it is 0.039, and with active at 1
 			// it is about 0.0094.
 			float hover=(1f-0.76f*active)*0.039f;
-			Vector3 charge=Palm(5)+transform.forward*(scene*(frost?0.044f:0.012f+active*0.023f))+Vector3.up*((frost?0.009f:hover)*scene);
+			Vector3 charge=Palm(5)+transform.forward*(scale*(frost?0.044f:0.012f+active*0.023f))+Vector3.up*((frost?0.009f:hover)*scale);
 			// Frost puts the second centre 0.416 along the carried staff's local up axis, and
 			// other roles put it above Palm(11).
 			Vector3 staff=frost?carriedStaff.TransformPoint(0f,0.416f,0f):Palm(11)+
-				(transform.forward*0.012f+Vector3.up*0.039f)*scene;
-			focusState.SetVector(CentreA,new Vector4(charge.x,charge.y,charge.z,scene));
-			focusState.SetVector(CentreB,new Vector4(staff.x,staff.y,staff.z,scene));
+				(transform.forward*0.012f+Vector3.up*0.039f)*scale;
+			focusState.SetVector(CentreA,new Vector4(charge.x,charge.y,charge.z,scale));
+			focusState.SetVector(CentreB,new Vector4(staff.x,staff.y,staff.z,scale));
 			focusState.SetMatrix(Tilt,Matrix4x4.Rotate(frost?carriedStaff.rotation:transform.rotation));
 			// The four channels hold energy, faded opacity, leaf rate and a per-unit seed of Id
 			// times 0.677.
@@ -124,19 +124,19 @@ namespace Valrerex
 			float c=Mathf.SmoothStep(0f,1f,step);
 			float phase=c*Mathf.PI*2f;float cycle=Mathf.Sin(phase),falling=Mathf.Sin(c*Mathf.PI);
 			float breath=Mathf.Sin(t*1.83f),drag=Mathf.Sin(t*0.94f+0.6f);
-			float magic=1f-action;
+			float idle=1f-action;
 			float push=Ramp(0.06f,0.32f,c)*(1f-Ramp(0.32f,0.51f,c));
 			float finishing=Ramp(0.55f,0.8f,c)*(1f-Ramp(0.8f,1f,c));
 			float surge=push+finishing;
 			bones[0].localPosition=pelvis+new Vector3(
-				0.01f*drag*magic+0.018f*cycle,
+				0.01f*drag*idle+0.018f*cycle,
 				-0.038f-0.015f*action+0.004f*breath-0.075f*surge+0.009f*falling-0.021f*hurt-0.24f*down,
-				-0.012f*magic-0.022f*hurt+0.021f*finishing);			Rotate(0,3f+action+16f*down,-12f+4f*action-9f*push+32f*finishing,
-				2f*drag*magic+13f*down);
-			Rotate(1,3f+0.8f*breath*magic-8f*hurt+12f*down,
+				-0.012f*idle-0.022f*hurt+0.021f*finishing);			Rotate(0,3f+action+16f*down,-12f+4f*action-9f*push+32f*finishing,
+				2f*drag*idle+13f*down);
+			Rotate(1,3f+0.8f*breath*idle-8f*hurt+12f*down,
 				23f+7f*action+8f*push-29f*finishing+6f*hurt,2f*cycle+6f*hurt);
-			Rotate(2,-4f-0.7f*breath*magic+7f*hurt+9f*load,
-				-16f+magic*(4f*cycle+4f*Mathf.Sin(t*0.8f)),-4f*action-3f*hurt);
+			Rotate(2,-4f-0.7f*breath*idle+7f*hurt+9f*load,
+				-16f+idle*(4f*cycle+4f*Mathf.Sin(t*0.8f)),-4f*action-3f*hurt);
 			SpecialistSteps(c,down,0.133f,0.0785f);
 			Rotate(15,2f*breath-7f*falling+4f*hurt,3f*cycle,2f*drag);
 			Rotate(16,3f*Mathf.Sin(t*1.83f-0.55f)-11f*falling-5f*kick,
@@ -199,8 +199,7 @@ namespace Valrerex
 		{
 			get
 			{
-				float warden=role==Craft.Warden?0.185f:0.382f;
-				return warden+extraReach;
+				return (role==Craft.Warden?0.185f:0.382f)+extraReach;
 			}
 		}
 		internal float MeasureContact(float span,Miniature defender)

@@ -15,8 +15,8 @@ public sealed partial class CompanyMotion:MonoBehaviour {
  /// swing 0.4 gives 0.4. reload is 1 only while Reloading and pose stays under .01, so aiming
  /// cancels reload motion. shin lowers the body: for the sniper at full pose it is .035+.078=.113.
  /// </summary>
- void MarksmanPose(float t,float step,float walk,float swing,float recoil,float sink){var maker=unitName=="Archer";var vespera=unitName=="Vespera the Deadeye";var rowan=unitName=="Rowan the Sniper";var pose=Mathf.Max(Aim,Mathf.Clamp01(Mathf.Max(-2f*swing,swing)));float rise=swing>0f?swing:0f;float reload=Reloading&&pose<.01f?1f:0f;float shin=(rowan?.035f:0f)+(rowan||vespera?.078f:.023f)*pose;
-  if(maker)ArcherBody(t,step,pose,recoil,sink);else if(rowan||vespera)ScoutBody(t,step,pose,recoil,sink,reload,rowan);
+ void MarksmanPose(float t,float step,float walk,float swing,float recoil,float sink){var archer=unitName=="Archer";var vespera=unitName=="Vespera the Deadeye";var rowan=unitName=="Rowan the Sniper";var pose=Mathf.Max(Aim,Mathf.Clamp01(Mathf.Max(-2f*swing,swing)));float rise=swing>0f?swing:0f;float reload=Reloading&&pose<.01f?1f:0f;float shin=(rowan?.035f:0f)+(rowan||vespera?.078f:.023f)*pose;
+  if(archer)ArcherBody(t,step,pose,recoil,sink);else if(rowan||vespera)ScoutBody(t,step,pose,recoil,sink,reload,rowan);
   else if(unitName=="Musketeer")MusketeerBody(t,step,pose,recoil,sink,reload,rise);
   else{
    // Offsets from the cached pelvis rest position, so repeated frames do not accumulate drift.
@@ -31,19 +31,19 @@ public sealed partial class CompanyMotion:MonoBehaviour {
     Rotate(b,0,0,0);Rotate(b+1,0,0,0);Rotate(b+2,0,0,0);
     Rotate(b+3,22*side-11*pose-32*sink,0,0); Rotate(b+4,22*Mathf.Max(0f,-side)+22*pose+72*sink,0,0); Rotate(b+5,-12*side-14*pose,0,0);}
    Rotate(15,3*walk+2*Mathf.Sin(t*2),0,0);Rotate(16,5*walk+3*Mathf.Sin(t*2-.5f)-5*rise,0,0);}
-  Vector3 heldPose=maker?new Vector3(-.121f,.630f+.150f*pose,.190f+.11f*pose):new Vector3(.085f,.669f+(.128f+(rowan?.023f:0f))*pose,.157f);
+  Vector3 heldPose=archer?new Vector3(-.121f,.630f+.150f*pose,.190f+.11f*pose):new Vector3(.085f,.669f+(.128f+(rowan?.023f:0f))*pose,.157f);
   // Shifts the held point down by shin and sink so the weapon follows the lowered body.
   heldPose+=Vector3.up*(-shin-.22f*sink+.006f*Mathf.Sin(t*2))+Vector3.back*(rise*.032f);weapon.localPosition=heldPose;
-  weapon.localRotation=Quaternion.Euler(maker?3+22*sink:12*(1-pose)-4*rise+32*sink,maker?-51:-32*(1-pose)-3,maker?18*(1-pose):4*(1-pose));
+  weapon.localRotation=Quaternion.Euler(archer?3+22*sink:12*(1-pose)-4*rise+32*sink,archer?-51:-32*(1-pose)-3,archer?18*(1-pose):4*(1-pose));
   // The fulcrum offset is applied in the weapon's rotated frame, so for non-Archers the left hand
   // follows the weapon's tilt.
-  var fulcrum=maker?heldPose:heldPose+weapon.localRotation*new Vector3(-.009f,-.027f,.132f);Reach(3,fulcrum,new Vector3(-1,-.8f,0));
+  var fulcrum=archer?heldPose:heldPose+weapon.localRotation*new Vector3(-.009f,-.027f,.132f);Reach(3,fulcrum,new Vector3(-1,-.8f,0));
   // The Archer's draw hand lerps from behind the grip toward a fixed draw point as pose goes 0 to
   // 1. Other units slide along the weapon's z axis only while reload is 1.
-  var drawn=maker?Vector3.Lerp(heldPose+weapon.localRotation*new Vector3(0,.008f,-.235f),new Vector3(.136f,.845f-shin,.150f),pose):heldPose+weapon.localRotation*new Vector3(.016f,-.018f,reload*(.065f+.030f*Mathf.Sin(5*t)));
+  var drawn=archer?Vector3.Lerp(heldPose+weapon.localRotation*new Vector3(0,.008f,-.235f),new Vector3(.136f,.845f-shin,.150f),pose):heldPose+weapon.localRotation*new Vector3(.016f,-.018f,reload*(.065f+.030f*Mathf.Sin(5*t)));
   Reach(9,drawn,new Vector3(1,-.65f,-.2f));
   // Runs after both Reach calls so the bow sees the final draw-hand position.
-  if(maker)BowDraw(drawn,rise);
+  if(archer)BowDraw(drawn,rise);
  }
  /// <summary>
  /// Falls back to shield when guard is unassigned or destroyed.
@@ -108,7 +108,7 @@ public sealed partial class CompanyMotion:MonoBehaviour {
      Vector3 nearUp=Vector3.Dot(shaft,rigidGripProp.up)<0?-rigidGripProp.up:rigidGripProp.up;
      Quaternion before=rigidGripProp.rotation;rightGrip.transform.rotation=Quaternion.Slerp(Quaternion.identity,Quaternion.FromToRotation(shaft,nearUp),.79f)*rightGrip.transform.rotation;
      rigidGripProp.rotation=before;}
-    // rigid block: translate the same weapon so its palm contact stays aligned with the hand
+    // Translates the prop so its palm contact stays aligned with the hand.
     rigidGripProp.position+=rightGrip.GripCenter-rigidGripProp.TransformPoint(rigidPropContact);}
    // Runs after the prop has been placed.
    if(Tracking)MeetGuard();

@@ -96,8 +96,8 @@ namespace Valrerex {
         private void ArcherBody(float t, float step, float action, float recoil, float down) {
             // g and draw are zero while StrikePhase is negative. Otherwise each is a rising Ramp
             // times one minus a later Ramp, so each forms a window across the strike phase.
-            float warp = StrikePhase; float g = warp < 0 ? 0 : Ramp(.34f, .42f, warp) * (1 - Ramp(.42f, .74f, warp));
-            float draw = warp < 0 ? 0 : Ramp(.43f, .61f, warp) * (1 - Ramp(.61f, 1, warp));
+            float strike = StrikePhase; float g = strike < 0 ? 0 : Ramp(.34f, .42f, strike) * (1 - Ramp(.42f, .74f, strike));
+            float draw = strike < 0 ? 0 : Ramp(.43f, .61f, strike) * (1 - Ramp(.61f, 1, strike));
             // plant is the sine of the smoothed stride angle, completing one full cycle between -1
             // and 1 per stride.
             float a = 2 * Mathf.PI * Mathf.SmoothStep(0, 1, step); float plant = Mathf.Sin(a);
@@ -127,24 +127,24 @@ namespace Valrerex {
         }
 
         private void BastionPose(float t, float step, float swing, float recoil, float arrival, float fall) {
-            float warp = StrikePhase, sink = fall * fall;
+            float strike = StrikePhase, sink = fall * fall;
             // With StrikePhase negative, the weights come from swing instead. For example, swing
             // −.25 gives windup .5 and cut 0, and swing .4 gives windup 0 and cut .4.
-            float windup = warp < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0f, .34f, warp) * (1 - Ramp(.35f, .55f, warp));
-            float cut = warp < 0 ? Mathf.Max(0, swing) : Ramp(.34f, .55f, warp) * (1 - Ramp(.6f, 1f, warp));
-            float recovery = warp < 0 ? 0 : Ramp(.54f, .66f, warp) * (1 - Ramp(.66f, .96f, warp));
-            float f = warp < 0 ? windup : Ramp(0f, .32f, warp) * (1 - Ramp(.39f, .55f, warp));
-            float guardArrival = Mathf.Sin(t * 1.85f);
+            float windup = strike < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0f, .34f, strike) * (1 - Ramp(.35f, .55f, strike));
+            float cut = strike < 0 ? Mathf.Max(0, swing) : Ramp(.34f, .55f, strike) * (1 - Ramp(.6f, 1f, strike));
+            float recovery = strike < 0 ? 0 : Ramp(.54f, .66f, strike) * (1 - Ramp(.66f, .96f, strike));
+            float f = strike < 0 ? windup : Ramp(0f, .32f, strike) * (1 - Ramp(.39f, .55f, strike));
+            float sway = Mathf.Sin(t * 1.85f);
             float a = 2 * Mathf.PI * Mathf.SmoothStep(0, 1, step); float plant = Mathf.Sin(a);
             float braceLift = recoil * (1 - .7f * cut);
             float tuck = Mathf.Clamp01(swing);
-            bones[0].localPosition = pelvis + new Vector3(.016f * plant + .017f * windup - .016f * cut, -0.039f + .003f * guardArrival + .007f * plant * plant - .012f * windup - .034f * cut - .24f * sink - .07f * (1 - arrival), -.014f * windup + .012f * cut - .018f * braceLift);
+            bones[0].localPosition = pelvis + new Vector3(.016f * plant + .017f * windup - .016f * cut, -0.039f + .003f * sway + .007f * plant * plant - .012f * windup - .034f * cut - .24f * sink - .07f * (1 - arrival), -.014f * windup + .012f * cut - .018f * braceLift);
             Rotate(0, 3 + 5 * cut + 20 * sink, 5 + 6 * plant + 9 * windup - 12 * cut, 15 * sink);
-            Rotate(1, 2 + guardArrival - 7 * windup + 11 * cut + 4 * recovery - 7 * braceLift, 7 - 9 * plant + 18 * windup - 23 * cut - 6 * recovery, 4 * braceLift);
-            Rotate(2, -4 - guardArrival + 4 * windup - 9 * cut, -10 - 24 * windup + 25 * cut + 4 * recovery, 0);
+            Rotate(1, 2 + sway - 7 * windup + 11 * cut + 4 * recovery - 7 * braceLift, 7 - 9 * plant + 18 * windup - 23 * cut - 6 * recovery, 4 * braceLift);
+            Rotate(2, -4 - sway + 4 * windup - 9 * cut, -10 - 24 * windup + 25 * cut + 4 * recovery, 0);
             Rotate(15, -2 - 5 * braceLift, 4 + 4 * cut, 1);
             Rotate(16, -6 * windup, -3 - 8 * windup + 8 * cut, 9 * windup);
-            Rotate(3, -19 - 4 * plant - 13 * braceLift + 14 * cut, -8, 17); Rotate(4, -49 + 2 * guardArrival - 9 * braceLift + 5 * cut, 0, 0);
+            Rotate(3, -19 - 4 * plant - 13 * braceLift + 14 * cut, -8, 17); Rotate(4, -49 + 2 * sway - 9 * braceLift + 5 * cut, 0, 0);
             // Bone 5's world rotation is the wanted guard orientation times the inverse of
             // guard.localRotation.
             bones[5].rotation = transform.rotation * Quaternion.Euler(-6 - 10 * braceLift, 14 + 14 * braceLift - 10 * cut, -5) * Quaternion.Inverse(guard.localRotation);
@@ -152,8 +152,8 @@ namespace Valrerex {
             // left grip's centre.
             if (leftGrip) guard.position += leftGrip.GripCenter - guard.TransformPoint(new Vector3(0, .024f, -.039f));
             Rotate(9, -15 + 4 * plant - 59 * windup - 48 * cut + 16 * recovery, -9 + 11 * windup - 15 * cut, -9 - 14 * windup);
-            Rotate(10, -60 + 2 * guardArrival - 18 * windup + 39 * cut - 4 * recovery, 0, 0);
-            Quaternion head = Quaternion.Euler(6 + 2 * guardArrival - 51 * f + 76 * cut + 24 * recovery, -9 + 15 * windup - 12 * cut - 9 * recovery, -28 + 12 * windup + 26 * cut);
+            Rotate(10, -60 + 2 * sway - 18 * windup + 39 * cut - 4 * recovery, 0, 0);
+            Quaternion head = Quaternion.Euler(6 + 2 * sway - 51 * f + 76 * cut + 24 * recovery, -9 + 15 * windup - 12 * cut - 9 * recovery, -28 + 12 * windup + 26 * cut);
             // Bone 11 follows the same pattern as bone 5, so the mace takes the head orientation.
             bones[11].rotation = transform.rotation * head * Quaternion.Inverse(mace.localRotation);
             for (int i = 0; i < 2; i++) {
@@ -340,10 +340,10 @@ namespace Valrerex {
         private void FrontPose(float t, float step, float swing, float recoil, float arrival, float fall) {
             bool kaelen = unitName == "Kaelen the Conqueror", primal = unitName == "Primal Warrior";
             bool valen = unitName == "Valen the Bezerker", shieldbearer = unitName == "Shieldbearer";
-            float warp = StrikePhase, sink = fall * fall;
-            float windup = warp < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0f, .32f, warp) * (1 - Ramp(.34f, .54f, warp));
-            float cut = warp < 0 ? Mathf.Clamp01(swing) : Ramp(.32f, .55f, warp) * (1 - Ramp(.59f, .97f, warp));
-            float recovery = warp < 0 ? 0 : Ramp(.54f, .68f, warp) * (1 - Ramp(.68f, 1f, warp));
+            float strike = StrikePhase, sink = fall * fall;
+            float windup = strike < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0f, .32f, strike) * (1 - Ramp(.34f, .54f, strike));
+            float cut = strike < 0 ? Mathf.Clamp01(swing) : Ramp(.32f, .55f, strike) * (1 - Ramp(.59f, .97f, strike));
+            float recovery = strike < 0 ? 0 : Ramp(.54f, .68f, strike) * (1 - Ramp(.68f, 1f, strike));
             // receipt is a half sine over .68 s after signalAt: it peaks at .34 s and is 0 before
             // signalAt and after .68 s.
             float receipt = Mathf.Sin(Mathf.PI * Mathf.Clamp01((Time.time - signalAt) / .68f));
@@ -383,42 +383,42 @@ namespace Valrerex {
                 Rotate(9, -18 + 8 * plant - (valen ? 72f : 49f) * windup - 48 * cut - 85 * receipt, -7 + 13 * windup - 14 * cut, -11 - 10 * windup);
                 Rotate(10, -53 - 14 * windup + 33 * cut + sway + 18 * receipt, 0, 0); Rotate(11, 4 + 37 * cut + 14 * recovery + 42 * sink, -4, -4);
             }
-            // hip sets the foot height and track sets the sideways foot spacing per unit.
-            float hip = primal ? .086f : valen ? .083f : shieldbearer ? .085f : kaelen ? .0755f : .079f, track = primal ? .2f : valen ? .165f : .134f;
+            // footHeight sets the foot height and track sets the sideways foot spacing per unit.
+            float footHeight = primal ? .086f : valen ? .083f : shieldbearer ? .085f : kaelen ? .0755f : .079f, track = primal ? .2f : valen ? .165f : .134f;
             for (int i = 0; i < 2; i++) {
                 int upper = 6 + 6 * i; float o = i == 0 ? 1 : -1; float l = Mathf.Max(0, -o * plant);
                 float pin = o * (.065f - .098f * (1 - Mathf.Cos(a))) + .046f * windup - (o < 0 ? .12f : .024f) * cut;
                 Rotate(upper, -24 * sink, 0, 0); Rotate(upper + 1, 52 * sink, 0, 0); Rotate(upper + 2, -22 * sink, 0, 0);
-                SolveBoot(upper, o, transform.TransformPoint(new Vector3(-o * track, hip + .062f * l, pin)), l, sink);
+                SolveBoot(upper, o, transform.TransformPoint(new Vector3(-o * track, footHeight + .062f * l, pin)), l, sink);
             }
         }
 
         private void WingPose(float t, float step, float swing, float recoil, float arrival, float fall) {
             bool healer = unitName == "Healer";
-            float warp = StrikePhase, sink = fall * fall;
+            float strike = StrikePhase, sink = fall * fall;
             // rise is 0 at both ends of the stride and 1 at its middle.
             float rise = Mathf.Pow(Mathf.Sin(Mathf.PI * step), 2);
-            float bracedCut = warp < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0, .17f, warp) * (1 - Ramp(.18f, .33f, warp));
-            float receipt = warp < 0 ? Mathf.Clamp01(swing) : Ramp(.17f, .34f, warp) * (1 - Ramp(.46f, .97f, warp));
+            float windup = strike < 0 ? Mathf.Clamp01(-2 * swing) : Ramp(0, .17f, strike) * (1 - Ramp(.18f, .33f, strike));
+            float cut = strike < 0 ? Mathf.Clamp01(swing) : Ramp(.17f, .34f, strike) * (1 - Ramp(.46f, .97f, strike));
             // The healer's flow runs about four times faster. coast scales both arm targets.
             float flow = t * (healer ? 13 : 3.3f); float sway = Mathf.Sin(t * 2.25f), settle = Mathf.Sin(flow - .65f); float coast = healer ? .77f : 1.08f;
-            bones[0].localPosition = pelvis + new Vector3(.009f * sway, .105f + .018f * sway + .012f * settle + .03f * rise + .033f * bracedCut - .015f * recoil - .055f * (1 - arrival) - .09f * sink, 0);
-            Rotate(0, 12 * rise + 5 * receipt + 18 * sink, 4 * sway, 2 * settle);
-            Rotate(1, 2 * sway - 8 * bracedCut + 6 * receipt - 13 * recoil, -10 + 22 * receipt - 9 * bracedCut, 5 * recoil);
-            Rotate(2, -4 - 8 * rise - 3 * receipt + 5 * recoil, 9 - 21 * receipt + 7 * bracedCut, -2 * settle);
-            PoseArm(3, -1, coast * Vector3.Lerp(new Vector3(-.065f, -.126f + .01f * sway + .11f * bracedCut, .104f), new Vector3(.01f, healer ? .015f : .075f, .225f), receipt), .7f, 22, sink);
-            PoseArm(9, 1, coast * new Vector3(.097f, -.104f + .013f * settle + .041f * bracedCut, .11f - .03f * rise), .56f, 10, sink);
+            bones[0].localPosition = pelvis + new Vector3(.009f * sway, .105f + .018f * sway + .012f * settle + .03f * rise + .033f * windup - .015f * recoil - .055f * (1 - arrival) - .09f * sink, 0);
+            Rotate(0, 12 * rise + 5 * cut + 18 * sink, 4 * sway, 2 * settle);
+            Rotate(1, 2 * sway - 8 * windup + 6 * cut - 13 * recoil, -10 + 22 * cut - 9 * windup, 5 * recoil);
+            Rotate(2, -4 - 8 * rise - 3 * cut + 5 * recoil, 9 - 21 * cut + 7 * windup, -2 * settle);
+            PoseArm(3, -1, coast * Vector3.Lerp(new Vector3(-.065f, -.126f + .01f * sway + .11f * windup, .104f), new Vector3(.01f, healer ? .015f : .075f, .225f), cut), .7f, 22, sink);
+            PoseArm(9, 1, coast * new Vector3(.097f, -.104f + .013f * settle + .041f * windup, .11f - .03f * rise), .56f, 10, sink);
             for (int i = 0; i < 2; i++) {
                 int s = 6 + i * 6; float sign = i * 2 - 1;
                 Rotate(s, -12 + sign * 10 + 16 * rise + 4 * sway - 15 * sink, 0, sign * 5);
                 Rotate(s + 1, 22 - sign * 9 + 18 * rise + 4 * settle + 19 * sink, 0, 0);
                 Rotate(s + 2, 12 - 6 * rise + 3 * sway, 0, 0);
-                float sweep = (healer ? 23 : 16) * Mathf.Sin(flow) + 13 * rise + 18 * bracedCut - 9 * receipt + 21 * recoil + 25 * sink;
+                float sweep = (healer ? 23 : 16) * Mathf.Sin(flow) + 13 * rise + 18 * windup - 9 * cut + 21 * recoil + 25 * sink;
                 // Healers drive bones 15 and 16 here; other winged units drive riderBones 1 and 2.
                 if (healer) Rotate(15 + i, 0, sign * sweep, 0); else riderBones[i + 1].localRotation = Quaternion.Euler(0, sign * sweep, 0);
             }
             if (carriedStaff && rightGrip) {
-                carriedStaff.rotation = transform.rotation * Quaternion.Euler(5 + 12 * rise - 7 * bracedCut + 8 * receipt, 0, -6 + sway);
+                carriedStaff.rotation = transform.rotation * Quaternion.Euler(5 + 12 * rise - 7 * windup + 8 * cut, 0, -6 + sway);
                 // Translation after rotation places the staff's shaft point on the right grip.
                 carriedStaff.position += rightGrip.GripCenter - carriedStaff.TransformPoint(staffShaftCenter);
             }
