@@ -15,8 +15,8 @@ namespace Valrerex {
         /// <summary>
         /// A full turn in radians, used wherever an angle is split evenly around a circle.
         /// </summary>
-        private const float TauSpell = 6.2831855f;
-        private BattleDirector d;
+        private const float Tau = 6.2831855f;
+        private BattleDirector director;
         private BattleEffects sound;
         private Mesh mesh;
         private Material silk;
@@ -43,7 +43,7 @@ namespace Valrerex {
         /// Element last shown on each of the 98 tiles of the 14 by 7 board. Persistent compares
         /// against it so that only tiles whose element changed fire a cue.
         /// </summary>
-        private readonly string[] paving = new string[98];
+        private readonly string[] paving = new string[Battle.Area];
         /// <summary>
         /// Start at -1 so the first comparison in Persistent differs from any non-negative revision
         /// and both caches fill.
@@ -75,7 +75,7 @@ namespace Valrerex {
         /// Hands registered by TrackSky, each with a fixed phase for its orbit. SkyHands removes an
         /// entry once either transform is destroyed.
         /// </summary>
-        private readonly System.Collections.Generic.List<(CosmicRig rig, string trait, Transform left, Transform right, float phase)> skyHands = new System.Collections.Generic.List<(CosmicRig rig, string trait, Transform left, Transform right, float phase)>();
+        private readonly System.Collections.Generic.List<(CosmicRig rig, string bank, Transform left, Transform right, float phase)> skyHands = new System.Collections.Generic.List<(CosmicRig rig, string bank, Transform left, Transform right, float phase)>();
         /// <summary>
         /// The four element keys. They pick which tile changes get a cue, and let the card tested
         /// in Member count as a member of any element.
@@ -113,7 +113,7 @@ namespace Valrerex {
         /// Per-tile flags for the hovered Marksman reach, cleared and refilled each frame it is
         /// shown.
         /// </summary>
-        private readonly bool[] range = new bool[98];
+        private readonly bool[] range = new bool[Battle.Area];
         /// <summary>
         /// Per-side trait counts, indexed by team 0 and 1, refreshed from the match only when
         /// TraitRevision changes.
@@ -161,7 +161,7 @@ namespace Valrerex {
         /// Maps a spell name to a hex ink and a drawing-style keyword. Unknown names get a fallback
         /// ink and a null style; the null makes DrawSpell decline, so Draw uses its generic path.
         /// </summary>
-        private static (string ink, string att) SpellStyle(string name) {
+        private static (string ink, string style) SpellStyle(string name) {
             switch (name) {
                 case "Assembly Protocol": return ("79BCFF", "search");
                 case "Astral Revelation": return ("82B6FF", "draw");
@@ -229,14 +229,14 @@ namespace Valrerex {
         /// and returns true.
         /// </summary>
         private bool DrawSpell(Cue q, float t) {
-            string name = SpellStyle(q.k).att; if (name == null) return false;
+            string style = SpellStyle(q.k).style; if (style == null) return false;
             // u eases out cubically, pop fades in over the first 1/14 of life and out over the
             // last third, and velocity peaks at mid-life. At t = 0.5, u is 0.875 and pop is 1; at
             // t = 0.9, pop falls to 0.3.
             float u = 1f - Mathf.Pow(1f - t, 3f), pop = Mathf.Clamp01(t * 14f) * Mathf.Clamp01((1f - t) * 3f), velocity = Mathf.Sin(Mathf.PI * t);
             // A judgement cue flagged as loss, which SpellCue sets from friendly, takes the
             // Support color instead of its own.
-            Color ink = Tint(name == "judgement" && q.loss ? "Support" : q.k, pop), white = new Color(1, .93f, .76f, pop);
+            Color ink = Tint(style == "judgement" && q.loss ? "Support" : q.k, pop), white = new Color(1, .93f, .76f, pop);
             // One bent ribbon from a to b, bowed by bend at its middle. In rich mode a thin warm
             // core runs along it at about a quarter width.
             void Stream(Vector3 a, Vector3 b, Vector3 bend, float width) {
@@ -244,91 +244,90 @@ namespace Valrerex {
                 Silk(a, m, m + up * .05f, b, width, ink);
                 if (rich) Silk(a, m + right * .014f, m, b, width * .26f, white);
             }
-            // Both ends are lifted 0.48 and pulled 0.3 toward the camera. src is built from q.b
-            // and impact from q.a.
-            Vector3 src = q.b + up * .48f - eye * .3f, impact = q.a + up * .48f - eye * .3f;
-            if (name == "horizon") {
-                GravityWell(impact, t, -1, new Color(.27f, .76f, 1f, pop));
-                Vector3 toward = impact - src;
+            // Both ends are lifted 0.48 and pulled 0.3 toward the camera. target is built from q.b
+            // and origin from q.a.
+            Vector3 target = q.b + up * .48f - eye * .3f, origin = q.a + up * .48f - eye * .3f;
+            if (style == "horizon") {
+                GravityWell(origin, t, -1, new Color(.27f, .76f, 1f, pop));
                 // The second well is drawn only when the two points are more than 0.1 apart, so a
                 // single-point cue shows one well.
-                if (toward.sqrMagnitude > .01f) GravityWell(src, t, 1, new Color(1, .36f, .08f, pop));
+                if ((origin - target).sqrMagnitude > .01f) GravityWell(target, t, 1, new Color(1, .36f, .08f, pop));
                 return true;
             }
             // Peak cues of these three styles fall from above instead of using their switch case.
-            if (q.peak && (name == "meteor" || name == "needle" || name == "spark")) {
+            if (q.peak && (style == "meteor" || style == "needle" || style == "spark")) {
                 // The fall finishes at t = 0.375; for a 0.48 s impact that is 0.18 s.
                 float fall = Mathf.Clamp01(t / .375f);
-                Vector3 arm = name == "meteor" ? up * 1.75f - right * .73f : name == "needle" ? up * .66f + right * 1.12f : vertical * 1.14f;
-                Vector3 meteor = src + arm * (1 - fall);
+                Vector3 arm = style == "meteor" ? up * 1.75f - right * .73f : style == "needle" ? up * .66f + right * 1.12f : vertical * 1.14f;
+                Vector3 meteor = target + arm * (1 - fall);
                 // While falling, spark draws two zigzag streams and the other two draw three
                 // parallel ones. The last else belongs to this fall test and draws five splash
                 // streams after landing, which rise by t - 0.38 and thin with 1 - t.
                 if (fall < 1)
-                    if (name == "spark") {
+                    if (style == "spark") {
                         Vector3 second = meteor + arm * .31f + right * (.12f * Mathf.Sin(40 * t));
                         Stream(meteor, second, -right * .12f, .058f); Stream(second, meteor + arm * .8f, right * .17f, .045f);
                     } else for (int i = -1; i <= 1; i++) {
-                        Vector3 shift = right * i * (name == "meteor" ? .07f : .16f);
-                        Stream(meteor + shift, meteor + arm * .75f + shift * 2, shift * .45f + eye * .08f, name == "meteor" ? .102f : .031f);
+                        Vector3 shift = right * i * (style == "meteor" ? .07f : .16f);
+                        Stream(meteor + shift, meteor + arm * .75f + shift * 2, shift * .45f + eye * .08f, style == "meteor" ? .102f : .031f);
                     }
-                else for (int i = 0; i < 5; i++) { Vector3 d0 = Dir(i * 2.4f); Stream(src, src + d0 * .48f + up * (t - .38f), up * .28f, .046f * (1 - t)); }
+                else for (int i = 0; i < 5; i++) { Vector3 d0 = Dir(i * 2.4f); Stream(target, target + d0 * .48f + up * (t - .38f), up * .28f, .046f * (1 - t)); }
                 return true;
             }
-            switch (name) {
+            switch (style) {
                 case "search":
                     for (int j = 0; j < 4; j++) {
                         float theta = j * Mathf.PI * .5f + t * 4;
                         Vector3 a = Dir(theta), b = Dir(theta + 1.57f);
-                        Silk(src + a * .48f - up * .28f, src + b * .54f, src - a * .37f + up * .33f, src + up * (.32f + .39f * u), .068f * velocity, ink);
+                        Silk(target + a * .48f - up * .28f, target + b * .54f, target - a * .37f + up * .33f, target + up * (.32f + .39f * u), .068f * velocity, ink);
                     }
                     break;
                 case "draw": case "shuffle": {
-                    // draw fans five streams open as graft goes from 0 to 1; shuffle runs the same
+                    // draw fans five streams open as spread goes from 0 to 1; shuffle runs the same
                     // fan closing.
-                    float graft = name == "shuffle" ? 1f - u : u;
+                    float spread = style == "shuffle" ? 1f - u : u;
                     for (int i = -2; i <= 2; i++) {
-                        Vector3 hand = src + right * i * .24f * graft + up * (.82f - .068f * i * i) + eye * i * .09f;
-                        Stream(src - right * i * .07f, hand, right * i * .15f * graft + up * .18f, .074f * velocity);
+                        Vector3 hand = target + right * i * .24f * spread + up * (.82f - .068f * i * i) + eye * i * .09f;
+                        Stream(target - right * i * .07f, hand, right * i * .15f * spread + up * .18f, .074f * velocity);
                     }
                     break;
                 }
                 case "copy": case "echo": case "collision": case "sacrifice": {
-                    Vector3 mid = (impact + src) * .5f;
+                    Vector3 mid = (origin + target) * .5f;
                     // Runs for i = -1 and 1 only, mirroring each stream by a world-forward offset
                     // of 0.27.
                     for (int i = -1; i <= 1; i += 2) {
                         Vector3 lift = up * (.19f + .16f * velocity) + Vector3.forward * i * .27f;
                         // collision grows a stream from each end toward the midpoint. The others
-                        // slide one stream from impact toward src, with its head at u leading its
+                        // slide one stream from origin toward target, with its head at u leading its
                         // tail at t squared.
-                        if (name == "collision") {
-                            Stream(impact, Vector3.Lerp(impact, mid, u), lift, .085f);
-                            Stream(src, Vector3.Lerp(src, mid, u), -lift, .085f);
+                        if (style == "collision") {
+                            Stream(origin, Vector3.Lerp(origin, mid, u), lift, .085f);
+                            Stream(target, Vector3.Lerp(target, mid, u), -lift, .085f);
                         } else
-                            Stream(Vector3.Lerp(impact, src, t * t), Vector3.Lerp(impact, src, u), lift, .08f);
-                        Stream(src + right * i * .43f, src + up * .52f, up * .18f + right * i * .12f, .049f * velocity);
+                            Stream(Vector3.Lerp(origin, target, t * t), Vector3.Lerp(origin, target, u), lift, .08f);
+                        Stream(target + right * i * .43f, target + up * .52f, up * .18f + right * i * .12f, .049f * velocity);
                     }
                     break;
                 }
                 case "judgement":
                     for (int i = -1; i <= 1; i++)
-                        Stream(src + up * 1.8f + right * i * .26f, src + right * i * .09f, right * i * .09f * velocity, .085f * velocity);
+                        Stream(target + up * 1.8f + right * i * .26f, target + right * i * .09f, right * i * .09f * velocity, .085f * velocity);
                     break;
                 case "mark": case "execute":
                     for (int i = -1; i <= 1; i += 2) {
                         // mark starts at the same 0.48 spread as execute and closes to 0.12 as u
                         // reaches 1, drawing a narrowing cross.
-                        Vector3 lift = right * i * (name == "mark" ? .36f * (1 - u) + .12f : .48f);
-                        Stream(src + lift + vertical * .58f, src - lift * .42f - vertical * .32f, lift * .49f, .088f * velocity);
+                        Vector3 lift = right * i * (style == "mark" ? .36f * (1 - u) + .12f : .48f);
+                        Stream(target + lift + vertical * .58f, target - lift * .42f - vertical * .32f, lift * .49f, .088f * velocity);
                     }
                     break;
                 case "hatch": case "hive":
                     for (int i = 0; i < 6; i++) {
                         Vector3 dir = Dir(i * 2.4f + t);
                         // hatch spreads its six streams outward while hive pulls them in.
-                        float motion = name == "hatch" ? u : 1f - u;
-                        Stream(src - up * .32f + dir * .14f, src + dir * (.09f + .45f * motion) + up * .48f, dir * .49f + up * .13f, .068f * velocity);
+                        float motion = style == "hatch" ? u : 1f - u;
+                        Stream(target - up * .32f + dir * .14f, target + dir * (.09f + .45f * motion) + up * .48f, dir * .49f + up * .13f, .068f * velocity);
                     }
                     break;
                 case "collapse": case "converge":
@@ -336,20 +335,20 @@ namespace Valrerex {
                         Color fire = Tint(i < 0 ? "Water" : "Fire", pop);
                         // Each side starts 1.35 out, or 0.48 for peak cues, and moves in by
                         // SiegeLife times u. A non-peak stroke ends at 1.35 × 0.26 = 0.351 from
-                        // src.
-                        Vector3 lift = right * i * (q.peak ? .48f : 1.35f), drift = src + lift * (1 - SiegeLife * u);
-                        Silk(drift + lift * .53f, drift + up * .61f, src - up * .29f + eye * .24f, src, .12f * velocity, fire);
+                        // target.
+                        Vector3 lift = right * i * (q.peak ? .48f : 1.35f), drift = target + lift * (1 - SiegeLife * u);
+                        Silk(drift + lift * .53f, drift + up * .61f, target - up * .29f + eye * .24f, target, .12f * velocity, fire);
                     }
                     break;
                 default:
                     // Every other style is a fan: ten streams at radius 0.71 for nova and five at
                     // 0.37 for the rest. shield starts lower and bends its streams upward.
-                    int n = name == "nova" ? 10 : 5;
+                    int n = style == "nova" ? 10 : 5;
                     for (int i = 0; i < n; i++) {
-                        Vector3 d = Dir(i * TauSpell / n + t * .84f);
-                        float level = name == "shield" ? -.28f : .34f;
-                        Vector3 y = src + d * (name == "nova" ? .71f : .37f) + up * (level + .43f * u);
-                        Stream(src - up * .22f, y, d * .34f + up * (name == "shield" ? .62f : -.12f), .065f * velocity);
+                        Vector3 d = Dir(i * Tau / n + t * .84f);
+                        float level = style == "shield" ? -.28f : .34f;
+                        Vector3 y = target + d * (style == "nova" ? .71f : .37f) + up * (level + .43f * u);
+                        Stream(target - up * .22f, y, d * .34f + up * (style == "shield" ? .62f : -.12f), .065f * velocity);
                     }
                     break;
             }
@@ -395,16 +394,16 @@ namespace Valrerex {
             float pulse = Mathf.Sin(Mathf.PI * t);
             // Radius of most glyphs. A non-peak glyph starts at 0.425 × 0.56 = 0.238, reaches
             // 0.425 once grown, and ends at 0.3825 when fully revealed.
-            float leftX = (q.peak ? .48f : .425f) * (.56f + .44f * grow - .1f * reveal);
+            float glyphRadius = (q.peak ? .48f : .425f) * (.56f + .44f * grow - .1f * reveal);
             float lineW = q.peak ? .019f : .016f;
             // With more than 20 cues alive each glyph is drawn at 78 percent alpha.
             if (cues.Count > 20) alpha *= .78f;
             Color ink = Tint(q.k, alpha), sheen = Color.Lerp(ink, Color.white, .55f); sheen.a = alpha;
             // Glyph height follows q.b but stays 0.33 to 0.68 above the floor point.
-            Vector3 y = floor + up * Mathf.Clamp(q.b.y - floor.y, .33f, .68f);
+            Vector3 center = floor + up * Mathf.Clamp(q.b.y - floor.y, .33f, .68f);
             // front is the horizontal axis at right angles to camera right, and caster sits 0.27
-            // toward the camera from y.
-            Vector3 front = Vector3.Cross(right, up).normalized, caster = y - eye * .27f;
+            // toward the camera from center.
+            Vector3 front = Vector3.Cross(right, up).normalized, caster = center - eye * .27f;
             // A per-cue phase from the seed, so neighboring glyphs of one trait do not turn in
             // step.
             float phase = q.seed * .734f;
@@ -414,9 +413,9 @@ namespace Valrerex {
                     for (int i = 0; i < count; i++) {
                         // Shields start turned 0.55 radians away, swing into place as grow
                         // finishes, then turn 0.24 more during reveal.
-                        float a = -1.5707964f + TauSpell * i / count + .55f * (1 - grow) + .24f * reveal;
+                        float a = -HalfPi + Tau * i / count + .55f * (1 - grow) + .24f * reveal;
                         Vector3 outward = front * Mathf.Sin(a) + right * Mathf.Cos(a);
-                        Vector3 pivot = floor + up * (.085f + .26f * grow + .28f * reveal) + outward * leftX;
+                        Vector3 pivot = floor + up * (.085f + .26f * grow + .28f * reveal) + outward * glyphRadius;
                         Vector3 width = Vector3.Cross(up, outward) * (.115f + .083f * grow);
                         Vector3 bottom = up * (.11f + .13f * grow), fore = pivot - bottom, aft = pivot + bottom, nose = pivot + outward * .046f;
                         for (int s0 = -1; s0 <= 1; s0 += 2) {
@@ -439,7 +438,7 @@ namespace Valrerex {
                     float aim = .61f - .24f * grow + .13f * reveal;
                     for (int d = 0; d < 4; d++) {
                         float heading = d * Mathf.PI * .5f + .68f * (1 - grow);
-                        Vector3 along = Dir(heading), beside = Dir(heading + 1.5707964f), muzzle = floor + along * (aim - .093f);
+                        Vector3 along = Dir(heading), beside = Dir(heading + HalfPi), muzzle = floor + along * (aim - .093f);
                         Engrave(floor, along * aim, beside * aim, -.46f, .92f, lineW, ink, ornate ? 6 : 3);
                         Line(floor + along * (aim + .135f), muzzle, lineW, sheen);
                         if (ornate) {
@@ -468,7 +467,7 @@ namespace Valrerex {
                 case "Support": {
                     int petals = ornate ? 6 : 4;
                     for (int p = 0; p < petals; p++) {
-                        Vector3 dir = Dir(p * TauSpell / petals + .6f * grow + phase), across = Vector3.Cross(up, dir), stem = floor + dir * .14f;
+                        Vector3 dir = Dir(p * Tau / petals + .6f * grow + phase), across = Vector3.Cross(up, dir), stem = floor + dir * .14f;
                         // Alternate petals rise an extra 0.082 at the pulse peak.
                         Vector3 tip = stem + dir * (.13f + .24f * grow) + up * (.11f + (.35f + .082f * (p % 2)) * pulse + .48f * reveal);
                         Vector3 middle = Vector3.Lerp(stem, tip, .5f) + dir * .11f - up * .058f, span = across * (.055f + .073f * grow);
@@ -481,12 +480,12 @@ namespace Valrerex {
                     break;
                 }
                 case "Mage": {
-                    Vector3 sigil = y + up * (.098f * pulse + .22f * reveal);
+                    Vector3 sigil = center + up * (.098f * pulse + .22f * reveal);
                     for (int i = 0; i < (ornate ? 3 : 2); i++) {
                         float a = phase + i * Mathf.PI / 3 + .94f * t;
                         // Each ring is an ellipse tilted alternately up and down by 0.84 of its
                         // radius.
-                        Vector3 majorX = Dir(a) * leftX, majorY = (Dir(a + 1.5707964f) * .6f + up * (i % 2 == 0 ? .84f : -.84f)) * leftX;
+                        Vector3 majorX = Dir(a) * glyphRadius, majorY = (Dir(a + HalfPi) * .6f + up * (i % 2 == 0 ? .84f : -.84f)) * glyphRadius;
                         // sweep moves the node around its ring, and Engrave draws a 4.97-radian
                         // trail ending at the node.
                         float sweep = 4.72f * t - 2 * i;
@@ -497,15 +496,15 @@ namespace Valrerex {
                     }
                     // Six chords, each spanning 120 degrees, form two triangles that turn backward
                     // with t.
-                    if (ornate) for (int i = 0; i < 6; i++) { float cut = Mathf.PI * i / 3 - t; Line(floor + Dir(cut) * leftX, floor + Dir(cut + 2.0943952f) * leftX, .009f, ink); }
+                    if (ornate) for (int i = 0; i < 6; i++) { float cut = Mathf.PI * i / 3 - t; Line(floor + Dir(cut) * glyphRadius, floor + Dir(cut + 2.0943952f) * glyphRadius, .009f, ink); }
                     break;
                 }
                 case "Swarm": {
                     int glyphs = ornate ? 6 : 3;
                     for (int i = 0; i < glyphs; i++) {
-                        float wing = phase + TauSpell * i / glyphs + 3.8f * t;
+                        float wing = phase + Tau * i / glyphs + 3.8f * t;
                         // Each glyph bobs by its own cosine term and rises 0.54 during reveal.
-                        Vector3 place = floor + Dir(wing) * leftX + up * (.09f + (.22f + .17f * (1 + Mathf.Cos(2 * wing))) * pulse + .54f * reveal);
+                        Vector3 place = floor + Dir(wing) * glyphRadius + up * (.09f + (.22f + .17f * (1 + Mathf.Cos(2 * wing))) * pulse + .54f * reveal);
                         Vector3 arc = vertical * .079f + right * (Mathf.Sin(wing) * .027f), stroke = right * (.056f + .061f * Mathf.Abs(Mathf.Sin(24 * t + i)));
                         // Two flapping wing quads mirrored by s, their span jittering with the
                         // sine of 24t.
@@ -525,10 +524,10 @@ namespace Valrerex {
                     int teeth = ornate ? 10 : 6;
                     float radius = .3f + .12f * settle + .12f * reveal;
                     // The rim is drawn with twice as many segments as there are teeth.
-                    Engrave(lip, right * radius, front * radius, -turn, TauSpell, lineW, ink, teeth * 2);
+                    Engrave(lip, right * radius, front * radius, -turn, Tau, lineW, ink, teeth * 2);
                     for (int i = 0; i < teeth; i++) {
-                        float angle = turn + TauSpell * i / teeth;
-                        Vector3 outward = Dir(angle), tooth = Dir(angle + 1.5707964f) * .065f, root = lip + outward * radius, fang = root + outward * (.078f + .044f * descent);
+                        float angle = turn + Tau * i / teeth;
+                        Vector3 outward = Dir(angle), tooth = Dir(angle + HalfPi) * .065f, root = lip + outward * radius, fang = root + outward * (.078f + .044f * descent);
                         Quad(root - tooth, root + tooth, fang + tooth, fang - tooth, ink);
                         Line(fang - tooth, fang + tooth, .013f, sheen);
                         // On ornate gears, every second tooth grows a spike as descent rises.
@@ -541,13 +540,13 @@ namespace Valrerex {
                 case "Hive Mind": {
                     for (int c = 0; c < 6; c++) {
                         float a = Mathf.PI * c / 3 + .14f * t;
-                        Vector3 across = Dir(a + 1.5707964f) * (.153f * grow + .053f), vein = up * (.19f * grow + .026f);
-                        Vector3 mote = floor + Dir(a) * leftX + up * (.15f + .18f * grow + .32f * reveal);
+                        Vector3 across = Dir(a + HalfPi) * (.153f * grow + .053f), vein = up * (.19f * grow + .026f);
+                        Vector3 mote = floor + Dir(a) * glyphRadius + up * (.15f + .18f * grow + .32f * reveal);
                         // An Engrave of 6 steps over a full turn outlines a hexagon cell, starting
                         // at 90 degrees.
-                        Engrave(mote, across, vein, 1.5707964f, TauSpell, lineW, ink, 6);
+                        Engrave(mote, across, vein, HalfPi, Tau, lineW, ink, 6);
                         if (ornate) { Lozenge(mote, across * .33f, vein * .42f, ink, sheen);
-                            if (richest && c % 2 == 0) Engrave(mote + up * .265f, across * .57f, vein * .58f, 1.5707964f, TauSpell, .012f, sheen, 6); }
+                            if (richest && c % 2 == 0) Engrave(mote + up * .265f, across * .57f, vein * .58f, HalfPi, Tau, .012f, sheen, 6); }
                     }
                     break;
                 }
@@ -560,17 +559,17 @@ namespace Valrerex {
                     // When that axis lies within about 40 degrees of camera right, the seam gets a
                     // 0.58 share of right added, so the loops no longer lie only along the
                     // camera's depth direction.
-                    if (Mathf.Abs(Vector3.Dot(axis, right)) > .77f) { Vector3 turned = seam + right * (Vector3.Dot(seam, right) < 0 ? -.58f : .58f); seam = turned.normalized; }
+                    if (Mathf.Abs(Vector3.Dot(axis, right)) > .77f) seam = (seam + right * (Vector3.Dot(seam, right) < 0 ? -.58f : .58f)).normalized;
                     Color blueShift = new Color(.1f, .34f, 1, alpha);
                     int pass = ornate ? 4 : 2;
                     for (int end = -1; end <= 1; end += 2) {
-                        Vector3 pivot = y + axis * end * (.29f + .19f * grow - .28f * reveal), radii = seam * leftX * .86f, arrow = up * (.17f + .36f * grow - .14f * reveal);
+                        Vector3 pivot = center + axis * end * (.29f + .19f * grow - .28f * reveal), radii = seam * glyphRadius * .86f, arrow = up * (.17f + .36f * grow - .14f * reveal);
                         // The loops at the +1 end use the trait ink and the -1 end a fixed blue,
                         // and the ends spin opposite ways.
                         Color lit = end == 1 ? ink : blueShift;
                         for (int i = 0; i < pass; i++) {
-                            float a = end * 3.76f * t + i * TauSpell / pass;
-                            Engrave(pivot, radii, arrow, a, TauSpell / pass * .83f, lineW * 1.34f, lit, ornate ? 7 : 9);
+                            float a = end * 3.76f * t + i * Tau / pass;
+                            Engrave(pivot, radii, arrow, a, Tau / pass * .83f, lineW * 1.34f, lit, ornate ? 7 : 9);
                             Vector3 tip = pivot + radii * Mathf.Cos(a) + arrow * Mathf.Sin(a);
                             Line(tip, tip + axis * end * .068f, .013f, sheen);
                             if (richest) Engrave(pivot - axis * end * .067f, radii * .89f, arrow * .88f, a, .77f, .01f, sheen, 5);
@@ -579,10 +578,10 @@ namespace Valrerex {
                     break;
                 }
                 case "Celestial": {
-                    Vector3 crown = y + up * (.34f + .21f * pulse + .24f * reveal);
-                    Engrave(crown, right * leftX * .72f, front * leftX * .72f, 0, TauSpell, lineW, ink, ornate ? 24 : 12);
+                    Vector3 crown = center + up * (.34f + .21f * pulse + .24f * reveal);
+                    Engrave(crown, right * glyphRadius * .72f, front * glyphRadius * .72f, 0, Tau, lineW, ink, ornate ? 24 : 12);
                     for (int s = -1; s <= 1; s += 2) {
-                        Vector3 wing = right * s, shoulder = y + wing * .14f - up * .22f;
+                        Vector3 wing = right * s, shoulder = center + wing * .14f - up * .22f;
                         for (int feather = 0; feather < (ornate ? 5 : 3); feather++) {
                             // Feathers run from 0 to 1 along the wing, so the first and last sit
                             // at the shoulder and the tip.
@@ -597,18 +596,18 @@ namespace Valrerex {
                     break;
                 }
                 case "Astral": {
-                    Vector3 focus = y;
+                    Vector3 previous = center;
                     // Eight points for seven stars: point 7 has the same angle and height as point
                     // 0, which closes the loop. Lines start from point 1 and dots stop before
                     // point 7.
                     for (int i = 0; i <= 7; i++) {
-                        float angle = i * TauSpell / 7f + phase + t * 1.94f;
-                        Vector3 peak = y + Dir(angle) * leftX + up * (Mathf.Sin(angle * 3 + phase) * .19f + .12f * pulse + .31f * reveal);
-                        if (i > 0) Line(focus, peak, lineW * .7f, ink);
+                        float angle = i * Tau / 7f + phase + t * 1.94f;
+                        Vector3 peak = center + Dir(angle) * glyphRadius + up * (Mathf.Sin(angle * 3 + phase) * .19f + .12f * pulse + .31f * reveal);
+                        if (i > 0) Line(previous, peak, lineW * .7f, ink);
                         if (i < 7) { Dot(peak, .079f, .078f, ink);
                             if (ornate || i % 2 == 0) Star(peak, i % 2 == 0 ? .1f : .054f, sheen);
                             if (richest && i % 2 == 0) Line(peak, peak - up * .147f, .01f, ink); }
-                        focus = peak;
+                        previous = peak;
                     }
                     break;
                 }
@@ -619,15 +618,15 @@ namespace Valrerex {
                     float lift = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.42f, .68f, t)), strike = Mathf.Sin(Mathf.PI * Mathf.InverseLerp(.68f, 1f, t));
                     Color molten = new Color(1, .16f, .024f, alpha);
                     for (int i = 0; i < furnaces; i++) {
-                        float angle = i * TauSpell / furnaces + phase + .33f * grow;
-                        Vector3 lug = Dir(angle + 1.5707964f) * .083f, gate = floor + Dir(angle) * leftX + up * (.03f + .17f * (1 - lift) + strike * .08f);
+                        float angle = i * Tau / furnaces + phase + .33f * grow;
+                        Vector3 lug = Dir(angle + HalfPi) * .083f, gate = floor + Dir(angle) * glyphRadius + up * (.03f + .17f * (1 - lift) + strike * .08f);
                         Vector3 wall = gate + up * (.13f + (.33f + .13f * (i % 2)) * grow - .108f * lift);
                         Quad(gate - lug, gate + lug, wall + lug, wall - lug, Strength(molten, .77f));
                         Line(gate - lug, wall - lug, .019f, ink); Line(gate + lug, wall + lug, .019f, ink); Line(wall - lug, wall + lug, .026f, sheen);
                         if (richest) { Vector3 seen = Dir(angle) * .075f; Quad(wall - lug, wall + lug, wall + lug - seen, wall - lug - seen, ink);
                             Line(gate, wall, .013f, sheen); if (strike > .01f) Line(wall, wall + seen + up * (.25f * strike), .017f, ink); }
                     }
-                    Engrave(floor, right * leftX, front * leftX, phase, TauSpell, lineW, ink, furnaces);
+                    Engrave(floor, right * glyphRadius, front * glyphRadius, phase, Tau, lineW, ink, furnaces);
                     break;
                 }
                 default:
@@ -684,7 +683,7 @@ namespace Valrerex {
             float plumeIntensity = rig.SpiritPower;
             // Barely powered spirits are still drawn on high quality unless more than 32 pieces
             // are on the board.
-            if (plumeIntensity < .02f && (CourtSettings.LeafRate < .48f || d.Pieces.Count > 32)) return;
+            if (plumeIntensity < .02f && (CourtSettings.LeafRate < .48f || director.Pieces.Count > 32)) return;
             bool lush = CourtSettings.LeafRate >= .48f;
             float clock = now + rig.SpiritPhase, alpha = fade * (.49f + .5f * Mathf.Clamp01(plumeIntensity));
             Vector3 tip = rig.PlumeEnd, heading = (tip - rig.Brow).normalized;
@@ -714,7 +713,7 @@ namespace Valrerex {
                         Dot(spar, .025f, .031f, new Color(.31f, .97f, 1, alpha));
                         if (lush) Dot(spar + out0 * .052f + up * .04f * Mathf.Cos(phase), .015f, .019f, fin);
                     }
-                    if (lush) { float weaving = clock * 3; Vector3 musselette = tip + heading * .081f + side * .046f * Mathf.Cos(weaving); Dot(musselette, .029f, .026f, fin); Dot(musselette + up * (.033f + Mathf.Sin(weaving) * .034f), .014f, .017f, fin); }
+                    if (lush) { float weaving = clock * 3; Vector3 bead = tip + heading * .081f + side * .046f * Mathf.Cos(weaving); Dot(bead, .029f, .026f, fin); Dot(bead + up * (.033f + Mathf.Sin(weaving) * .034f), .014f, .017f, fin); }
                     break;
                 case "Fire Elemental": {
                     Color flame = Tint("Fire", alpha);
@@ -722,8 +721,8 @@ namespace Valrerex {
                     for (int s0 = -1; s0 <= 1; s0++) {
                         float phase = clock * 9 + s0 * 1.977f; Vector3 origin = s0 == 0 ? tip : rig.Palm(s0);
                         Vector3 flutter = side * (Mathf.Sin(phase) * .039f + s0 * .02f), lick = up * ((s0 == 0 ? .15f : .116f) + .056f * plumeIntensity + .027f * Mathf.Cos(phase * .77f));
-                        Vector3 peak = origin + lick + behind * .037f + flutter; Color red = flame;
-                        Silk(origin, origin + flutter * .95f + lick * .46f, origin + lick * .67f - flutter, peak, s0 == 0 ? .046f : .033f, red);
+                        Vector3 peak = origin + lick + behind * .037f + flutter;
+                        Silk(origin, origin + flutter * .95f + lick * .46f, origin + lick * .67f - flutter, peak, s0 == 0 ? .046f : .033f, flame);
                         if (lush) {
                             Silk(origin, origin + flutter, origin + lick * .45f, origin + lick * .68f, .023f, new Color(1, .58f, .073f, alpha)); float dust = Mathf.Repeat(phase * .21f, 1);
                             Dot(peak + up * (dust * .097f) + flutter * dust, .012f, .019f, new Color(1, .4f, .03f, alpha * (1 - dust)));
@@ -812,15 +811,15 @@ namespace Valrerex {
         /// and loads both shaders from Resources.
         /// </summary>
         internal void Init(BattleDirector director, BattleEffects audio) {
-            d = director; sound = audio;
+            this.director = director; sound = audio;
             // 32-bit indices let one frame exceed 65535 vertices, which 16-bit indices cannot
             // address.
             mesh = new Mesh { name = "Trait ribbons", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
             mesh.MarkDynamic(); gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            MeshRenderer metal = gameObject.AddComponent<MeshRenderer>();
+            MeshRenderer meshRenderer = gameObject.AddComponent<MeshRenderer>();
             silk = new Material(Resources.Load<Shader>("TraitSilk"));
             echo = new Material(Resources.Load<Shader>("TraitEcho"));
-            metal.sharedMaterial = silk; metal.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; metal.receiveShadows = false;
+            meshRenderer.sharedMaterial = silk; meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; meshRenderer.receiveShadows = false;
         }
         /// <summary>
         /// Frees the mesh, both materials and every ghost mesh. The ghosts' objects are children of
@@ -861,7 +860,7 @@ namespace Valrerex {
         /// length, so a full queue gives seed 192. Light follows only audible, non-loss cues; sound
         /// follows every audible cue, loss ones included.
         /// </summary>
-        internal void CueAt(string k, Vector3 a, Vector3 b, bool peak = false, bool loss = false, float life = .74f, bool audible = true) { if (cues.Count >= 192) cues.RemoveAt(0); cues.Add(new Cue { k = k, a = a, b = b, born = Time.time, life = life, peak = peak, loss = loss, seed = cues.Count + 1 }); if (audible && !loss) Illuminate(k, b); if (audible) sound.Trait(k, b, peak, loss); }
+        internal void CueAt(string k, Vector3 a, Vector3 b, bool peak = false, bool loss = false, float life = SiegeLife, bool audible = true) { if (cues.Count >= 192) cues.RemoveAt(0); cues.Add(new Cue { k = k, a = a, b = b, born = Time.time, life = life, peak = peak, loss = loss, seed = cues.Count + 1 }); if (audible && !loss) Illuminate(k, b); if (audible) sound.Trait(k, b, peak, loss); }
         /// <summary>
         /// Spawns up to three afterimages of a piece's visible parts that drift by delta over life
         /// seconds, arcing hop high. Skinned renderers are used when any exist, otherwise mesh
@@ -876,7 +875,7 @@ namespace Valrerex {
                 if (!part.enabled || !part.sharedMaterial || part.name == "Living flame" || part.sharedMaterial.shader.name.Contains("Foil")) continue;
                 // Rigid parts smaller than a bounds size with squared length 0.025 are skipped, so
                 // tiny pieces leave no afterimage.
-                SkinnedMeshRenderer skinned = part as SkinnedMeshRenderer; Mesh baked = skinned ? skinned.sharedMesh : part.GetComponent<MeshFilter>()?.sharedMesh; if (!baked) continue; if (!skinned && part.bounds.size.sqrMagnitude < .025f) continue;
+                SkinnedMeshRenderer skinned = part as SkinnedMeshRenderer; Mesh partMesh = skinned ? skinned.sharedMesh : part.GetComponent<MeshFilter>()?.sharedMesh; if (!partMesh) continue; if (!skinned && part.bounds.size.sqrMagnitude < .025f) continue;
                 // Reuses the first free ghost before making a new one.
                 Ghost ghost = ghosts.Find(x => !x.renderer.enabled);
                 if (ghost == null) {
@@ -890,7 +889,7 @@ namespace Valrerex {
                 }
                 // Skinned parts are baked into the ghost's own mesh, freezing their current pose.
                 // Rigid parts share their mesh directly.
-                if (skinned) skinned.BakeMesh(ghost.mesh); ghost.renderer.GetComponent<MeshFilter>().sharedMesh = skinned ? ghost.mesh : baked;
+                if (skinned) skinned.BakeMesh(ghost.mesh); ghost.renderer.GetComponent<MeshFilter>().sharedMesh = skinned ? ghost.mesh : partMesh;
                 ghost.a = part.transform.position; ghost.b = ghost.a + delta; ghost.scale = part.transform.lossyScale;
                 ghost.renderer.transform.SetPositionAndRotation(ghost.a, part.transform.rotation); ghost.renderer.transform.localScale = ghost.scale;
                 ghost.born = Time.time; ghost.life = life; ghost.k = k; ghost.hop = hop; ghost.renderer.enabled = true;
@@ -941,7 +940,7 @@ namespace Valrerex {
         /// radian gets one strand; n of at least 18 gets three in rich mode, otherwise two. n
         /// changes nothing else.
         /// </summary>
-        private void Ring(Vector3 p, float radius, float w, Color c, int n = 28, float start = 0, float span = 6.2831855f) {
+        private void Ring(Vector3 p, float radius, float w, Color c, int n = 28, float start = 0, float span = Tau) {
             int strands = span < 1f ? 1 : (rich && n >= 18 ? 3 : 2); float sweep = span / strands;
             for (int k = 0; k < strands; k++) {
                 float a = start + k * sweep + now * .93f; Vector3 x = Dir(a), y = Dir(a + sweep * .65f), knot = Dir(a + sweep * .32f);
@@ -952,8 +951,8 @@ namespace Valrerex {
         /// <summary>
         /// Outlines a square tile with corners 0.65 from p, so each side is about 0.92 long.
         /// </summary>
-        private void Frame(Vector3 p, Color c, float w = .026f) { for (int k = 0; k < 4; k++) Line(p + Dir(.7853982f + k * PI1_2) * .65f, p + Dir(2.3561945f + k * PI1_2) * .65f, w, c); }
-        private const float PI1_2 = 1.5707964f;
+        private void Frame(Vector3 p, Color c, float w = .026f) { for (int k = 0; k < 4; k++) Line(p + Dir(.7853982f + k * HalfPi) * .65f, p + Dir(2.3561945f + k * HalfPi) * .65f, w, c); }
+        private const float HalfPi = 1.5707964f;
         /// <summary>
         /// A two-stroke sparkle; the second stroke appears only in rich mode.
         /// </summary>
@@ -963,14 +962,14 @@ namespace Valrerex {
         /// Marksman follow it exactly. The rest arc up to 0.58 for Swarm or 0.26 otherwise, with a
         /// seeded side wobble.
         /// </summary>
-        private Vector3 Path(Cue q, float u) { Vector3 home = Vector3.Lerp(q.a, q.b, u); float r = Mathf.Sin(PI1_2 * 2 * u); if (q.k == "Siege") return home + up * .055f; if (q.k == "Quantum" || q.k == "Marksman") return home; return home + up * (r * (q.k == "Swarm" ? .58f : .26f)) + right * (Mathf.Sin(u * 6 + q.seed) * r * .09f); }
+        private Vector3 Path(Cue q, float u) { Vector3 home = Vector3.Lerp(q.a, q.b, u); float r = Mathf.Sin(HalfPi * 2 * u); if (q.k == "Siege") return home + up * .055f; if (q.k == "Quantum" || q.k == "Marksman") return home; return home + up * (r * (q.k == "Swarm" ? .58f : .26f)) + right * (Mathf.Sin(u * 6 + q.seed) * r * .09f); }
         /// <summary>
         /// Registers a hand pair for the seven banks listed. Other banks are ignored, as are calls
         /// where either hand is missing.
         /// </summary>
         internal void TrackSky(CosmicRig rig, string bank, Transform left, Transform rightHand) {
             if (!left || !rightHand) return;
-            if (bank == "WildRiftWraith" || bank == "WildSkyWeaver" || bank == "WildSkyLight" || bank == "WildSkyAcolyte" || bank == "WildSkyOracle" || bank == "WildSkySolara" || bank == "WildSkyKing") skyHands.Add((rig, bank, left, rightHand, Mathf.Repeat(left.GetInstanceID() * .139f, TauSpell)));
+            if (bank == "WildRiftWraith" || bank == "WildSkyWeaver" || bank == "WildSkyLight" || bank == "WildSkyAcolyte" || bank == "WildSkyOracle" || bank == "WildSkySolara" || bank == "WildSkyKing") skyHands.Add((rig, bank, left, rightHand, Mathf.Repeat(left.GetInstanceID() * .139f, Tau)));
         }
         private void SkyHands() {
             // Walks backward so that removing destroyed entries does not skip the next one.
@@ -983,10 +982,9 @@ namespace Valrerex {
                 float wave = now * 1.7f + offset, magnitude = rig.SkyEnergy; bool opener = bank == "WildSkyWeaver";
                 bool two = opener || bank == "WildRiftWraith" || bank == "WildSkyLight" || bank == "WildSkyKing";
                 for (int h = 0; h < (two ? 2 : 1); h++) {
-                    // Here d is the hand being drawn, not the director field. The second hand is
-                    // half a turn out of phase.
-                    Transform d = h == 0 ? rightHand : left; float p = wave + h * 3.1415927f;
-                    Vector3 c = d.position + up * (.078f + .012f * Mathf.Sin(p * 1.4f)); float x = (opener ? .063f : .045f) * magnitude;
+                    // The second hand is half a turn out of phase.
+                    Transform hand = h == 0 ? rightHand : left; float p = wave + h * Mathf.PI;
+                    Vector3 c = hand.position + up * (.078f + .012f * Mathf.Sin(p * 1.4f)); float x = (opener ? .063f : .045f) * magnitude;
                     // A tilted orbit of radius x around the hand glow, scaled by SkyEnergy.
                     Vector3 Orbit(float t) { return c + right * (x * 1.42f * Mathf.Cos(t)) + vertical * (x * (.57f * Mathf.Sin(t) + .41f * Mathf.Cos(t) * Mathf.Sin(p))) + eye * (x * Mathf.Sin(t)); }
                     Dot(c, x * 2, x * 2, Tint(bank, .27f)); Dot(c, x * .65f, x * .65f, Tint(bank, .94f));
@@ -1025,7 +1023,7 @@ namespace Valrerex {
             for (int k = 0; k < rays; k++) {
                 // Clock rays jump 30 degrees at each quarter of life; Weaver and King rays swirl
                 // by three times eased, the rest by 0.22 times eased.
-                float angle = TauSpell * k / rays + (clock ? Mathf.Floor(4 * t) * Mathf.PI / 6 : weaver ? eased * 3 : .22f * eased);
+                float angle = Tau * k / rays + (clock ? Mathf.Floor(4 * t) * Mathf.PI / 6 : weaver ? eased * 3 : .22f * eased);
                 Vector3 Curl(float u) { return center + Axis(angle - u * 1.8f) * radius * (1 - u * .77f); }
                 Vector3 tip = center + Axis(angle) * radius;
                 // Weaver and King rays are curls of 12 segments; the others are straight strokes
@@ -1054,7 +1052,7 @@ namespace Valrerex {
                 int arms = q.k == "WildRiftTitan" ? 12 : holy ? 4 : 6; float radius = (arms == 12 ? .43f : .28f) * eased;
                 if (!holy) Ring(b, radius, .018f, c, arms);
                 for (int j = 0; j < arms; j++) {
-                    float angle = TauSpell * j / arms + (holy ? t * 1.4f : 0); Vector3 tip = b + Dir(angle) * radius + up * (.12f * Mathf.Sin(Mathf.PI * t));
+                    float angle = Tau * j / arms + (holy ? t * 1.4f : 0); Vector3 tip = b + Dir(angle) * radius + up * (.12f * Mathf.Sin(Mathf.PI * t));
                     Line(tip, tip + (holy ? vertical * .19f - right * .09f : -Dir(angle) * .067f), .017f, c); if (rich) Star(tip, .035f, c);
                 }
                 return;
@@ -1064,7 +1062,7 @@ namespace Valrerex {
                 int points = star ? 9 : whale ? 12 : q.k == "WildBroodOvermind" ? 10 : 6; float radius = (star ? .44f : .31f) * eased;
                 if (whale || star) Ring(b, radius, .021f, c, whale ? 32 : 9);
                 // Each point rises by a sine arc and sinks by 0.11t², so it ends below its peak.
-                for (int j = 0; j < points; j++) { Vector3 ray = Dir(TauSpell * j / points + (whale ? 2f * t : .2f)), at = b + ray * radius + up * ((.18f + .04f * (j % 3)) * Mathf.Sin(Mathf.PI * t) - .11f * t * t);
+                for (int j = 0; j < points; j++) { Vector3 ray = Dir(Tau * j / points + (whale ? 2f * t : .2f)), at = b + ray * radius + up * ((.18f + .04f * (j % 3)) * Mathf.Sin(Mathf.PI * t) - .11f * t * t);
                     if (star) Line(at, at - ray * .064f, .022f, c); else Dot(at, .042f, .042f, c); if (rich && j % 2 == 0) Star(at, .04f, c); }
                 return;
             }
@@ -1136,13 +1134,13 @@ namespace Valrerex {
         private void LateUpdate() {
             // Without a match, arena or view camera nothing is rebuilt, and the mesh keeps its
             // last upload.
-            if (d == null || d.Match == null || !d.Arena || !d.Arena.View) return;
+            if (director == null || director.Match == null || !director.Arena || !director.Arena.View) return;
             // Light intensity is 1.5 × sin(π·fade) × fade as fade runs from 1 to 0. At fade 0.5 it
             // is 0.75; the light switches off at 0 or when quality drops.
             for (int k0 = 0; k0 < lights.Length; k0++) if (lights[k0] && lights[k0].enabled) { float fade = Mathf.Clamp01((expiry[k0] - Time.time) / .48f); lights[k0].intensity = 1.5f * Mathf.Sin(Mathf.PI * fade) * fade; lights[k0].enabled = fade > 0 && CourtSettings.LeafRate >= .48f; }
             // Publishes whether motion effects are on as the global _TraitMotion.
             now = Time.time; rich = CourtSettings.LeafRate > 0; Shader.SetGlobalFloat("_TraitMotion", rich ? 1 : 0);
-            var view = d.Arena.View.transform; right = view.right; vertical = view.up; eye = view.forward;
+            var view = director.Arena.View.transform; right = view.right; vertical = view.up; eye = view.forward;
             pos.Clear(); colors.Clear(); indices.Clear(); uv.Clear();
             // Ghosts glide along a smoothstep from a to b with a sine hop, Swarm ones growing from
             // 68 percent scale. Each fades from 0.67 alpha and is disabled once its life ends.
@@ -1173,23 +1171,23 @@ namespace Valrerex {
         /// </summary>
         private void Persistent() {
             // The hover lapses unless hoverFrame is refreshed at least every two frames.
-            var match = d.Match; bool focus = inspect != null && Time.frameCount - hoverFrame <= 2;
+            var match = director.Match; bool focus = inspect != null && Time.frameCount - hoverFrame <= 2;
             // The reach overlay appears only while Marksman is hovered with at least five of them
             // on the hovered side.
             bool marks = focus && inspect == "Marksman" && match.TraitCount(side, inspect) >= 5;
             if (marks) System.Array.Clear(range, 0, range.Length);
             if (revision != match.TraitRevision) { revision = match.TraitRevision; for (int q = 0; q < 2; q++) { vanguard[q] = match.TraitCount(q, "Vanguard"); mages[q] = match.TraitCount(q, "Mage"); astral[q] = match.TraitCount(q, "Astral"); } }
-            if (surfaceRevision != d.Arena.SurfaceRevision) {
-                surfaceRevision = d.Arena.SurfaceRevision;
-                for (int tile = 0; tile < 98; tile++) {
-                    string current = d.Arena.DisplayedElement(tile);
+            if (surfaceRevision != director.Arena.SurfaceRevision) {
+                surfaceRevision = director.Arena.SurfaceRevision;
+                for (int tile = 0; tile < Battle.Area; tile++) {
+                    string current = director.Arena.DisplayedElement(tile);
                     // Only a change to one of the four elements fires a silent cue and a stamp; a
                     // change to anything else just updates paving.
-                    if (current != paving[tile] && System.Array.IndexOf(elements, current) >= 0) { Vector3 p = Arena.Point(tile); CueAt(current, p, p, false, false, .59f, false); d.TraitStamp(current, p); }
+                    if (current != paving[tile] && System.Array.IndexOf(elements, current) >= 0) { Vector3 p = Arena.Point(tile); CueAt(current, p, p, false, false, .59f, false); director.TraitStamp(current, p); }
                     paving[tile] = current;
                 }
             }
-            foreach (var m in d.Pieces.Values) {
+            foreach (var m in director.Pieces.Values) {
                 // Ornaments are drawn at a fixed height of 0.17.
                 if (!m || !m.gameObject.activeInHierarchy) continue; var u = m.Unit; Vector3 p = m.transform.position; p.y = .17f;
                 // Spirit and salamander details are hidden while a trait is hovered.
@@ -1200,11 +1198,11 @@ namespace Valrerex {
                 // A cross beside any unit carrying a deathmark.
                 if (u.deathmarks > 0) { var x = Tint("Deathmark", .88f); Vector3 q = p + up * .07f + right * .32f; Line(q - (right + vertical) * .066f, q + (right + vertical) * .066f, .014f, x); Line(q - (right - vertical) * .066f, q + (right - vertical) * .066f, .014f, x); }
                 // The echo mark is a partial arc, 45 percent of a turn, that turns with now.
-                if (u.echo) Ring(p, .39f, .014f, Tint("Dimensional Echo", .78f), 20, now, 6.2831855f * .45f);
-                if (u.infusion > 0) Ring(p, .34f, .014f, Tint("Cosmic Infusion", .76f), 12, 0, 3.1415927f);
+                if (u.echo) Ring(p, .39f, .014f, Tint("Dimensional Echo", .78f), 20, now, Tau * .45f);
+                if (u.infusion > 0) Ring(p, .34f, .014f, Tint("Cosmic Infusion", .76f), 12, 0, Mathf.PI);
                 // Members get a bright ring and add every tile within their Range to the reach
                 // flags; non-members are dimmed by a dark panel drawn 0.57 toward the camera.
-                if (focus) { if (Member(u, inspect, side)) { Ring(p, .44f, .038f, Tint(inspect, 1), 24); if (marks) for (int cell = 0; cell < 98; cell++) if (Battle.Distance(u.Tile, cell) <= u.Range) range[cell] = true; }
+                if (focus) { if (Member(u, inspect, side)) { Ring(p, .44f, .038f, Tint(inspect, 1), 24); if (marks) for (int cell = 0; cell < Battle.Area; cell++) if (Battle.Distance(u.Tile, cell) <= u.Range) range[cell] = true; }
                     else Dot(p + up * (.51f * m.LabelHeight) - eye * .57f, .61f, .34f + .5f * m.LabelHeight, new Color(.002f, .006f, .013f, .72f)); }
                 if (vanguard[u.Side] >= 7 && u.HasTrait("Vanguard")) Ring(p, .405f, .015f, Tint("Vanguard", .72f), 12);
                 if (u.ElectricRoot) for (int j = 0; j < 2; j++) Ring(p + up * (.06f + j * .087f), .32f, .021f, Tint("Electric", .82f), 10, now + j);
@@ -1214,26 +1212,26 @@ namespace Valrerex {
                 if (u.OnElectric) Ring(p, .36f, .016f, Tint("Electric", .77f), 8);
                 // Astral units with at least two Astral allies orbit one star per spell cast, up
                 // to eight. Mage units with seven Mage allies orbit at least three.
-                int marketed = u.HasTrait("Astral") && astral[u.Side] >= 2 ? Mathf.Min(8, match.SpellCount(u.Side)) : 0; if (u.HasTrait("Mage") && mages[u.Side] >= 7) marketed = Mathf.Max(marketed, 3);
-                if (marketed > 0) {
+                int orbitStars = u.HasTrait("Astral") && astral[u.Side] >= 2 ? Mathf.Min(8, match.SpellCount(u.Side)) : 0; if (u.HasTrait("Mage") && mages[u.Side] >= 7) orbitStars = Mathf.Max(orbitStars, 3);
+                if (orbitStars > 0) {
                     // A unit with both traits uses the Astral color.
                     string key = u.HasTrait("Astral") ? "Astral" : "Mage"; Vector3 last = Vector3.zero;
-                    for (int j = 0; j < marketed; j++) { Vector3 star = p + up * (m.LabelHeight * .7f + .05f * Mathf.Sin(now + j)) + Dir(now * .62f + j * 2 * Mathf.PI / marketed) * .35f;
+                    for (int j = 0; j < orbitStars; j++) { Vector3 star = p + up * (m.LabelHeight * .7f + .05f * Mathf.Sin(now + j)) + Dir(now * .62f + j * 2 * Mathf.PI / orbitStars) * .35f;
                         Star(star, .046f, Tint(key, .9f)); if (j > 0) Line(last, star, .006f, Tint(key, .48f)); last = star; }
                 }
             }
             if (!focus) return;
             // Frames every tile MarkedBy reports for the hovered trait and side.
-            for (int tile = 0; tile < 98; tile++) { Vector3 p = Arena.Point(tile) + up * .04f; if (match.MarkedBy(side, tile, inspect)) Frame(p, Tint(inspect, 1), .026f);
+            for (int tile = 0; tile < Battle.Area; tile++) { Vector3 p = Arena.Point(tile) + up * .04f; if (match.MarkedBy(side, tile, inspect)) Frame(p, Tint(inspect, 1), .026f);
                 if (marks && range[tile]) {
                     for (int j = 0; j < 4; j++) {
                         Vector3 v = Dir(j * Mathf.PI / 2);
                         // Neighbor in one of four directions on the 14 by 7 grid, using x = tile
                         // mod 14 and z = tile / 14.
-                        int x = tile % 14 + Mathf.RoundToInt(v.x), z = tile / 14 + Mathf.RoundToInt(v.z);
+                        int x = tile % Battle.Width + Mathf.RoundToInt(v.x), z = tile / Battle.Width + Mathf.RoundToInt(v.z);
                         // An edge is drawn wherever the neighbor is off the board or out of reach,
                         // outlining the reach area's border 0.48 from the tile center.
-                        if (x < 0 || x >= 14 || z < 0 || z >= 7 || !range[x + 14 * z]) { Vector3 e = p + v * .48f; Vector3 s = Vector3.Cross(up, v) * .48f; Line(e - s, e + s, .035f, Tint(inspect, 1)); }
+                        if (x < 0 || x >= Battle.Width || z < 0 || z >= Battle.Height || !range[x + Battle.Width * z]) { Vector3 e = p + v * .48f; Vector3 s = Vector3.Cross(up, v) * .48f; Line(e - s, e + s, .035f, Tint(inspect, 1)); }
                     }
                 }
             }
