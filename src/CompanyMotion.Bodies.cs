@@ -41,7 +41,7 @@ namespace Valrerex
 
             // The target is in the body's local frame, 0.155 to the side and raised 0.062 per unit
             // of lift above its 0.0824 rest height, so lift 1 puts it at 0.1444.
-            Vector3 ankle = base.transform.TransformPoint(new Vector3(-side * 0.155f, 0.0824f + 0.062f * lift, forward));
+            Vector3 ankle = transform.TransformPoint(new Vector3(-side * 0.155f, 0.0824f + 0.062f * lift, forward));
 
             SolveBoot(b, side, ankle, lift, down);
         }
@@ -67,25 +67,25 @@ namespace Valrerex
             // The bend direction is the body's forward, tilted toward the leg's own side (the same
             // sign as its -side*0.155 offset). It is then made perpendicular to the hip-to-target
             // line so the knee swings out of that line.
-            Vector3 outside = Vector3.ProjectOnPlane(base.transform.forward - base.transform.right * (side * 0.24f), hipDirection).normalized;
-            // kneePosition is an offset from the hip, not a world point. Its length is exactly
+            Vector3 outside = Vector3.ProjectOnPlane(transform.forward - transform.right * (side * 0.24f), hipDirection).normalized;
+            // kneeOffset is an offset from the hip, not a world point. Its length is exactly
             // thigh: in the example above, sqrt(0.3² + 0.07) = 0.4, with a sideways height of
             // 0.265.
-            Vector3 kneePosition = hipDirection * along + outside * Mathf.Sqrt(Mathf.Max(0f, thigh * thigh - along * along));
+            Vector3 kneeOffset = hipDirection * along + outside * Mathf.Sqrt(Mathf.Max(0f, thigh * thigh - along * along));
             // These are the local rotations as the caller left them, normally the angles just set
             // through Rotate for the same indices; the down blend below returns to them.
-            Quaternion hip = root.localRotation, kneeRest = knee.localRotation, toeRest = toe.localRotation;
+            Quaternion hipRest = root.localRotation, kneeRest = knee.localRotation, toeRest = toe.localRotation;
 
             // The hip is turned first because turning it moves the knee and foot; the knee line is
             // then measured from the moved positions. FromToRotation turns each bone onward from
             // its current rotation rather than replacing it.
-            root.rotation = Quaternion.FromToRotation(knee.position - root.position, kneePosition) * root.rotation;
+            root.rotation = Quaternion.FromToRotation(knee.position - root.position, kneeOffset) * root.rotation;
             // The knee aims the foot at the clamped point on the target line, so a target out of
             // reach is met as far along that line as the straight leg allows.
             knee.rotation = Quaternion.FromToRotation(toe.position - knee.position, root.position + hipDirection * distance - knee.position) * knee.rotation;
             // The foot's world rotation is set outright from the body's: pitched 6 degrees per
             // unit of lift and toed 9 degrees by side. Any angles set on it before are discarded.
-            toe.rotation = base.transform.rotation * Quaternion.Euler(6f * lift, -side * 9f, 0f);
+            toe.rotation = transform.rotation * Quaternion.Euler(6f * lift, -side * 9f, 0f);
 
             // While falling, the solved pose is blended back toward the caller's pose; down 0
             // leaves the solve untouched.
@@ -95,7 +95,7 @@ namespace Valrerex
                 // Ramp reaches 1 at down 0.42, and from there the caller's pose takes over fully.
                 // SoldierPose passes fall squared, so fall 0.5 gives down 0.25 and s about 0.64.
                 float s = Ramp(0f, 0.42f, down);
-                root.localRotation = Quaternion.Slerp(hipPose, hip, s);
+                root.localRotation = Quaternion.Slerp(hipPose, hipRest, s);
                 knee.localRotation = Quaternion.Slerp(kneePose, kneeRest, s);
                 toe.localRotation = Quaternion.Slerp(toePose, toeRest, s);
             }
@@ -182,9 +182,9 @@ namespace Valrerex
             // would otherwise carry the hands off. Multiplying by the inverse of the sword's local
             // rotation cancels that rotation, so a sword parented to bone 11 ends at the body's
             // rotation times swordGrip.
-            bones[11].rotation = base.transform.rotation * swordGrip * Quaternion.Inverse(sword.localRotation);
+            bones[11].rotation = transform.rotation * swordGrip * Quaternion.Inverse(sword.localRotation);
             // Bone 5 holds the shield the same way, through the shield's local rotation.
-            bones[5].rotation = base.transform.rotation * shieldGrip * Quaternion.Inverse(shield.localRotation);
+            bones[5].rotation = transform.rotation * shieldGrip * Quaternion.Inverse(shield.localRotation);
         }
 
         /// <summary>
@@ -231,20 +231,19 @@ namespace Valrerex
             {
                 int o = 6 + s * 6;
                 float side = s == 0 ? 1f : -1f;
-                // grounded holds the foot's lift, not its contact: Max keeps it at zero while
-                // -side*foot is negative, and it is passed to SolveBoot as lift.
-                float grounded = Mathf.Max(0f, -side * foot);
+                // Max keeps the foot's lift at zero while -side*foot is negative.
+                float lift = Mathf.Max(0f, -side * foot);
                 float raise = Mathf.Clamp01(swing);
                 // forward swings from side*0.089 at phase 0 to side*(0.089 - 0.22) = -0.131*side
                 // at phase pi.
                 float forward = side * (0.089f - 0.110f * (1f - Mathf.Cos(phase))) + 0.065f * load - (side < 0f ? 0.115f : 0.030f) * raise;
-                if (side > 0f) grounded += 0.45f * Mathf.Sin(Mathf.PI * raise) * (1f - Ramp(0.5f, 0.8f, raise));
+                if (side > 0f) lift += 0.45f * Mathf.Sin(Mathf.PI * raise) * (1f - Ramp(0.5f, 0.8f, raise));
                 // Only the fall angles are set before the solve, so the standing legs come from
                 // the solve alone, and a full fall folds them 22, 52 and 22 degrees.
                 Rotate(o, -22f * dead, 0f, 0f);
                 Rotate(o + 1, 52f * dead, 0f, 0f);
                 Rotate(o + 2, -22f * dead, 0f, 0f);
-                SolveBoot(o, side, base.transform.TransformPoint(new Vector3(-side * 0.155f, 0.0795f + 0.065f * grounded, forward)), grounded, dead);
+                SolveBoot(o, side, transform.TransformPoint(new Vector3(-side * 0.155f, 0.0795f + 0.065f * lift, forward)), lift, dead);
             }
         }
 
@@ -386,7 +385,7 @@ namespace Valrerex
 
             // At close 0 the thumb still takes 0.075 of the grip, and the weight reaches 1 at
             // close of about 0.995.
-            float forearm = Mathf.Clamp01(0.075f + 0.93f * close);
+            float thumbGrip = Mathf.Clamp01(0.075f + 0.93f * close);
             Quaternion bind = Quaternion.FromToRotation(Align(-5.2f, 8.5f, 6.3f), Align(-0.28f, 0.76f, 0.6f + 0.29f * spread));
             Quaternion grip = Quaternion.FromToRotation(Align(-5.2f, 8.5f, 6.3f), Align(-0.796f, 0.58f, 0.284f));
             Quaternion extended = Quaternion.FromToRotation(Align(-3.6f, 8.2f, 3.0f), Align(-0.557f, 0.704f, -0.48f));
@@ -394,9 +393,9 @@ namespace Valrerex
             // The later thumb joints slerp toward the inverse of the previous target times their
             // own, so at weight 1 the rotations telescope: the second joint's accumulated rotation
             // is extended and the third's is edge.
-            captain.all[root].localRotation = Quaternion.Slerp(bind, grip, forearm);
-            captain.all[root + 1].localRotation = Quaternion.Slerp(Quaternion.identity, Quaternion.Inverse(grip) * extended, forearm);
-            captain.all[root + 2].localRotation = Quaternion.Slerp(Quaternion.identity, Quaternion.Inverse(extended) * edge, forearm);
+            captain.all[root].localRotation = Quaternion.Slerp(bind, grip, thumbGrip);
+            captain.all[root + 1].localRotation = Quaternion.Slerp(Quaternion.identity, Quaternion.Inverse(grip) * extended, thumbGrip);
+            captain.all[root + 2].localRotation = Quaternion.Slerp(Quaternion.identity, Quaternion.Inverse(extended) * edge, thumbGrip);
         }
 
         /// <summary>
@@ -411,9 +410,9 @@ namespace Valrerex
             float trim = Mathf.Sin(t * 2.32f - 0.7f);
             // the strike's progress drives the signalling arm and hand
             float cross = Mathf.Clamp01(StrikePhase);
-            float liftVolume = liftArm.Evaluate(cross);
+            float armLift = liftArm.Evaluate(cross);
             float hold = foldArm.Evaluate(cross);
-            float turnVolume = turnHand.Evaluate(cross), release = commandRelease.Evaluate(cross);
+            float handTurn = turnHand.Evaluate(cross), release = commandRelease.Evaluate(cross);
             // Once the active signals sum past 1, charge saturates, and ease = 1 - charge scales
             // the idle gestures below, so they vanish while the rider is moving, ordering or hit.
             float charge = Mathf.Clamp01(order + drive + brace + moving + hurt + down + land), ease = 1f - charge;
@@ -433,24 +432,24 @@ namespace Valrerex
             // The torso, head and both shoulders move on their own bones.
             riderBones[0].localRotation = Quaternion.Euler(0.87f * carry + CommanderScale * brace - 1.1f * load, -1.33f * sway + 1.55f * regard, -1.04f * sway + 0.77f * turn);
             riderBones[1].localRotation = Quaternion.Euler(4f + 1.19f * breath + 1.55f * between - 6f * load + 6f * drive + 8f * brace - 7f * hurt
-                + 4f * tail + 19f * down + 3f * land, -3f - 4.10f * load + 5.7f * liftVolume + 3.8f * regard - 1.2f * sway, -pitch);
+                + 4f * tail + 19f * down + 3f * land, -3f - 4.10f * load + 5.7f * armLift + 3.8f * regard - 1.2f * sway, -pitch);
             captain.sternum.localRotation = Quaternion.Euler(-2f * order + 0.76f * pennonSwing + 2f * brace + 3f * outline + 1.7f * glance,
-                -4f * load + 5f * turnVolume - 6f * wound + 3f * regard + 2.10f * look, -6f * wound + 1.53f * look + 1.19f * drive);
+                -4f * load + 5f * handTurn - 6f * wound + 3f * regard + 2.10f * look, -6f * wound + 1.53f * look + 1.19f * drive);
             captain.neck.localRotation = Quaternion.Euler(-3f * brace + 1.10f * drive + 3.10f * glance, 3f * load - 0.87f * breath + 9f * turn + 3f * salute, 2f * hurt);
-            riderBones[2].localRotation = Quaternion.Euler(-3f - 0.89f * breath + 2f * load - 4f * drive - 5f * brace + 7f * hurt + 29f * down + 6f * glance - 2.3f * turnVolume,
-                4f + 4f * load - 8f * turnVolume + 4f * look * ease + 12f * salute - 4f * between, 0.51f * pitch - 3f * hurt - 2.6f * salute + 1.4f * glance);
-            captain.leftCollar.localRotation = Quaternion.Euler(-1f - 5f * liftVolume - 2f * land, 1f + 7f * liftVolume - 3f * load, -5f * liftVolume - 1.2f * pennonSwing);
+            riderBones[2].localRotation = Quaternion.Euler(-3f - 0.89f * breath + 2f * load - 4f * drive - 5f * brace + 7f * hurt + 29f * down + 6f * glance - 2.3f * handTurn,
+                4f + 4f * load - 8f * handTurn + 4f * look * ease + 12f * salute - 4f * between, 0.51f * pitch - 3f * hurt - 2.6f * salute + 1.4f * glance);
+            captain.leftCollar.localRotation = Quaternion.Euler(-1f - 5f * armLift - 2f * land, 1f + 7f * armLift - 3f * load, -5f * armLift - 1.2f * pennonSwing);
             captain.rightCollar.localRotation = Quaternion.Euler(-breath + 2f * brace, -4f * load + 3f * drive + 2f * between, 2f * tail + 0.98f * pennonSwing);
             float signal = Mathf.Clamp01(release);
 
-            // The arguments run reach, bend, flare, yaw, turn, pitch, deviate. liftVolume adds 78
-            // degrees of reach per unit, and turnVolume adds 76 degrees of hand turn per unit
+            // The arguments run reach, bend, flare, yaw, turn, pitch, deviate. armLift adds 78
+            // degrees of reach per unit, and handTurn adds 76 degrees of hand turn per unit
             // during a strike.
-            RidingArm(0, 17f + 1.5f * pennonSwing + 2.8f * regard + 3f * between + 8f * brace - 2f * carry + 78f * liftVolume + 4f * land - 8f * hurt - 6f * down,
+            RidingArm(0, 17f + 1.5f * pennonSwing + 2.8f * regard + 3f * between + 8f * brace - 2f * carry + 78f * armLift + 4f * land - 8f * hurt - 6f * down,
                 74f - 1.7f * pennonSwing + 5f * between - 4f * brace + 1.36f * carry + 64f * hold + 6f * hurt - 24f * down + 3f * land,
-                11.6f + 1.1f * look + 1.17f * sway + 2f * brace + 13f * load + 6f * drive - 3f * outline + 4f * hurt, 14f + 1.7f * pennonSwing + 2f * between - 40f * liftVolume + 2f * load - 2f * turn + CommanderScale * regard,
-                -25f + 2.40f * pennonSwing + 76f * turnVolume - 11f * outline - 9f * brace - 5f * between, -4f + 1.8f * pennonSwing + 2.9f * carry - 6f * load + 5f * turnVolume - 9f * outline + 3f * brace - 8f * down,
-                4f - 6f * load - 2f * turnVolume - 3f * brace + 1.55f * trim);
+                11.6f + 1.1f * look + 1.17f * sway + 2f * brace + 13f * load + 6f * drive - 3f * outline + 4f * hurt, 14f + 1.7f * pennonSwing + 2f * between - 40f * armLift + 2f * load - 2f * turn + CommanderScale * regard,
+                -25f + 2.40f * pennonSwing + 76f * handTurn - 11f * outline - 9f * brace - 5f * between, -4f + 1.8f * pennonSwing + 2.9f * carry - 6f * load + 5f * handTurn - 9f * outline + 3f * brace - 8f * down,
+                4f - 6f * load - 2f * handTurn - 3f * brace + 1.55f * trim);
             RidingArm(1, 12f + 1.5f * pennonSwing - 5f * between - 4f * load + 4f * drive + 10f * brace + 1.4f * carry + 2f * land - 4f * hurt - 3f * down,
                 78f - 1.4f * pennonSwing + 10f * between + 9f * load - 5f * drive - 7f * brace - 1.2f * carry - 5f * land + 5f * hurt - 12f * down,
                 14.70f + 1.35f * regard + 1.45f * sway + 1.5f * load + 3f * brace, -13f + 3f * between - 5f * drive + 1.35f * look + 2f * turn,
@@ -505,10 +504,10 @@ namespace Valrerex
             Vector3 rightFollower = riderBones[11].TransformPoint(-0.0106f, -0.0278f, 0.0008f);
             Vector3 leftFollower = riderBones[5].TransformPoint(0.0111f, -0.0285f, 0.0009f);
             Transform shoulders = bones[1];
-            Vector3 restingHand = shoulders.TransformPoint(-0.087f, 0.321f + bounce, -0.184f), leftAnchor = restingHand;
+            Vector3 restingHand = shoulders.TransformPoint(-0.087f, 0.321f + bounce, -0.184f);
             // Release 0 puts the anchor on the left hand's point, and release 1 on the resting
             // point on bones[1].
-            Vector3 rightAnchor = Vector3.Lerp(leftFollower, leftAnchor, release);   // the point to which the cord runs across from the left hand
+            Vector3 rightAnchor = Vector3.Lerp(leftFollower, restingHand, release);   // the point to which the cord runs across from the left hand
             // The apex sits below the midpoint between the right hand's point and the anchor,
             // rising with tension and sinking with release.
             Vector3 apex = Vector3.Lerp(rightFollower, rightAnchor, 0.5f) + shoulders.TransformVector(new Vector3(0f, -0.025f - 0.019f * release + 0.008f * tension, 0.038f));
@@ -555,22 +554,22 @@ namespace Valrerex
         {
             for (int s = 0; s < 2; s++)
             {
-                int l = 3 + 6 * s, a = l + 3;
-                Rotate(l, 0f, 0f, 0f);
-                Rotate(l + 1, 0f, 0f, 0f);
-                Rotate(l + 2, 0f, 0f, 0f);
+                int arm = 3 + 6 * s, leg = arm + 3;
+                Rotate(arm, 0f, 0f, 0f);
+                Rotate(arm + 1, 0f, 0f, 0f);
+                Rotate(arm + 2, 0f, 0f, 0f);
                 // Foot returns this side's forward offset, and its lift through the out parameter.
                 float dir = s == 0 ? 1f : -1f, stride = BoardStride.Foot(travel, s == 0, out float lift);
 
                 // This is the pose SolveBoot blends back to as down rises: 26, 55 and 25 degrees
                 // added to a slight standing bend.
-                Rotate(a, -12f - 26f * down, 0f, 0f);
-                Rotate(a + 1, 24f + 55f * down, 0f, 0f);
-                Rotate(a + 2, -12f - 25f * down, 0f, 0f);
+                Rotate(leg, -12f - 26f * down, 0f, 0f);
+                Rotate(leg + 1, 24f + 55f * down, 0f, 0f);
+                Rotate(leg + 2, -12f - 25f * down, 0f, 0f);
 
                 // height is the ankle's rest height and width its sideways offset, mirrored by dir
                 // as in PlantBoot.
-                SolveBoot(a, dir, base.transform.TransformPoint(new Vector3(-dir * width, height + 0.064f * lift, stride)), lift, down);
+                SolveBoot(leg, dir, transform.TransformPoint(new Vector3(-dir * width, height + 0.064f * lift, stride)), lift, down);
             }
         }
 
@@ -580,15 +579,15 @@ namespace Valrerex
         /// </summary>
         void ScoutBody(float t, float step, float action, float hurt, float down, float load, bool rowan)
         {
-            float raw = Mathf.SmoothStep(0f, 1f, step);
-            float stride = raw * 2f * Mathf.PI, foot = Mathf.Sin(stride);
-            float bob = Mathf.Sin(raw * Mathf.PI), breath = Mathf.Sin(t * (rowan ? 1.56f : 2.10f)), sway = Mathf.Sin(t * 0.94f);
+            float travel = Mathf.SmoothStep(0f, 1f, step);
+            float stride = travel * 2f * Mathf.PI, foot = Mathf.Sin(stride);
+            float bob = Mathf.Sin(travel * Mathf.PI), breath = Mathf.Sin(t * (rowan ? 1.56f : 2.10f)), sway = Mathf.Sin(t * 0.94f);
             // wound is a short window that rises over phase 0.32 to 0.38 and falls away by 0.66;
             // it is zero when no phase runs.
             float wound = StrikePhase < 0f ? 0f : Ramp(0.32f, 0.38f, StrikePhase) * (1f - Ramp(0.38f, 0.66f, StrikePhase));
             float rest = 1f - action;
             // drive lowers the pelvis by 0.074 per unit.
-            float drive = BoardStride.Transfer(raw);
+            float drive = BoardStride.Transfer(travel);
 
             bones[0].localPosition = pelvis + new Vector3(0.016f * foot + (rowan ? 0.004f : 0.013f) * sway * rest,
                 (rowan ? -0.055f : -0.036f) - 0.045f * action + 0.004f * breath - 0.074f * drive - 0.024f * hurt - 0.24f * down,
@@ -599,12 +598,12 @@ namespace Valrerex
                 21f + 9f * action - 14f * foot + 4f * wound, 3f * foot + 6f * hurt);
             Rotate(2, (rowan ? -7f : -3f) - breath * rest + 7f * hurt + 8f * load, -12f - 6f * action + rest * sway * (rowan ? 2f : 7f), -3f * action);
 
-            // The legs take the same smoothed stride raw as the body, so steps and body motion
+            // The legs take the same smoothed stride travel as the body, so steps and body motion
             // stay in phase.
-            SpecialistSteps(raw, down, rowan ? 0.142f : 0.129f, 0.0773f);
+            SpecialistSteps(travel, down, rowan ? 0.142f : 0.129f, 0.0773f);
 
             Rotate(15, 2f * breath - 7f * bob + 4f * hurt, 3f * foot, 2f * sway);
-            // bob is 0 at both ends of a step and 1 at raw 0.5, where these two bones take their
+            // bob is 0 at both ends of a step and 1 at travel 0.5, where these two bones take their
             // full -7 and -12 degree offsets.
             Rotate(16, 3f * Mathf.Sin(t * 1.8f - 0.55f) - 12f * bob - 4f * wound, 6f * bob * Mathf.Sin(stride - 0.48f), 3f * sway);
         }

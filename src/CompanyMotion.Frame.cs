@@ -20,7 +20,7 @@ namespace Valrerex
 		/// Creates a weapon part with zero offset and unit scale; the two numbers passed to
 		/// Forge.Metal are the same for every part.
 		/// </summary>
-		private Transform aim(string name, Mesh shape, string color) =>
+		private Transform WeaponPart(string name, Mesh shape, string color) =>
 			Forge.Part(weapon, name, shape, Vector3.zero, Vector3.one, Forge.Metal(color, 0.08f, 0f));
 
 		/// <summary>
@@ -36,8 +36,8 @@ namespace Valrerex
 			/// </summary>
 			internal readonly Transform[] all;
 			internal readonly SkinnedMeshRenderer skin;
-			private readonly Transform[] rest;
-			private readonly Transform[] upper;
+			private readonly Transform[] originalBones;
+			private readonly Transform[] ears;
 			private readonly Dictionary<string, Transform> extras;
 			private readonly Mesh before;
 			private readonly Mesh after;
@@ -65,8 +65,8 @@ namespace Valrerex
 			/// index 3-5, middle 6-8, ring 9-11, little 12-14.
 			/// </summary>
 			private readonly Transform[,] fingers = new Transform[2, 15];
-			private readonly Transform[] inside = new Transform[2];
-			private readonly Transform[] outside = new Transform[2];
+			private readonly Transform[] upperTwist = new Transform[2];
+			private readonly Transform[] lowerTwist = new Transform[2];
 			/// <summary>
 			/// Non-Warden figures use only entries 0 and 1 (left and right toe); Warden uses all
 			/// four pads.
@@ -130,7 +130,7 @@ namespace Valrerex
 			{
 				skin = subject;
 				kind = type;
-				rest = skin.bones;
+				originalBones = skin.bones;
 				before = skin.sharedMesh;
 				plain = skin.sharedMaterial;
 				after = data.geometry;
@@ -141,7 +141,7 @@ namespace Valrerex
 				extras = new Dictionary<string, Transform>(data.labels.Length, StringComparer.Ordinal);
 				// Copying the original bones keeps their indices aligned with the first data.count
 				// bindposes.
-				Array.Copy(rest, all, data.count);
+				Array.Copy(originalBones, all, data.count);
 				for (int index = 0; index < data.labels.Length; index++)
 				{
 					Transform joint = new GameObject(data.labels[index]) { layer = skin.gameObject.layer }.transform;
@@ -173,8 +173,8 @@ namespace Valrerex
 					{
 						string suffix = side == 0 ? ".L" : ".R";
 						int arm = 3 + 6 * side;
-						inside[side] = Bone("Upper twist" + suffix);
-						outside[side] = Bone("Lower twist" + suffix);
+						upperTwist[side] = Bone("Upper twist" + suffix);
+						lowerTwist[side] = Bone("Lower twist" + suffix);
 						// These directions are taken before any pose is applied, so they are rest
 						// axes.
 						axes[side * 2] = all[arm + 1].localPosition.normalized;
@@ -230,8 +230,8 @@ namespace Valrerex
 				}
 				else
 				{
-					// Only Warden fills upper, so Ear applies to Warden alone.
-					upper = new[] { Bone("Pinna.L"), Bone("Pinna.R") };
+					// Only Warden fills ears, so Ear applies to Warden alone.
+					ears = new[] { Bone("Pinna.L"), Bone("Pinna.R") };
 					for (int pad = 0; pad < 4; pad++)
 						toe[pad] = Bone("Pad" + (pad + 1).ToString());
 				}
@@ -261,14 +261,14 @@ namespace Valrerex
 						entry.Value.localRotation = Quaternion.identity;
 					skin.SetPropertyBlock(null);
 				}
-				skin.bones = enhanced ? all : rest;
+				skin.bones = enhanced ? all : originalBones;
 				skin.sharedMesh = enhanced ? after : before;
 				if (tailored)
 					skin.sharedMaterial = enhanced ? tailored : plain;
 				Transform foil = skin.transform.Find("Edition foil");
 				if (foil && foil.TryGetComponent(out SkinnedMeshRenderer foilSkin))
 				{
-					foilSkin.bones = enhanced ? all : rest;
+					foilSkin.bones = enhanced ? all : originalBones;
 					foilSkin.sharedMesh = skin.sharedMesh;
 				}
 			}
@@ -289,7 +289,7 @@ namespace Valrerex
 				toe[index].localRotation = Quaternion.Euler(angle, 0f, 0f);
 
 			internal void Ear(int index, float x, float z) =>
-				upper[index].localRotation = Quaternion.Euler(x, 0f, z);
+				ears[index].localRotation = Quaternion.Euler(x, 0f, z);
 
 			/// <summary>
 			/// curl blends from open to fully bent. For example, at curl 1 the middle finger's
@@ -348,12 +348,12 @@ namespace Valrerex
 				for (int side = 0; side < 2; side++)
 				{
 					int arm = 3 + 6 * side;
-					inside[side].localRotation = Axial(all[arm].localRotation, axes[side * 2], -0.18f);
-					outside[side].localRotation = Axial(all[arm + 2].localRotation, axes[side * 2 + 1], 0.39f);
+					upperTwist[side].localRotation = Axial(all[arm].localRotation, axes[side * 2], -0.18f);
+					lowerTwist[side].localRotation = Axial(all[arm + 2].localRotation, axes[side * 2 + 1], 0.39f);
 				}
 			}
 
-			internal void Surface(Vector4 state, Vector4 face, Vector3 hand, Vector3 grip, Vector4 arrival)
+			internal void Surface(Vector4 state, Vector4 face, Vector3 leftPalm, Vector3 rightPalm, Vector4 arrival)
 			{
 				// Reading the current block first keeps any properties set elsewhere.
 				skin.GetPropertyBlock(props);
@@ -367,8 +367,8 @@ namespace Valrerex
 				props.SetMatrix(ModelFrame, skin.transform.worldToLocalMatrix);
 				props.SetVector(Dye, state);
 				props.SetVector(Threshold, arrival);
-				props.SetVector(Left, hand);
-				props.SetVector(Right, grip);
+				props.SetVector(Left, leftPalm);
+				props.SetVector(Right, rightPalm);
 				skin.SetPropertyBlock(props);
 			}
 

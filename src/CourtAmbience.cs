@@ -137,11 +137,11 @@ namespace Valrerex
             meshRenderer.sharedMaterial = leafMat;
 
             // The layout letters fold into two classes: C and R become R, and A and T become I.
-            string side = "-court=" + Battlefields.Layout().Replace("C", "R");
-            side = side.Replace("A", "I").Replace("T", "I");
+            string sides = "-court=" + Battlefields.Layout().Replace("C", "R");
+            sides = sides.Replace("A", "I").Replace("T", "I");
 
             // When both sides are I, emission is turned off and the system is never played.
-            if (side == "-court=II")
+            if (sides == "-court=II")
             {
                 emission.enabled = false;
                 return;
@@ -149,9 +149,9 @@ namespace Valrerex
 
             // With one R side, the box narrows from 17 to 6 wide and moves to local x = 7 for "IR"
             // or -8 for "RI". Any other string keeps the full box at x = -2.
-            if (side == "-court=IR" || side == "-court=RI")
+            if (sides == "-court=IR" || sides == "-court=RI")
             {
-                stage.localPosition = new Vector3(side == "-court=IR" ? 7f : -8f, 2.8f, 2.4f);
+                stage.localPosition = new Vector3(sides == "-court=IR" ? 7f : -8f, 2.8f, 2.4f);
                 shape.scale = new Vector3(6f, 0.3f, 7);
             }
             drift.Play();
@@ -195,8 +195,8 @@ namespace Valrerex
                 settings = new System.Collections.Generic.List<Vector4>(1536),
                 triangles = new System.Collections.Generic.List<int>(2304)
             };
-            air(-1, layout[0], ref weave);
-            air(1, layout[1], ref weave);
+            addSide(-1, layout[0], ref weave);
+            addSide(1, layout[1], ref weave);
 
             geometry = new Mesh { name = "Stair light and air" };
             geometry.SetVertices(weave.vertices);
@@ -220,7 +220,7 @@ namespace Valrerex
             surface.lightProbeUsage = LightProbeUsage.Off;
             surface.reflectionProbeUsage = ReflectionProbeUsage.Off;
             // The initial ripple times of -5 lie in the past, so no ripple shows at start.
-            material.SetVector(answer, responses);
+            material.SetVector(Echo, ripples);
             // Applies visibility and _Illumination now instead of waiting for the first frame.
             LateUpdate();
         }
@@ -234,10 +234,10 @@ namespace Valrerex
         {
             if (!material || CourtSettings.LeafRate <= 0) return;
             int side = point < 0 ? 0 : 1;
-            if (Time.time - responses[side] < 0.32f && power <= responses[side + 2]) return;
-            responses[side] = Time.time;
-            responses[side + 2] = Mathf.Clamp01(power);
-            material.SetVector(answer, responses);
+            if (Time.time - ripples[side] < 0.32f && power <= ripples[side + 2]) return;
+            ripples[side] = Time.time;
+            ripples[side + 2] = Mathf.Clamp01(power);
+            material.SetVector(Echo, ripples);
         }
 
         void LateUpdate()
@@ -251,7 +251,7 @@ namespace Valrerex
                 float leaves = CourtSettings.LeafRate;
                 // x carries time only while leaves fall, so a leaf rate of 0 pins it at 0. w is 1
                 // only with FullWind.
-                material.SetVector(motion, new Vector4(leaves > 0 ? Time.time : 0, leaves,
+                material.SetVector(Illumination, new Vector4(leaves > 0 ? Time.time : 0, leaves,
                     CourtSettings.KeepAccents == 2 ? 1 : 0.62f, CourtSettings.FullWind ? 1 : 0));
             }
         }
@@ -266,27 +266,27 @@ namespace Valrerex
         /// x and y hold the last ripple time on the negative and positive side; z and w hold their
         /// clamped powers. The indexer writes them in place.
         /// </summary>
-        Vector4 responses = new Vector4(-5, -5, 0, 0);
-        static readonly int motion = Shader.PropertyToID("_Illumination");
-        static readonly int answer = Shader.PropertyToID("_Echo");
+        Vector4 ripples = new Vector4(-5, -5, 0, 0);
+        static readonly int Illumination = Shader.PropertyToID("_Illumination");
+        static readonly int Echo = Shader.PropertyToID("_Echo");
 
-        static void air(int side, char theme, ref Weave weave)
+        static void addSide(int side, char theme, ref Weave weave)
         {
             // Palette codes are R 1, A 2, I 3, T 4 and 0 for anything else. side is -1 or 1 and
             // mirrors every x coordinate.
-            Graft graft = new Graft { side = side, palette = theme == 'R' ? 1 : theme == 'A' ? 2 : theme == 'I' ? 3 : theme == 'T' ? 4 : 0 };
-            // through is the x centre between this side's two masts.
-            float through = graft.side * 3.5f;
+            SideStyle style = new SideStyle { side = side, palette = theme == 'R' ? 1 : theme == 'A' ? 2 : theme == 'I' ? 3 : theme == 'T' ? 4 : 0 };
+            // mastCentre is the x centre between this side's two masts.
+            float mastCentre = style.side * 3.5f;
             // Both floor slabs sit at height 0.035: a strip from z -4.44 to -3.62, then an area
             // from z -3.62 to 3.644 between x 7.12 and 8.17.
-            slab(0.06f * graft.side, graft.side * 8.17f, 0.035f, -4.44f, -3.62f, ref weave, ref graft);
-            slab(graft.side * 7.12f, graft.side * 8.17f, 0.035f, -3.62f, 3.644f, ref weave, ref graft);
+            slab(0.06f * style.side, style.side * 8.17f, 0.035f, -4.44f, -3.62f, ref weave, ref style);
+            slab(style.side * 7.12f, style.side * 8.17f, 0.035f, -3.62f, 3.644f, ref weave, ref style);
             for (int step = 0; step < 4; step++)
             {
                 // Four steps climb from z 3.655 in 0.21 strides at heights 0.125 to 0.635; only
                 // the last is 0.432 deep instead of 0.202.
                 float trailing = 3.655f + 0.21f * step;
-                slab(graft.side * 0.02f, graft.side * 8.23f, .125f + .17f * step, trailing, trailing + (step == 3 ? .432f : .202f), ref weave, ref graft);
+                slab(style.side * 0.02f, style.side * 8.23f, .125f + .17f * step, trailing, trailing + (step == 3 ? .432f : .202f), ref weave, ref style);
             }
             for (int tread = 0; tread < 13; tread++)
             {
@@ -294,44 +294,44 @@ namespace Valrerex
                 // -4.469 at height -0.115, and tread 12 starts at z -10.955 at -1.915. Two slabs
                 // per tread leave x 2.37 to 4.63 (mirrored) unlit.
                 float north = -4.455f - 0.500f * (tread + 1), raise = .035f - .150f * (tread + 1);
-                slab(.268f * graft.side, graft.side * 2.37f, raise, north, north + .486f, ref weave, ref graft);
-                slab(graft.side * 4.63f, graft.side * 8.06f, raise, north, north + .486f, ref weave, ref graft);
+                slab(.268f * style.side, style.side * 2.37f, raise, north, north + .486f, ref weave, ref style);
+                slab(style.side * 4.63f, style.side * 8.06f, raise, north, north + .486f, ref weave, ref style);
             }
             for (int shaft = 0; shaft < 3; shaft++)
             {
                 // Each shaft rises from a floor point to a torch at height 4.63 and z 5.89. It is
                 // 0.91 wide at the base and 0.376 at the top, and successive torches step 0.65
                 // outward.
-                float across = graft.side * (6.64f + shaft * 0.65f);
+                float across = style.side * (6.64f + shaft * 0.65f);
                 Vector3 torch = new Vector3(across, 4.63f, 5.89f);
-                prism(new Vector3(across - graft.side * (2.10f - shaft * 0.57f), 0.21f, 3.96f - shaft * 0.102f), torch, 0.91f, .376f, 1, graft.side * 3 + shaft * 2.13f, ref weave, ref graft);
+                trapezoid(new Vector3(across - style.side * (2.10f - shaft * 0.57f), 0.21f, 3.96f - shaft * 0.102f), torch, 0.91f, .376f, 1, style.side * 3 + shaft * 2.13f, ref weave, ref style);
             }
             for (int mast = -1; mast <= 1; mast += 2)
             {
-                float outside = through + mast * 1.42f;
-                // height takes 0, 4 and 8, giving levels at z -4.135 (height 0.029), z -6.705
+                float mastX = mastCentre + mast * 1.42f;
+                // level takes 0, 4 and 8, giving levels at z -4.135 (height 0.029), z -6.705
                 // (-0.721) and z -8.705 (-1.321).
-                for (int height = 0; height < 12; height += 4)
+                for (int level = 0; level < 12; level += 4)
                 {
-                    float north = height == 0 ? -4.135f : -4.705f - height * 0.500f;
-                    float raise = height == 0 ? .029f : .029f - .150f * (height + 1);
-                    float taper = height == 0 ? .760f : .710f, twist = (height * 3 + mast * 5 + side) * .521f;
-                    Vector3 cap = new Vector3(outside, raise + .435f * taper, north);
+                    float north = level == 0 ? -4.135f : -4.705f - level * 0.500f;
+                    float raise = level == 0 ? .029f : .029f - .150f * (level + 1);
+                    float taper = level == 0 ? .760f : .710f, twist = (level * 3 + mast * 5 + side) * .521f;
+                    Vector3 cap = new Vector3(mastX, raise + .435f * taper, north);
                     // Equal ends and widths make the corners coincide in pairs, so the quad has no
                     // area in the mesh. Its corners differ only in their basis UVs.
-                    prism(cap, cap, .44f * taper, .44f * taper, 2, twist, ref weave, ref graft);
+                    trapezoid(cap, cap, .44f * taper, .44f * taper, 2, twist, ref weave, ref style);
                     // The ground-level cap gets 9 spokes and higher caps get 4. Each spoke is
                     // turned 2.619 further in seed and is 0.022 to 0.037 long.
-                    int spokes = height == 0 ? 9 : 4;
+                    int spokes = level == 0 ? 9 : 4;
                     for (int arm = 0; arm < spokes; arm++)
                     {
                         float length = .022f + .015f * Mathf.Abs(Mathf.Cos(2 * arm + mast));
-                        prism(cap, cap, length, length, 3, twist + 2.619f * arm, ref weave, ref graft);
+                        trapezoid(cap, cap, length, length, 3, twist + 2.619f * arm, ref weave, ref style);
                     }
                 }
-                Vector3 plinth = new Vector3(through + mast * 1.72f, 1.990f, 5.12f);
+                Vector3 plinth = new Vector3(mastCentre + mast * 1.72f, 1.990f, 5.12f);
                 // A side themed T gets no plinth glows.
-                if (theme != 'T') prism(plinth, plinth, .49f, .49f, 2, mast*2.740f, ref weave, ref graft);
+                if (theme != 'T') trapezoid(plinth, plinth, .49f, .49f, 2, mast*2.740f, ref weave, ref style);
             }
             for (int mote = 0; mote < 66; mote++)
             {
@@ -344,26 +344,26 @@ namespace Valrerex
                 // around 4.83.
                 Vector3 grain = new Vector3((.52f + 7.5f * Mathf.Repeat(phase * 8, 1)) * side, .64f,
                     4.830f + .180f * Mathf.Cos(mote));
-                prism(grain, grain, bloom, bloom, 4, arc, ref weave, ref graft);
+                trapezoid(grain, grain, bloom, bloom, 4, arc, ref weave, ref style);
             }
         }
 
-        static void prism(Vector3 low, Vector3 high, float bottom, float top, int kind, float seed, ref Weave weave, ref Graft graft)
+        static void trapezoid(Vector3 low, Vector3 high, float bottom, float top, int kind, float seed, ref Weave weave, ref SideStyle style)
         {
             // Builds an x-aligned trapezoid with the bottom edge at low (half-width bottom) and
             // the top edge at high (half-width top).
-            Vector3 width = Vector3.right * top, narrow = Vector3.right * bottom;
-            quad(low - narrow, low + narrow, high + width, high - width, kind, seed, ref weave, ref graft);
+            Vector3 topHalf = Vector3.right * top, bottomHalf = Vector3.right * bottom;
+            quad(low - bottomHalf, low + bottomHalf, high + topHalf, high - topHalf, kind, seed, ref weave, ref style);
         }
 
-        static void slab(float north, float south, float raise, float low, float high, ref Weave weave, ref Graft graft)
+        static void slab(float x0, float x1, float raise, float z0, float z1, ref Weave weave, ref SideStyle style)
         {
-            // Builds a horizontal quad at height raise covering x from north to south and z from
-            // low to high.
-            quad(new Vector3(north, raise, low), new Vector3(south, raise, low), new Vector3(south, raise, high), new Vector3(north, raise, high), 0, 0, ref weave, ref graft);
+            // Builds a horizontal quad at height raise covering x from x0 to x1 and z from z0 to
+            // z1.
+            quad(new Vector3(x0, raise, z0), new Vector3(x1, raise, z0), new Vector3(x1, raise, z1), new Vector3(x0, raise, z1), 0, 0, ref weave, ref style);
         }
 
-        static void quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, int kind, float seed, ref Weave weave, ref Graft graft)
+        static void quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, int kind, float seed, ref Weave weave, ref SideStyle style)
         {
             // origin is the vertex count before appending, so the indices address this quad's own
             // four vertices.
@@ -372,7 +372,7 @@ namespace Valrerex
             // UV0 runs -1 to 1 along the a–b edge and 0 to 1 from edge a–b to edge d–c.
             weave.basis.Add(new Vector2(-1,0)); weave.basis.Add(new Vector2(1,0)); weave.basis.Add(new Vector2(1,1)); weave.basis.Add(new Vector2(-1,1));
             // UV1 carries kind, palette, side and seed, the same on all four corners.
-            Vector4 value = new Vector4(kind, graft.palette, graft.side, seed);
+            Vector4 value = new Vector4(kind, style.palette, style.side, seed);
             for (int i = 0; i < 4; i++) weave.settings.Add(value);
             // Triangles (a,b,c) and (a,c,d) share the a–c diagonal and keep one winding.
             weave.triangles.Add(origin); weave.triangles.Add(origin+1); weave.triangles.Add(origin+2); weave.triangles.Add(origin); weave.triangles.Add(origin+2); weave.triangles.Add(origin+3);
@@ -388,7 +388,7 @@ namespace Valrerex
             public System.Collections.Generic.List<Vector4> settings;
             public System.Collections.Generic.List<int> triangles;
         }
-        struct Graft { public int palette, side; }
+        struct SideStyle { public int palette, side; }
     }
 
     /// Molten droplets, smoke and drifting ash around a hit point, their emission following the
@@ -400,7 +400,7 @@ namespace Valrerex
         /// </summary>
         float last = -1;
         ParticleSystem drops, mist, ash;
-        GameObject air;
+        GameObject heatObject;
 
         /// <summary>
         /// Must run before Update, which reads heat and the three systems set here. Droplets and
@@ -454,7 +454,7 @@ namespace Valrerex
                 fx.Play();
                 return fx;
             }
-            air = heat;
+            heatObject = heat;
             drops = Make("Molten droplets", hit, hot, 0);
             mist = Make("Smoke", nose, smoke, 1);
             ash = Make("Drifting ash", hit, smoke, 2);
@@ -463,17 +463,17 @@ namespace Valrerex
 
         void Update()
         {
-            float courtyard = CourtSettings.LeafRate;
+            float leafRate = CourtSettings.LeafRate;
             // Emission is rewritten only when the setting changes.
-            if (last == courtyard) return;
-            last = courtyard;
+            if (last == leafRate) return;
+            last = leafRate;
             // The heat object shows only above leaf rate 0.2.
-            air.SetActive(courtyard > 0.2f);
+            heatObject.SetActive(leafRate > 0.2f);
             // At leaf rate 1 about 25 droplets stay alive (41 × 0.62 s), ash about 41 (12 × 3.4)
             // and smoke about 13; at rate 2, droplets and ash hit the 48 cap.
-            var burst = drops.emission; burst.rateOverTime = courtyard * 41;
-            var cloud = mist.emission; cloud.rateOverTime = courtyard * 8;
-            var settling = ash.emission; settling.rateOverTime = courtyard * 12;
+            var burst = drops.emission; burst.rateOverTime = leafRate * 41;
+            var cloud = mist.emission; cloud.rateOverTime = leafRate * 8;
+            var settling = ash.emission; settling.rateOverTime = leafRate * 12;
         }
     }
 }

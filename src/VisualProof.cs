@@ -262,9 +262,9 @@ namespace Valrerex
         }
 
 
-        void Begin(int kind, float shape, string color, float seconds)
+        void Begin(int kind, float angle, string color, float seconds)
         {
-            design = new Vector4(kind, 0, shape, 0); duration = seconds;
+            design = new Vector4(kind, 0, angle, 0); duration = seconds;
             // Calls LateUpdate at once so the block is set before the first render.
             born = Time.time; tint = Forge.Hex(color); LateUpdate();
         }
