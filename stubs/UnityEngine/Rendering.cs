@@ -328,15 +328,15 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        float[] samples;
+        float[] buffer;
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public int samplesLength => samples.Length / Math.Max(1, channels);
-        public float length => (float)samplesLength / frequency;
+        public int samples => buffer.Length / Math.Max(1, channels);
+        public float length => (float)samples / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
-        public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, samples, offsetSamples * channels, Math.Min(data.Length, samples.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] data, int offsetSamples) { Array.Copy(samples, offsetSamples * channels, data, 0, Math.Min(data.Length, samples.Length - offsetSamples * channels)); return true; }
+            new AudioClip { name = name, buffer = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+        public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, buffer, offsetSamples * channels, Math.Min(data.Length, buffer.Length - offsetSamples * channels)); return true; }
+        public bool GetData(float[] data, int offsetSamples) { Array.Copy(buffer, offsetSamples * channels, data, 0, Math.Min(data.Length, buffer.Length - offsetSamples * channels)); return true; }
     }
 
     public sealed class AudioSource : Behaviour
